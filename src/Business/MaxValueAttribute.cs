@@ -1,0 +1,58 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+
+namespace CoreLibrary.Business
+{
+	/// <summary>
+	/// Valida valor máximo de uma propriedade
+	/// </summary>
+	[AttributeUsage(AttributeTargets.Property)]
+	public class MaxValueAttribute : ValidationAttribute
+	{
+		private Object _ruleValue;
+		
+		/// <summary>
+		/// maxValue must be the same type as the property value for CompareTo to work, for example
+		/// 100 for an int property, not 100.0.
+		/// </summary>
+		public MaxValueAttribute(Object maxValue)
+		{
+			_ruleValue = maxValue;
+		}
+
+		protected override ValidationResult IsValid(object value, ValidationContext validationContext)
+		{
+            // Ignora validação de valores nulos
+            if (value == null)
+            {
+                return ValidationResult.Success;
+            }
+
+            // Verifica se valor é válido
+            if (((IComparable)value).CompareTo(_ruleValue) <= 0)
+            {
+                return ValidationResult.Success;
+            }
+
+            // Utiliza valor do atributo
+            if (!string.IsNullOrEmpty(ErrorMessage))
+            {
+                return new ValidationResult(ErrorMessage);
+            }
+
+            // Utiliza valor da propriedade caso ErrorMessage e ErrorMessageResourceName seja nulos
+            String displayName = null;
+
+            if (ErrorMessageResourceName != null && ErrorMessageResourceType == null)
+            {
+                displayName = ErrorMessageResourceName;
+            }
+            else
+            {
+                displayName = validationContext.DisplayName;
+            }
+
+			return new ValidationResult(String.Format("O campo {0} não pode ser maior que {1}.", displayName, _ruleValue.ToString()));
+		}
+	}
+}

@@ -1,0 +1,97 @@
+using System;
+using Talberia;
+
+namespace CoreLibrary.BusinessHistory
+{
+    [Serializable]
+    public class OperationTypeListValue : CustomDictionary<string, string>
+    {
+        private static OperationTypeListValue _instance;
+        private static Array _enumValues;
+
+        private static OperationTypes _default;
+
+        public static OperationTypes Default
+        {
+            get { return _default; }
+        }
+
+        private OperationTypeListValue(string initialValue)
+        {
+            this.AddItems(initialValue);
+        }
+
+        /// <summary>
+        /// The shared instance has no empty entry, so entry i matches the i-th value of
+        /// OperationTypes. The lazy initialization has no lock.
+        /// </summary>
+        public static OperationTypeListValue Get()
+        {
+            if (_instance == null)
+            {
+                _instance = new OperationTypeListValue(string.Empty);
+                _enumValues = Enum.GetValues(typeof(OperationTypes));
+            }
+
+            return _instance;
+        }
+
+        /// <summary>
+        /// Always a new instance. When initialValue is not empty, an extra entry is put first under
+        /// key "", which shifts the positions.
+        /// </summary>
+        public static OperationTypeListValue Get(string initialValue)
+        {
+            return new OperationTypeListValue(initialValue);
+        }
+
+        private void AddItems(string initialValue)
+        {
+            // Items are added in the same order as the enum values. The index lookups below depend
+            // on this order.
+            if (initialValue != string.Empty)
+                this.Add(string.Empty, initialValue);
+
+            this.Add("C", "CRIADO");
+            this.Add("U", "ATUALIZADO");
+            this.Add("D", "EXCLUÍDO");
+            this.Add("I", "INFORMAÇÃO");
+        }
+
+        public static string GetKey(OperationTypes tipo)
+        {
+            OperationTypeListValue lstVigenciaTipo = OperationTypeListValue.Get();
+            int numberEnumVigencia = Array.IndexOf(_enumValues, tipo);
+            return lstVigenciaTipo[numberEnumVigencia].Key;
+        }
+
+        public static string GetValue(OperationTypes tipo)
+        {
+            OperationTypeListValue lstVigenciaTipo = OperationTypeListValue.Get();
+            int numberEnumVigencia = Array.IndexOf(_enumValues, tipo);
+            return lstVigenciaTipo[numberEnumVigencia].Value;
+        }
+
+        /// <summary>
+        /// An empty or unknown key returns _default. It is never assigned, so it holds the enum's
+        /// zero value.
+        /// </summary>
+        public static OperationTypes GetEnum(string key)
+        {
+            if (string.IsNullOrEmpty(key))
+                return _default;
+
+            OperationTypeListValue lstVigenciaTipo = OperationTypeListValue.Get();
+
+            for (int i = 0; i < lstVigenciaTipo.Count; i++)
+            {
+                if (lstVigenciaTipo[i].Key == key)
+                {
+                    return (OperationTypes)_enumValues.GetValue(i);
+                }
+            }
+
+            return _default;
+        }
+    }
+}

@@ -1,0 +1,62 @@
+using Newtonsoft.Json;
+using System;
+using System.Data;
+
+namespace ReplicacaoLibrary.Core
+{
+    public class JsonDataSetConverter : JsonConverter
+    {
+        public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+        {
+            DataSet ds = (DataSet)value;
+
+            JsonDataTableConverter converter = new JsonDataTableConverter();
+
+            writer.WriteStartObject();
+
+            foreach (DataTable table in ds.Tables)
+            {
+                // Each table is written as a property keyed by its TableName.
+                writer.WritePropertyName(table.TableName);
+                converter.WriteJson(writer, table, serializer);
+            }
+
+            writer.WriteEndObject();
+        }
+
+        public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+        {
+            DataSet ds = new DataSet();
+
+            JsonDataTableConverter converter = new JsonDataTableConverter();
+
+            reader.Read();
+
+            // Keeps reading tables only while the current token is StartObject. After each table,
+            // one Read moves to the next token.
+            while (reader.TokenType == JsonToken.StartObject)
+            {
+                DataTable dt = (DataTable)converter.ReadJson(reader, typeof(DataTable), null, serializer);
+
+                ds.Tables.Add(dt);
+
+                reader.Read();
+            }
+
+            return ds;
+        }
+
+        /// <summary>
+        /// Matches DataSet exactly, so derived DataSet types are not handled by this converter.
+        /// </summary>
+        public override bool CanConvert(Type valueType)
+        {
+            return valueType == typeof(DataSet);
+        }
+
+        public override string ToString()
+        {
+            return base.ToString();
+        }
+    }
+}

@@ -1,0 +1,159 @@
+using System.Collections.Generic;
+using System.Data;
+using System;
+using System.Text;
+using CoreLibrary;
+using Csla.Data;
+
+namespace ReplicacaoLibrary.Schema
+{
+    [Serializable]
+    public class ColumnSchemaList : List<ColumnSchema>
+    {
+        /// <summary>
+        /// Matches names case-insensitively under the current culture. Returns the first match, or
+        /// null rather than throwing when nothing matches.
+        /// </summary>
+        public ColumnSchema this[string name]
+        {
+            get
+            {
+                foreach (ColumnSchema item in this)
+                {
+                    if (item.Name.Equals(name, StringComparison.CurrentCultureIgnoreCase))
+                        return item;
+                }
+                return null;
+            }
+        }
+
+        public ColumnSchemaList()
+        {
+        }
+
+        private ColumnSchemaList(CytatorSqlCommand cm)
+        {
+            ExecuteFetch(cm);
+        }
+
+        /// <summary>
+        /// Takes two round trips. The first gets column metadata. The second fills CollationName
+        /// only for columns that have a collation; other columns keep an empty string.
+        /// </summary>
+        public static ColumnSchemaList GetColumnSchemaList(CytatorSqlConnection connection, string tableName)
+        {
+            ColumnSchemaList columnSchemaList = null;
+
+            using (CytatorSqlCommand cm1 = connection.CreateCommand())
+            {
+                cm1.CommandType = CommandType.Text;
+                // "where 0=1" returns no rows, but the reader still exposes the full column
+                // schema.
+                cm1.CommandText = string.Format("select * from {0} where 0=1", QuoteTableName(tableName ?? string.Empty));
+
+                columnSchemaList = GetColumnSchemaList(cm1);
+            }
+
+            using (CytatorSqlCommand cm = connection.CreateCommand())
+            {
+                cm.CommandType = CommandType.Text;
+                cm.CommandText = string.Format("select column_name, collation_name from information_schema.columns where table_name = '{0}' and collation_name is not null", (tableName ?? string.Empty).Replace("'", "''"));
+
+                columnSchemaList.UpdateSchemaWithCollation(cm);
+            }
+            return columnSchemaList;
+        }
+
+        public static ColumnSchemaList GetColumnSchemaList(CytatorSqlCommand cm)
+        {
+            return new ColumnSchemaList(cm);
+        }
+
+        /// <summary>
+        /// Splits on dots outside brackets, strips existing brackets and re-brackets each part. For
+        /// example, "dbo.[My.Table]" becomes "[dbo].[My.Table]", "a]b" becomes "[a]]b]", and empty
+        /// input gives "[]".
+        /// </summary>
+        private static string QuoteTableName(string tableName)
+        {
+            var parts = new List<string>();
+            var current = new StringBuilder();
+            bool inBrackets = false;
+
+            for (int i = 0; i < tableName.Length; i++)
+            {
+                char c = tableName[i];
+                if (inBrackets)
+                {
+                    if (c == ']')
+                    {
+                        // Inside brackets, "]]" is an escaped ']' and does not close the bracket.
+                        if (i + 1 < tableName.Length && tableName[i + 1] == ']')
+                        {
+                            current.Append(']');
+                            i++;
+                        }
+                        else
+                            inBrackets = false;
+                    }
+                    else
+                        current.Append(c);
+                }
+                else if (c == '[')
+                    inBrackets = true;
+                else if (c == '.')
+                {
+                    parts.Add(current.ToString());
+                    current.Length = 0;
+                }
+                else
+                    current.Append(c);
+            }
+            parts.Add(current.ToString());
+
+            return string.Join(".", parts.ConvertAll(p => "[" + p.Replace("]", "]]") + "]").ToArray());
+        }
+
+        private void ExecuteFetch(CytatorSqlCommand cm)
+        {
+            // KeyInfo fills IsKey and IsUnique and may add hidden key columns, which the IsHidden
+            // check below drops.
+            using (var command = cm.ExecuteReader(CommandBehavior.KeyInfo))
+            {
+                DataTable table = command.GetSchemaTable();
+
+                foreach (DataRow row in table.Rows)
+                {
+                    var isHiddenObj = row["IsHidden"];
+                    if (isHiddenObj == null || !(isHiddenObj is Boolean) || !(Boolean)isHiddenObj)
+                    {
+                        // The IsHidden Column might be null
+                        // We ignore columns marked as hidden
+                        Add(ColumnSchema.GetColumn(row));
+                    }
+                }
+            }
+        }
+
+        private void UpdateSchemaWithCollation(CytatorSqlCommand cm)
+        {
+            using (SafeDataReader dr = new SafeDataReader(cm.ExecuteReader()))
+            {
+                string columnName = string.Empty;
+                string collacationName = string.Empty;
+
+
+                while (dr.Read())
+                {
+                    columnName = dr.GetString("column_name");
+                    collacationName = dr.GetString("collation_name");
+
+                    // Name matching here is case-sensitive, unlike the string indexer.
+                    var c = this.Find(s => s.Name.Equals(columnName));
+
+                    c.CollationName = collacationName;
+                }
+            }
+        }
+    }
+}
