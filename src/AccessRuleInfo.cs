@@ -1,5 +1,4 @@
 using System;
-using CoreLibrary.Connection;
 using CoreLibrary.Connector;
 using CoreLibrary.Connector.Core;
 using Csla;

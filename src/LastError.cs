@@ -8,5 +8,6 @@ namespace CoreLibrary
         None = 0,
         NotFound = 1,
         ConnectionFailure = 2,
+        NoConnection = 3,
     }
 }

@@ -7,7 +7,6 @@ using Talberia.Serialization;
 using CoreLibrary.Connector;
 using CoreLibrary.Connector.Core;
 using CoreLibrary.Business.Core;
-using CoreLibrary.CommonObjects.Methods;
 
 #endregion
 

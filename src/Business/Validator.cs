@@ -1,7 +1,5 @@
 using Csla;
-using Csla.Rules;
 using Talberia;
-using CoreLibrary.Language;
 
 namespace CoreLibrary.Business
 {

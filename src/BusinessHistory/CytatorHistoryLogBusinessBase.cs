@@ -1,10 +1,9 @@
 using System;
 using System.Collections.Generic;
 using CoreLibrary.Business;
+using CoreLibrary.Connector;
 using Csla;
 using CoreLibrary.Business.Core;
-using Csla.Core;
-using TalberiaCsla.HistoryLogging;
 using System.ComponentModel;
 using CoreLibrary.BusinessHistory.Core;
 using System.Reflection;
@@ -174,7 +173,7 @@ namespace CoreLibrary.BusinessHistory
             List<HistoryLogPropertyValueInfo> propertyValues = GetListCurrentProperties();
             // Sorted by display name.
             propertyValues.Sort();
-            OnSaveHistory(propertyValues.ToArray(), OperationTypes.INSERT);
+            OnSaveHistory(propertyValues.ToArray(), OperationTypes.Create);
         }
 
         [EditorBrowsable(EditorBrowsableState.Never)]
@@ -183,7 +182,7 @@ namespace CoreLibrary.BusinessHistory
             // Pegar todas as propriedades alteradas.
             List<HistoryLogPropertyValueInfo> propertyValues = GetListChangedProperties();
             propertyValues.Sort();
-            OnSaveHistory(propertyValues.ToArray(), OperationTypes.UPDATE);
+            OnSaveHistory(propertyValues.ToArray(), OperationTypes.Update);
         }
 
         [EditorBrowsable(EditorBrowsableState.Never)]
@@ -192,7 +191,7 @@ namespace CoreLibrary.BusinessHistory
             //Ao invés de pegar o original, eu vou pegar o atual e notificar o método OnSaveHist com o tipo de operacao Delete.
             List<HistoryLogPropertyValueInfo> propertyValues = GetListCurrentProperties() ;
             propertyValues.Sort();
-            OnSaveHistory(propertyValues.ToArray(), OperationTypes.DELETE);
+            OnSaveHistory(propertyValues.ToArray(), OperationTypes.Delete);
         }
         
         protected virtual void OnSaveHistory(HistoryLogPropertyValueInfo[] historyLogProperties, OperationTypes operationType) {}    
@@ -219,7 +218,7 @@ namespace CoreLibrary.BusinessHistory
         
         [Browsable(false)]
         [Ignore]
-        [TalberiaCsla.NotNotifyPropertyChange]
+        [NotNotifyPropertyChange]
         public virtual string HistoryLogObjectName
         {
             get
@@ -252,7 +251,7 @@ namespace CoreLibrary.BusinessHistory
 
         [Browsable(false)]
         [Ignore]
-        [TalberiaCsla.NotNotifyPropertyChange]
+        [NotNotifyPropertyChange]
         public virtual Guid HistoryLogId
         {
             get 

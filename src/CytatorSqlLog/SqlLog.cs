@@ -3,7 +3,6 @@ using Csla;
 using CoreLibrary.Connector;
 using CoreLibrary.Business;
 using Otimiza;
-using Otimiza.Csla;
 
 namespace CoreLibrary.CytatorSqlLog
 {
@@ -89,7 +88,7 @@ namespace CoreLibrary.CytatorSqlLog
 			get { return _connectionString; }
 			set
 			{
-				SetValue(value, ref _connectionString, true);
+				SetValue(value, ref _connectionString);
 			}
 		}
 
@@ -98,7 +97,7 @@ namespace CoreLibrary.CytatorSqlLog
 			get { return _comandoTipo; }
 			set
 			{
-				SetValue(value, ref _comandoTipo, true);
+				SetValue(value, ref _comandoTipo);
 			}
 		}
 
@@ -107,7 +106,7 @@ namespace CoreLibrary.CytatorSqlLog
 			get { return _comandoSql; }
 			set
 			{
-				SetValue(value, ref _comandoSql, true);
+				SetValue(value, ref _comandoSql);
 			}
 		}
 
@@ -116,7 +115,7 @@ namespace CoreLibrary.CytatorSqlLog
 			get { return _comandoParametros; }
 			set
 			{
-				SetValue(value, ref _comandoParametros, true);
+				SetValue(value, ref _comandoParametros);
 			}
 		}
 
@@ -125,7 +124,7 @@ namespace CoreLibrary.CytatorSqlLog
 			get { return _comandoDeConsulta; }
 			set
 			{
-				SetValue(value, ref _comandoDeConsulta, true);
+				SetValue(value, ref _comandoDeConsulta);
 			}
 		}
 
@@ -171,7 +170,7 @@ namespace CoreLibrary.CytatorSqlLog
 			get { return _pilhaExecucao; }
 			set
 			{
-				SetValue(value, ref _pilhaExecucao, true);
+				SetValue(value, ref _pilhaExecucao);
 			}
 		}
 
@@ -180,7 +179,7 @@ namespace CoreLibrary.CytatorSqlLog
 			get { return _nomeAplicacao; }
 			set
 			{
-				SetValue(value, ref _nomeAplicacao, true);
+				SetValue(value, ref _nomeAplicacao);
 			}
 		}
 
@@ -189,7 +188,7 @@ namespace CoreLibrary.CytatorSqlLog
 			get { return _loginUsuarioLogado; }
 			set
 			{
-				SetValue(value, ref _loginUsuarioLogado, true);
+				SetValue(value, ref _loginUsuarioLogado);
 			}
 		}
 
@@ -247,7 +246,7 @@ namespace CoreLibrary.CytatorSqlLog
 			get { return _objetoNome; }
 			set
 			{
-				SetValue(value, ref _objetoNome, true);
+				SetValue(value, ref _objetoNome);
 			}
 		}
 
@@ -256,7 +255,7 @@ namespace CoreLibrary.CytatorSqlLog
 			get { return _servidorNome; }
 			set
 			{
-				SetValue(value, ref _servidorNome, true);
+				SetValue(value, ref _servidorNome);
 			}
 		}
 
@@ -271,7 +270,7 @@ namespace CoreLibrary.CytatorSqlLog
 			get { return _chaveamentosMotivosCodigos; }
 			set
 			{
-				SetValue(value, ref _chaveamentosMotivosCodigos, true);
+				SetValue(value, ref _chaveamentosMotivosCodigos);
 			}
 		}
 

@@ -1,4 +1,3 @@
-using Csla.Serialization;
 
 namespace ReplicacaoLibrary
 {

@@ -12,7 +12,7 @@ namespace CoreLibrary.Business.Core
     /// delete step and can turn database-raised errors into validation errors.
     /// </summary>
     [Serializable]
-    public abstract class CytatorBusinessBase : ValidationBase, IDataPortalFetch, IEditableBusinessObject, IEditableObject, ICloneable, ISqlConnection, Csla.Core.IBusinessBase
+    public abstract class CytatorBusinessBase : ValidationBase, IDataPortalFetch, IEditableBusinessObject, IEditableObject, ICloneable, ISqlConnection
     {
         public abstract CytatorSqlConnector GetConnector();
 
@@ -236,7 +236,7 @@ namespace CoreLibrary.Business.Core
             if (e.Exception.Number == 50000)
             {
                 ///Desta forma estamos convertendo o Raiserrorda da store procedure em uma regra do csla.-> SetBroken
-                throw new Csla.DatabaseValidationException(e.Exception.Message);
+                throw new DatabaseValidationException(e.Exception.Message);
             }
         }
 

@@ -5,9 +5,7 @@ using System.IO;
 using System.ComponentModel;
 using System.Collections.Specialized;
 using Csla;
-using Csla.Core;
 using CoreLibrary.Connector;
-using CoreLibrary.Utils;
 
 namespace CoreLibrary.Business.Core
 {

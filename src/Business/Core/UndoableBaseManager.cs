@@ -31,7 +31,7 @@ namespace CoreLibrary.Business.Core
                     // level. Delegate fields (event handlers) and NotUndoable fields are left out.
                     if (field.DeclaringType == currentType && !field.FieldType.IsSubclassOf(typeof(MulticastDelegate)) && !NotUndoableField(field))
                     {
-                        if (typeof(Csla.Core.IUndoableObject).IsAssignableFrom(field.FieldType))
+                        if (typeof(IUndoableObject).IsAssignableFrom(field.FieldType))
                             undoableFields.Add(field);
                         else
                             managedFields.Add(field);
@@ -50,7 +50,7 @@ namespace CoreLibrary.Business.Core
 
         static bool NotUndoableField(FieldInfo field)
         {
-            return field.IsDefined(typeof(Csla.NotUndoableAttribute), false);
+            return field.IsDefined(typeof(NotUndoableAttribute), false);
         }
 
         /// <summary>

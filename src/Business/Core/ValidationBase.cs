@@ -29,7 +29,7 @@ namespace CoreLibrary.Business.Core
         /// Classe responsável por gerenciar as violações de regras
         /// </summary>
         [Ignore]
-        public BrokenRulesCollection BrokenRulesCollection { get; } = new BrokenRulesCollection();
+        public Business.BrokenRulesCollection BrokenRulesCollection { get; } = new Business.BrokenRulesCollection();
 
         /// <summary>
         /// Regras que representam todas as instâncias dessa classe
@@ -55,7 +55,7 @@ namespace CoreLibrary.Business.Core
         {
             BrokenRulesCollection.Clear();
 
-            Dictionary<string, PropertyRules> validationRules = ValidationRulesManager.GetProperties(this.GetType());
+            Dictionary<string, PropertyRules> validationRules = Business.ValidationRulesManager.GetProperties(this.GetType());
 
             // Class rules and instance rules can name the same property, and the set checks it
             // only once.
@@ -105,7 +105,7 @@ namespace CoreLibrary.Business.Core
             }
 
             // Verifica regras da classe base (classe que é filha deste objeto)
-            PropertyRules rules = ValidationRulesManager.GetRulesForProperty(GetType(), propertyName);
+            PropertyRules rules = Business.ValidationRulesManager.GetRulesForProperty(GetType(), propertyName);
 
             if (rules != null)
             {

@@ -71,8 +71,8 @@ namespace CoreLibrary.BusinessHistory.Core
 
         static bool NotNotifyPropertyChange(PropertyInfo Property)
         {
-            return Attribute.IsDefined(Property, typeof(TalberiaCsla.NotNotifyPropertyChangeAttribute))
-                || Attribute.IsDefined(Property, typeof(Csla.NotUndoableAttribute));
+            return Attribute.IsDefined(Property, typeof(NotNotifyPropertyChangeAttribute))
+                || Attribute.IsDefined(Property, typeof(NotUndoableAttribute));
         }
     }
 }

@@ -181,7 +181,7 @@ namespace CoreLibrary.Connector.Core
                 }
 
                 // Caso possua permissão de retorno, adiciona a lista QueryOutputColumns
-                if (columnSchema.OutputQueryType != OutputQueryTypeEnum.None)
+                if (columnSchema.OutputQueryType != OutputQueryType.None)
                 {
                     newSchema.QueryOutputColumns.Add(columnSchema);
                 }

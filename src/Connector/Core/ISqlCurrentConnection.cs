@@ -1,4 +1,3 @@
-using Talberia.Core.SF.Database;
 
 namespace CoreLibrary.Connector.Core
 {

@@ -32,9 +32,9 @@ namespace ReplicacaoLibrary.Core
 
             reader.Read();
 
-            // Keeps reading tables only while the current token is StartObject. After each table,
-            // one Read moves to the next token.
-            while (reader.TokenType == JsonToken.StartObject)
+            // Each table follows the property that names it. After each table, one Read moves to
+            // the next property or to the end of the DataSet.
+            while (reader.TokenType == JsonToken.PropertyName && reader.Read())
             {
                 DataTable dt = (DataTable)converter.ReadJson(reader, typeof(DataTable), null, serializer);
 

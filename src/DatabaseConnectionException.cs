@@ -1,0 +1,21 @@
+using System;
+using System.Data.SqlClient;
+
+namespace CoreLibrary
+{
+    /// <summary>
+    /// No connection string of the list could be opened.
+    /// </summary>
+    [Serializable]
+    public class DatabaseConnectionException : Exception
+    {
+        public DatabaseConnectionException(string message)
+            : base(message) { }
+
+        /// <summary>
+        /// Names the server and database of the connection that failed last.
+        /// </summary>
+        public DatabaseConnectionException(SqlConnection connection, Exception innerException)
+            : base(string.Format("{0} ({1}/{2})", innerException.Message, connection?.DataSource, connection?.Database), innerException) { }
+    }
+}

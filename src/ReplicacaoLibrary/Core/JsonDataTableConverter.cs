@@ -1,0 +1,79 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Data;
+
+namespace ReplicacaoLibrary.Core
+{
+    /// <summary>
+    /// Writes a DataTable as one JSON object holding its name, its columns with their types and its
+    /// rows as arrays of values, and reads it back with the same types.
+    /// </summary>
+    public class JsonDataTableConverter : JsonConverter
+    {
+        public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+        {
+            DataTable table = (DataTable)value;
+
+            writer.WriteStartObject();
+            writer.WritePropertyName("TableName");
+            writer.WriteValue(table.TableName);
+
+            writer.WritePropertyName("Columns");
+            writer.WriteStartArray();
+            foreach (DataColumn column in table.Columns)
+            {
+                writer.WriteStartObject();
+                writer.WritePropertyName("Name");
+                writer.WriteValue(column.ColumnName);
+                writer.WritePropertyName("Type");
+                writer.WriteValue(column.DataType.FullName);
+                writer.WriteEndObject();
+            }
+            writer.WriteEndArray();
+
+            writer.WritePropertyName("Rows");
+            writer.WriteStartArray();
+            foreach (DataRow row in table.Rows)
+            {
+                writer.WriteStartArray();
+                foreach (object item in row.ItemArray)
+                    serializer.Serialize(writer, item == DBNull.Value ? null : item);
+                writer.WriteEndArray();
+            }
+            writer.WriteEndArray();
+
+            writer.WriteEndObject();
+        }
+
+        /// <summary>
+        /// Reads the object at the reader's position and leaves the reader on its end.
+        /// </summary>
+        public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+        {
+            JObject json = JObject.Load(reader);
+            DataTable table = new DataTable((string)json["TableName"]);
+
+            foreach (JToken column in json["Columns"])
+                table.Columns.Add((string)column["Name"], Type.GetType((string)column["Type"], true));
+
+            foreach (JArray values in json["Rows"])
+            {
+                DataRow row = table.NewRow();
+                for (int i = 0; i < table.Columns.Count; i++)
+                {
+                    JToken item = values[i];
+                    row[i] = item.Type == JTokenType.Null ? DBNull.Value : item.ToObject(table.Columns[i].DataType, serializer);
+                }
+                table.Rows.Add(row);
+            }
+
+            return table;
+        }
+
+        public override bool CanConvert(Type valueType)
+        {
+            return valueType == typeof(DataTable);
+        }
+    }
+}
