@@ -1,0 +1,123 @@
+using System;
+using System.Data;
+using CoreLibrary;
+using Newtonsoft.Json;
+using ReplicacaoLibrary;
+using ReplicacaoLibrary.Core;
+using ReplicacaoLibrary.Data;
+using ReplicacaoLibrary.Schema;
+using Xunit;
+
+namespace CoreLibrary.Tests
+{
+	public class ConfigAndDataTests
+	{
+		[Fact]
+		public void ConnectionStringCollection_rotates_from_the_mark_and_stops_there()
+		{
+			var list = new ConnectionStringCollection { "a", "b", "c" };
+			list.SetCurrent("b");
+			list.MarkStartConnection();
+			Assert.True(list.MoveNext());
+			Assert.Equal("c", list.GetConnectionString());
+			Assert.True(list.MoveNext());
+			Assert.Equal("a", list.GetConnectionString());
+			Assert.False(list.MoveNext());
+			Assert.Equal("b", list.GetConnectionString());
+
+			list.SetCurrent("unknown");
+			Assert.Equal(1, list.SelectedIndex);
+		}
+
+		[Fact]
+		public void TableConfig_and_TableSchema_clones_are_deep_copies()
+		{
+			var config = new TableConfig { TableName = "Clientes", MaxRows = 10 };
+			var configCopy = config.Clone();
+			configCopy.TableName = "Outra";
+			Assert.Equal("Clientes", config.TableName);
+			Assert.Equal(10, configCopy.MaxRows);
+
+			var schema = new TableSchema { Name = "Clientes" };
+			schema.Columns.Add(new ColumnSchema { Name = "Id", NativeTypeName = "int" });
+			var schemaCopy = schema.Clone();
+			schemaCopy.Columns[0].Name = "Outro";
+			schemaCopy.Columns.Add(new ColumnSchema { Name = "Nome" });
+			Assert.Equal("Id", schema.Columns[0].Name);
+			Assert.Single(schema.Columns);
+			Assert.Equal("int", schemaCopy.Columns[0].NativeTypeName);
+		}
+
+		private static DataTable NewTable(string name)
+		{
+			var table = new DataTable(name);
+			table.Columns.Add("Id", typeof(int));
+			table.Columns.Add("Nome", typeof(string));
+			table.Columns.Add("Chave", typeof(Guid));
+			table.Columns.Add("Data", typeof(DateTime));
+			table.Columns.Add("Valor", typeof(decimal));
+			table.Rows.Add(1, "um", Guid.NewGuid(), new DateTime(2020, 1, 2, 3, 4, 5), 1.5m);
+			table.Rows.Add(2, DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value);
+			return table;
+		}
+
+		private static void AssertSameTable(DataTable expected, DataTable actual)
+		{
+			Assert.Equal(expected.TableName, actual.TableName);
+			Assert.Equal(expected.Columns.Count, actual.Columns.Count);
+			for (int c = 0; c < expected.Columns.Count; c++)
+			{
+				Assert.Equal(expected.Columns[c].ColumnName, actual.Columns[c].ColumnName);
+				Assert.Equal(expected.Columns[c].DataType, actual.Columns[c].DataType);
+			}
+			Assert.Equal(expected.Rows.Count, actual.Rows.Count);
+			for (int r = 0; r < expected.Rows.Count; r++)
+				Assert.Equal(expected.Rows[r].ItemArray, actual.Rows[r].ItemArray);
+		}
+
+		[Fact]
+		public void Ignored_rows_round_trip_through_json()
+		{
+			var table = NewTable("Ignoradas");
+			var insertUpdate = new InsertUpdateResult();
+			insertUpdate.SetIgnoredRowsDataTable(table);
+			AssertSameTable(table, insertUpdate.GetIgnoredRowsDataTable());
+
+			var affected = new RowsAffectedResult();
+			affected.SetIgnoredRowsDataTable(table);
+			AssertSameTable(table, affected.GetIgnoredRowsDataTable());
+
+			affected.SetIgnoredRowsDataTable(table.Clone());
+			Assert.Null(affected.GetIgnoredRowsDataTable());
+		}
+
+		[Fact]
+		public void DataSet_round_trips_with_each_table()
+		{
+			var ds = new DataSet();
+			ds.Tables.Add(NewTable("Primeira"));
+			ds.Tables.Add(NewTable("Segunda"));
+
+			var json = JsonConvert.SerializeObject(ds, new JsonDataSetConverter());
+			var back = JsonConvert.DeserializeObject<DataSet>(json, new JsonDataSetConverter());
+
+			Assert.Equal(2, back.Tables.Count);
+			AssertSameTable(ds.Tables[0], back.Tables[0]);
+			AssertSameTable(ds.Tables[1], back.Tables[1]);
+		}
+
+		[Fact]
+		public void Settings_come_from_the_application_configuration()
+		{
+			var list = CoreDatabase.GetConnections("ConfigListConnectionString");
+			Assert.Equal(2, list.Length);
+			Assert.Contains("Initial Catalog=Second", list[1]);
+
+			Assert.Null(CoreDatabase.GetConnections("MissingConnectionString", true));
+			Assert.Throws<Exception>(() => CoreDatabase.GetConnections("MissingConnectionString"));
+
+			Assert.Equal(2500, CoreParameters.RegistrarLogSqlTempoMinimo);
+			Assert.Equal(1000, CoreParameters.RegistrarLogSqlBytesEnvioMinimo);
+		}
+	}
+}
