@@ -1160,8 +1160,8 @@ namespace CoreLibrary
 			if (Parameters.Count > 0)
 			{
 				// Removes the trailing comma of the last parameter line. Each line ends with ","
-				// followed by a two-character newline, so the comma sits third from the end.
-				declare = declare.Remove(declare.Length - 3, 1);
+				// followed by the platform's newline, so the comma sits just before it.
+				declare = declare.Remove(declare.Length - Environment.NewLine.Length - 1, 1);
 			}
 
 			declare.AppendLine("SELECT" + "\t" + "'Return Value' = @return_value");
@@ -1196,7 +1196,7 @@ namespace CoreLibrary
 			// Removes the final ", " from the declarations and the comma before the last line's
 			// newline from the values, as in GetProcedureExecutionQuery.
 			sbDeclarations.Remove(sbDeclarations.Length - 2, 2);
-			sbValues.Remove(sbValues.Length - 3, 1);
+			sbValues.Remove(sbValues.Length - Environment.NewLine.Length - 1, 1);
 
 
 			// The query is placed inside an N'...' literal, so its single quotes are doubled.

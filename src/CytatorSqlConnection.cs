@@ -115,7 +115,7 @@ namespace CoreLibrary
         /// <returns></returns>
         public SqlConnectionStatistics RetrieveStatistics()
         {
-            return new SqlConnectionStatistics((Hashtable)SqlConnection.RetrieveStatistics());
+            return new SqlConnectionStatistics(new Hashtable(SqlConnection.RetrieveStatistics()));
         }
 
         /// <summary>

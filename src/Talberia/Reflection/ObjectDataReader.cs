@@ -17,6 +17,7 @@ namespace Talberia.Reflection
 		private readonly PropertyInfo[] _properties;
 		private readonly bool _convertToDbValues;
 		private bool _closed;
+		private int _rowsRead;
 
 		/// <param name="convertToDbValues">Sends enums as their key, and Guid.Empty, empty ShortGuids,
 		/// DateTime.MinValue and MaxValue as NULL, the way the connector writes parameters.</param>
@@ -33,11 +34,19 @@ namespace Talberia.Reflection
 		public int FieldCount => _properties.Length;
 		public int Depth => 0;
 		public bool IsClosed => _closed;
-		public int RecordsAffected => -1;
+		/// <summary>The number of items read so far: what a bulk copy fed from this reader wrote.</summary>
+		public int RecordsAffected => _rowsRead;
 		public object this[int i] => GetValue(i);
 		public object this[string name] => GetValue(GetOrdinal(name));
 
-		public bool Read() => !_closed && _items.MoveNext();
+		public bool Read()
+		{
+			if (_closed || !_items.MoveNext())
+				return false;
+			_rowsRead++;
+			return true;
+		}
+
 		public bool NextResult() => false;
 		public void Close() => _closed = true;
 		public void Dispose() => Close();
