@@ -21,11 +21,20 @@ namespace CoreLibrary.Tests
 		public static string Principal => ConfigurationManager.AppSettings["PrincipalConnectionString"];
 		public static string Second => ConfigurationManager.AppSettings["SecondConnectionString"];
 
+		private static string Root
+		{
+			get
+			{
+				var root = AppDomain.CurrentDomain.BaseDirectory;
+				while (!File.Exists(Path.Combine(root, "CoreLibrary.sln")))
+					root = Path.GetDirectoryName(root.TrimEnd('/'));
+				return root;
+			}
+		}
+
 		public ServerFixture()
 		{
-			var root = AppDomain.CurrentDomain.BaseDirectory;
-			while (!File.Exists(Path.Combine(root, "CoreLibrary.sln")))
-				root = Path.GetDirectoryName(root.TrimEnd('/'));
+			var root = Root;
 			var server = Directory.GetFiles(Path.Combine(root, "stubs", "SqlServer", "bin"), "SqlServer.dll", SearchOption.AllDirectories).First();
 			var port = new SqlConnectionStringBuilder(Principal).DataSource.Split(',')[1];
 
@@ -49,6 +58,15 @@ namespace CoreLibrary.Tests
 				cmd.SetQuery(sql);
 				return cmd.ExecuteNonQuery(false);
 			}
+		}
+
+		/// <summary>Runs a script of sql/ batch by batch, as the README tells a user to.</summary>
+		public static void RunScript(string connectionString, string script)
+		{
+			var text = File.ReadAllText(Path.Combine(Root, "sql", script));
+			foreach (var batch in System.Text.RegularExpressions.Regex.Split(text, @"^\s*GO\s*$", System.Text.RegularExpressions.RegexOptions.Multiline))
+				if (batch.Trim().Length > 0)
+					Run(connectionString, batch);
 		}
 
 		public void Dispose()
