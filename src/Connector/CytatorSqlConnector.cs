@@ -1406,6 +1406,9 @@ namespace CoreLibrary.Connector
 
         public T QueryGet<T>(CytatorSqlConnection cn, object pk, string viewName = null)
         {
+            if (cn == null)
+                return QueryGet<T>((ConnectionOptions)null, pk, viewName);
+
             CytatorSqlQuerySchema querySchema = CytatorSqlQuerySchema.GetQuerySchemaGet<T>();
 
             if (querySchema.Schema.PrimaryKeyColumns.Count == 0)
@@ -1609,6 +1612,9 @@ namespace CoreLibrary.Connector
 
         public int QueryDeleteSelf(CytatorSqlConnection cn, object obj, string tableName = null)
         {
+            if (cn == null)
+                return QueryDeleteSelf((ConnectionOptions)null, obj, tableName);
+
             CytatorSqlQuerySchema querySchema = CytatorSqlQuerySchema.GetQuerySchemaDelete(obj);
 
             // Delete-by-object needs exactly one key column, because the key value is read from
@@ -1657,6 +1663,9 @@ namespace CoreLibrary.Connector
 
         public int QueryDelete<T>(CytatorSqlConnection cn, object pk, string tableName = null)
         {
+            if (cn == null)
+                return QueryDelete<T>((ConnectionOptions)null, pk, tableName);
+
             CytatorSqlQuerySchema querySchema = CytatorSqlQuerySchema.GetQuerySchemaDelete<T>();
 
             if (string.IsNullOrEmpty(tableName))

@@ -58,7 +58,7 @@ namespace CoreLibrary.Tests
 		public void TableSchema_reads_columns_keys_types_and_collations()
 		{
 			ServerFixture.Run(ServerFixture.Principal, "CREATE TABLE Esquema (Id int IDENTITY(1,1) NOT NULL PRIMARY KEY, Guia uniqueidentifier ROWGUIDCOL NOT NULL DEFAULT NEWID(), Nome nvarchar(30) NULL, Valor decimal(12,4) NOT NULL)");
-			var schema = TableSchema.GetTableSchema(ServerFixture.Principal, "dbo.Esquema");
+			var schema = TableSchema.GetTableSchema(ServerFixture.Principal, "Esquema");
 			Assert.Equal(new[] { "Id", "Guia", "Nome", "Valor" }, schema.Columns.Select(c => c.Name));
 
 			var id = schema.Columns[0];

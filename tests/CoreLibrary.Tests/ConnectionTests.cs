@@ -135,13 +135,13 @@ namespace CoreLibrary.Tests
 				using (var cmd = cn.CreateCommand())
 				{
 					cmd.SetQuery("SELECT COUNT(*) FROM Produto WHERE Data = ?", (object)null);
-					Assert.Contains("is NULL", cmd.CommandText);
+					Assert.Matches(@"Data\s+is\s+NULL", cmd.CommandText);
 					Assert.Equal(1, cmd.ExecuteScalar());
 				}
 				using (var cmd = cn.CreateCommand())
 				{
 					cmd.SetQuery("SELECT COUNT(*) FROM Produto WHERE Data = @0", Guid.Empty);
-					Assert.Contains("is NULL", cmd.CommandText);
+					Assert.Matches(@"Data\s+is\s+NULL", cmd.CommandText);
 					Assert.Throws<ArgumentException>(() => cmd.SetQuery("SELECT * FROM Produto WHERE Id = ? AND Nome = ?", 1));
 				}
 			}
@@ -252,7 +252,7 @@ namespace CoreLibrary.Tests
 			using (var cn = new CytatorSqlConnection(ServerFixture.Principal, LogQueryType.LogDisabled))
 			using (var cmd = cn.CreateCommand())
 			{
-				cmd.SetQuery(trace.ToString().Substring(trace.ToString().IndexOf("EXEC sp_executeSql")).Split(new[] { "DECLARE" }, StringSplitOptions.None)[0]);
+				cmd.CommandText = trace.ToString().Substring(trace.ToString().IndexOf("EXEC sp_executeSql")).Split(new[] { "DECLARE" }, StringSplitOptions.None)[0];
 				Assert.Equal("a", cmd.ExecuteScalar());
 			}
 		}

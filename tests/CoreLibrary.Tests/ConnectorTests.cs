@@ -220,13 +220,13 @@ namespace CoreLibrary.Tests
 		[Fact]
 		public void Procedures_called_directly_take_in_out_and_in_out_parameters()
 		{
-			ServerFixture.Run(ServerFixture.Principal, "CREATE PROCEDURE Somar @A int, @B int OUTPUT, @Total int OUTPUT AS BEGIN SET @Total = @A + @B SET @B = @B * 10 SELECT @A AS Id, 'soma' AS Nome END");
+			ServerFixture.Run(ServerFixture.Principal, "CREATE PROCEDURE Somar @A int, @B int OUTPUT, @Total int = 0 OUTPUT AS BEGIN SET @Total = @A + @B SET @B = @B * 10 SELECT @A AS Id, 'soma' AS Nome END");
 			var connector = CoreDatabase.Principal;
 			var a = new CytatorSqlSchemaParameter("A", 2);
 			var b = new CytatorSqlSchemaParameter("B", 3);
 			var total = new CytatorSqlSchemaParameter("Total", 0);
 			var result = connector.ProcedureExecute("Somar", new CytatorSqlSchemaParameterCollection { a, b }, new CytatorSqlSchemaParameterCollection { b, total });
-			Assert.Equal(5, total.Value);
+			Assert.Equal(5, Assert.IsType<int>(total.Value));
 			Assert.Equal(30, b.Value);
 
 			var rows = connector.ProcedureQuery<Soma>("Somar", new CytatorSqlSchemaParameterCollection { a, new CytatorSqlSchemaParameter("B", 1) });

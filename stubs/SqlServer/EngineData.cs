@@ -1,0 +1,269 @@
+// Stand-in for Microsoft SQL Server (no SQL Server runs here): the engine hands the T-SQL to SQLite.
+// This file holds T-SQL types and values, the catalog views (sys.*, information_schema) and error mapping.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using Microsoft.Data.Sqlite;
+
+namespace SqlServerStandIn
+{
+	/// <summary>An error reported to the client as SQL Server error Number.</summary>
+	public sealed class SqlError : Exception
+	{
+		public readonly int Number; public readonly byte Class, State;
+		public SqlError(int number, string message, byte cls = 16, byte state = 1) : base(message) { Number = number; Class = cls; State = state; }
+	}
+
+	public sealed partial class Engine
+	{
+		static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+		const string DateFmt = "yyyy-MM-dd HH:mm:ss.fffffff";
+		public const string Collation = "SQL_Latin1_General_CP1_CI_AS";
+
+		static string BaseType(string t) { int p = t.IndexOf('('); return (p < 0 ? t : t.Substring(0, p)).Trim().ToLowerInvariant(); }
+		static string TypeArg(string t) { int p = t.IndexOf('('); return p < 0 ? "" : t.Substring(p + 1).TrimEnd(')').Trim(); }
+		static bool IsText(string t) => BaseType(t) is "char" or "varchar" or "nchar" or "nvarchar" or "text" or "ntext";
+		static bool IsInt(string t) => BaseType(t) is "int" or "bigint" or "smallint" or "tinyint";
+
+		/// <summary>T-SQL type text in the contract's lower-case form.</summary>
+		static string NormType(string s)
+		{
+			s = Regex.Replace(Regex.Replace(s.Trim().ToLowerInvariant().Replace("[", "").Replace("]", ""), @"\s*([(),])\s*", "$1"), @"\s+", " ");
+			string b = BaseType(s), a = TypeArg(s);
+			switch (b)
+			{
+				case "integer": return "int";
+				case "int": case "bigint": case "smallint": case "tinyint": case "bit": case "money": case "uniqueidentifier": case "datetime": case "date": case "text": case "ntext": case "image": case "real": case "table": return b;
+				case "smallmoney": return "money";
+				case "smalldatetime": return "datetime";
+				case "datetime2": case "datetimeoffset": return "datetime2";
+				case "float": return int.TryParse(a, out var p) && p <= 24 ? "real" : "float";
+				case "double precision": return "float";
+				case "decimal": case "numeric": case "dec": return (b == "numeric" ? "numeric" : "decimal") + "(" + (a == "" ? "18,0" : a.Contains(',') ? a : a + ",0") + ")";
+				case "char": case "varchar": case "nchar": case "nvarchar": case "binary": case "varbinary":
+				case "character": case "character varying": case "national character varying": case "national char varying": case "nvarchar2":
+					string bb = b switch { "binary" => "varbinary", "character" => "char", "character varying" => "varchar", "nvarchar2" => "nvarchar", "national character varying" or "national char varying" => "nvarchar", _ => b };
+					if (a == "") return bb + (bb is "char" or "nchar" ? "(1)" : "(max)");
+					if (a == "max" || a == "-1" || int.TryParse(a, out var n) && n > (bb.StartsWith("n") ? 4000 : 8000)) return bb + "(max)";
+					return bb + "(" + a + ")";
+				case "sysname": return "nvarchar(128)";
+				case "timestamp": case "rowversion": return "varbinary(8)";
+				default: return "nvarchar(max)";
+			}
+		}
+
+		/// <summary>A .NET value as SQLite stores it: Guids as upper-case text, DateTimes as sortable text.</summary>
+		static object ToDb(object? v) => v switch
+		{
+			null or DBNull => DBNull.Value,
+			Guid g => g.ToString("D").ToUpperInvariant(),
+			DateTime d => d.ToString(DateFmt, Inv),
+			DateTimeOffset o => o.DateTime.ToString(DateFmt, Inv),
+			bool b => b ? 1L : 0L,
+			decimal m => (double)m,
+			float f => (double)f,
+			double d => d,
+			byte or sbyte or short or ushort or int or uint or long => Convert.ToInt64(v, Inv),
+			ulong u => (long)u,
+			string or byte[] => v,
+			_ => Convert.ToString(v, Inv) ?? ""
+		};
+
+		/// <summary>A stored (or .NET) value converted to the .NET type of a T-SQL type.</summary>
+		static object? ToNet(object? v, string type)
+		{
+			if (v == null || v is DBNull) return null;
+			string b = BaseType(type);
+			try
+			{
+				switch (b)
+				{
+					case "int": return Convert.ToInt32(Whole(v), Inv);
+					case "bigint": return Convert.ToInt64(Whole(v), Inv);
+					case "smallint": return Convert.ToInt16(Whole(v), Inv);
+					case "tinyint": return Convert.ToByte(Whole(v), Inv);
+					case "bit": return v is string s ? s.Trim() == "1" || s.Trim().Equals("true", StringComparison.OrdinalIgnoreCase) : Convert.ToDouble(v, Inv) != 0;
+					case "float": return Convert.ToDouble(v, Inv);
+					case "real": return Convert.ToSingle(v, Inv);
+					case "decimal": case "numeric": case "money":
+						var m = v is string s2 ? decimal.Parse(s2, NumberStyles.Float, Inv) : Convert.ToDecimal(v, Inv);
+						var sc = b == "money" ? 4 : TypeArg(type).Split(',') is var pa && pa.Length > 1 && int.TryParse(pa[1], out var x) ? x : 0;
+						return Math.Round(m, sc, MidpointRounding.AwayFromZero);
+					case "uniqueidentifier": return v switch { Guid g => g, byte[] by => new Guid(by), _ => Guid.Parse(Convert.ToString(v, Inv)!) };
+					case "datetime": case "datetime2": case "date":
+						var d = v is DateTime dt ? dt : DateTime.Parse(Convert.ToString(v, Inv)!, Inv, DateTimeStyles.AllowWhiteSpaces);
+						return b == "date" ? d.Date : d;
+					case "char": case "varchar": case "nchar": case "nvarchar": case "text": case "ntext":
+						return v switch { string s3 => s3, byte[] by => Encoding.Unicode.GetString(by), bool bo => bo ? "1" : "0", Guid or DateTime => ToDb(v), double dd => dd.ToString("R", Inv), _ => Convert.ToString(v, Inv) };
+					case "varbinary": case "image":
+						return v switch { byte[] by => by, string s4 => Encoding.Unicode.GetBytes(s4), Guid g => g.ToByteArray(), _ => BitConverter.GetBytes(Convert.ToInt64(v, Inv)).Reverse().ToArray() };
+					case "table": return v;
+				}
+				return v;
+			}
+			catch (Exception e) when (e is FormatException || e is InvalidCastException || e is OverflowException)
+			{
+				if (b is "datetime" or "datetime2" or "date") throw new SqlError(241, "Conversion failed when converting date and/or time from character string.");
+				throw new SqlError(245, $"Conversion failed when converting the value '{v}' to data type {b}.");
+			}
+		}
+
+		static object Whole(object v) => v switch { double d => Math.Truncate(d), float f => Math.Truncate(f), decimal m => Math.Truncate(m), string s => s.Trim(), _ => v };
+
+		/// <summary>Type of a value computed by SQLite when nothing better is known.</summary>
+		static string Infer(IEnumerable<object?> values)
+		{
+			string? t = null;
+			foreach (var v in values)
+			{
+				string u = v switch { long l => l >= int.MinValue && l <= int.MaxValue ? "int" : "bigint", double => "float", string => "nvarchar(max)", byte[] => "varbinary(max)", _ => "" };
+				if (u == "") continue;
+				if (t == null || t == "int" && u == "bigint") t = u;
+				else if (t != u && !(t == "bigint" && u == "int")) t = (t is "int" or "bigint" or "float") && (u is "int" or "bigint" or "float") ? "float" : "nvarchar(max)";
+			}
+			return t ?? "int";
+		}
+
+		object? Global(Ctx c, string name) => name switch
+		{
+			"@@rowcount" => (object)c.St.RowCount,
+			"@@trancount" => c.St.TranCount,
+			"@@microsoftversion" => (16L << 24) | 1000,
+			"@@version" => "Microsoft SQL Server 2022 (RTM) - 16.0.1000.6 (X64) (stand-in over SQLite " + SqliteVersion + ")",
+			"@@identity" => c.St.Identity,
+			"@@spid" => 50 + c.St.Id,
+			"@@error" => 0,
+			"@@servername" => Environment.MachineName,
+			"@@language" => "us_english",
+			"@@max_precision" => 38,
+			_ => throw new SqlError(137, $"Must declare the scalar variable \"{name}\".")
+		};
+
+		static string? sqliteVersion;
+		static string SqliteVersion => sqliteVersion ??= new SqliteConnection("Data Source=:memory:").ServerVersion;
+
+		/// <summary>Object ids are a hash of the lower-case name, the same in sys.* and OBJECT_ID.</summary>
+		static long ObjId(string name)
+		{
+			uint h = 2166136261;
+			foreach (char ch in name.ToLowerInvariant()) { h ^= ch; h *= 16777619; }
+			return (h & 0x3FFFFFFF) | 0x100;
+		}
+
+		object? ObjectId(Ctx c, string name)
+		{
+			var toks = Sql.Lex(name);
+			if (toks.Count == 0) return null;
+			var last = toks[toks.Count - 1].T;
+			var (sc, tb) = Resolve(last);
+			var cn = c.Cn;
+			var n = Scalar(cn, $"SELECT count(*) FROM {sc}.sqlite_master WHERE type IN ('table', 'view') AND name = $n COLLATE NOCASE", tb);
+			if (Convert.ToInt64(n) == 0 && sc == "main") n = Scalar(cn, "SELECT count(*) FROM main.__procs WHERE name = $n", tb);
+			return Convert.ToInt64(n) > 0 ? ObjId(tb) : null;
+		}
+
+		string? SysView(Ctx c, string sch, string name)
+		{
+			const string objs = "SELECT name COLLATE NOCASE AS name, tsql_objid(name) AS object_id, 1 AS schema_id, 0 AS parent_object_id, {0} AS type, {1} AS type_desc, '2000-01-01 00:00:00.0000000' AS create_date FROM main.sqlite_master WHERE type = '{2}' AND name NOT LIKE 'sqlite%' AND substr(name, 1, 2) <> '__' AND name NOT LIKE '#%'";
+			const string procs = "SELECT name COLLATE NOCASE AS name, tsql_objid(name) AS object_id, 1 AS schema_id, 0 AS parent_object_id, 'P' AS type, 'SQL_STORED_PROCEDURE' AS type_desc, '2000-01-01 00:00:00.0000000' AS create_date FROM main.__procs";
+			string tables = string.Format(objs, "'U'", "'USER_TABLE'", "table"), views = string.Format(objs, "'V'", "'VIEW'", "view");
+			switch (sch.ToLowerInvariant() + "." + name.ToLowerInvariant())
+			{
+				case "sys.databases":
+					return "SELECT column1 COLLATE NOCASE AS name, column2 AS database_id, 0 AS state, 'ONLINE' AS state_desc, 0 AS is_read_only, '" + Collation + "' AS collation_name FROM (VALUES "
+						+ string.Join(", ", Databases().Select(d => "(" + Lit(d.Name) + ", " + d.Id + ")")) + ")";
+				case "sys.schemas": return "SELECT column1 AS schema_id, column2 COLLATE NOCASE AS name, 1 AS principal_id FROM (VALUES (1, 'dbo'), (2, 'guest'), (3, 'INFORMATION_SCHEMA'), (4, 'sys'))";
+				case "sys.tables": return tables;
+				case "sys.views": return views;
+				case "sys.procedures": return procs;
+				case "sys.objects": return tables + " UNION ALL " + views + " UNION ALL " + procs;
+				case "sys.columns": return "SELECT tsql_objid(tbl) AS object_id, col AS name, ord AS column_id, nullable AS is_nullable, ident AS is_identity, rowguid AS is_rowguidcol, coll AS collation_name FROM main.__cols WHERE tbl NOT LIKE '#%'";
+				case "information_schema.columns":
+					return "SELECT " + Lit(c.S.Database) + " AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, tbl AS TABLE_NAME, col AS COLUMN_NAME, ord AS ORDINAL_POSITION, dflt AS COLUMN_DEFAULT, CASE WHEN nullable THEN 'YES' ELSE 'NO' END AS IS_NULLABLE, "
+						+ "CASE WHEN instr(type, '(') > 0 THEN substr(type, 1, instr(type, '(') - 1) ELSE type END AS DATA_TYPE, coll AS COLLATION_NAME FROM main.__cols WHERE tbl NOT LIKE '#%'";
+				case "information_schema.tables":
+					return "SELECT " + Lit(c.S.Database) + " AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, name COLLATE NOCASE AS TABLE_NAME, CASE type WHEN 'view' THEN 'VIEW' ELSE 'BASE TABLE' END AS TABLE_TYPE FROM main.sqlite_master WHERE type IN ('table', 'view') AND name NOT LIKE 'sqlite%' AND substr(name, 1, 2) <> '__' AND name NOT LIKE '#%'";
+			}
+			return null;
+		}
+
+		static string Disp(string table) { int p = table.IndexOf('~'); return p < 0 ? table : table.Substring(0, p); }
+
+		/// <summary>SQLite's complaint as the SQL Server error a client expects.</summary>
+		SqlError Map(SqliteException e, Ctx? c)
+		{
+			var m = Regex.Match(e.Message, @"'(.*)'\.?$", RegexOptions.Singleline) is { Success: true } q ? q.Groups[1].Value : e.Message;
+			Match x;
+			if ((x = Regex.Match(m, @"no such table: (?:\w+\.)?(.+)$")).Success) return new SqlError(208, $"Invalid object name '{Disp(x.Groups[1].Value)}'.");
+			if ((x = Regex.Match(m, @"no such column: (?:.+\.)?(.+)$")).Success) return new SqlError(207, $"Invalid column name '{x.Groups[1].Value}'.");
+			if ((x = Regex.Match(m, @"UNIQUE constraint failed: ([^.]+)\.(.+)$")).Success)
+			{
+				string t = x.Groups[1].Value, d = Disp(t);
+				var cols = x.Groups[2].Value.Split(", ").Select(s => s.Substring(s.LastIndexOf('.') + 1)).ToList();
+				bool pk = false;
+				if (c != null) try { var meta = Cols(c, "main", t); if (meta.Count == 0) meta = Cols(c, "temp", t); pk = meta.Where(k => k.Key).Select(k => k.Name).OrderBy(k => k, StringComparer.OrdinalIgnoreCase).SequenceEqual(cols.OrderBy(k => k, StringComparer.OrdinalIgnoreCase), StringComparer.OrdinalIgnoreCase); } catch { }
+				return pk ? new SqlError(2627, $"Violation of PRIMARY KEY constraint 'PK_{d}'. Cannot insert duplicate key in object 'dbo.{d}'.", 14)
+					: new SqlError(2601, $"Cannot insert duplicate key row in object 'dbo.{d}' with unique index 'IX_{d}'.", 14);
+			}
+			if ((x = Regex.Match(m, @"NOT NULL constraint failed: ([^.]+)\.(.+)$")).Success)
+				return new SqlError(515, $"Cannot insert the value NULL into column '{x.Groups[2].Value}', table '{c?.S.Database}.dbo.{Disp(x.Groups[1].Value)}'; column does not allow nulls. INSERT fails.");
+			if (m.Contains("FOREIGN KEY constraint failed")) return new SqlError(547, "The statement conflicted with a FOREIGN KEY constraint.");
+			if (m.Contains("CHECK constraint failed")) return new SqlError(547, "The statement conflicted with a CHECK constraint.");
+			if ((x = Regex.Match(m, "near \"(.*)\": syntax error")).Success) return new SqlError(102, $"Incorrect syntax near '{x.Groups[1].Value}'.");
+			if (m.Contains("incomplete input")) return new SqlError(102, "Incorrect syntax near the end of the statement.");
+			if ((x = Regex.Match(m, @"(?:table|view|index|trigger) (?:\w+\.)?(.+) already exists")).Success) return new SqlError(2714, $"There is already an object named '{Disp(x.Groups[1].Value.Trim('"'))}' in the database.");
+			if (e.SqliteErrorCode is 5 or 6) return new SqlError(1222, "Lock request time out period exceeded.");
+			if ((x = Regex.Match(m, @"no such function: (.+)$")).Success) return new SqlError(195, $"'{x.Groups[1].Value}' is not a recognized built-in function name.");
+			return new SqlError(50000, m);
+		}
+
+		static bool Nul(object? o) => o == null || o is DBNull;
+		static DateTime Date(object? o) => o is string s ? DateTime.Parse(s, Inv, DateTimeStyles.AllowWhiteSpaces) : Convert.ToDateTime(o, Inv);
+
+		static long Part(string p, DateTime d) => p.ToLowerInvariant() switch
+		{
+			"year" or "yy" or "yyyy" => d.Year, "quarter" or "qq" or "q" => (d.Month + 2) / 3, "month" or "mm" or "m" => d.Month,
+			"dayofyear" or "dy" or "y" => d.DayOfYear, "day" or "dd" or "d" => d.Day, "week" or "wk" or "ww" => ISOWeek.GetWeekOfYear(d),
+			"weekday" or "dw" or "w" => (int)d.DayOfWeek + 1, "hour" or "hh" => d.Hour, "minute" or "mi" or "n" => d.Minute,
+			"second" or "ss" or "s" => d.Second, "millisecond" or "ms" => d.Millisecond,
+			_ => throw new ArgumentException("datepart " + p)
+		};
+
+		static DateTime Add(string p, long n, DateTime d) => p.ToLowerInvariant() switch
+		{
+			"year" or "yy" or "yyyy" => d.AddYears((int)n), "quarter" or "qq" or "q" => d.AddMonths(3 * (int)n), "month" or "mm" or "m" => d.AddMonths((int)n),
+			"week" or "wk" or "ww" => d.AddDays(7 * n), "hour" or "hh" => d.AddHours(n), "minute" or "mi" or "n" => d.AddMinutes(n),
+			"second" or "ss" or "s" => d.AddSeconds(n), "millisecond" or "ms" => d.AddMilliseconds(n), _ => d.AddDays(n)
+		};
+
+		static long Diff(string p, DateTime a, DateTime b) => p.ToLowerInvariant() switch
+		{
+			"year" or "yy" or "yyyy" => b.Year - a.Year, "quarter" or "qq" or "q" => (b.Year - a.Year) * 4 + (b.Month + 2) / 3 - (a.Month + 2) / 3,
+			"month" or "mm" or "m" => (b.Year - a.Year) * 12 + b.Month - a.Month, "week" or "wk" or "ww" => ((b.Date - a.Date).Days + (int)a.DayOfWeek - (int)b.DayOfWeek) / 7,
+			"hour" or "hh" => b.Ticks / TimeSpan.TicksPerHour - a.Ticks / TimeSpan.TicksPerHour, "minute" or "mi" or "n" => b.Ticks / TimeSpan.TicksPerMinute - a.Ticks / TimeSpan.TicksPerMinute,
+			"second" or "ss" or "s" => b.Ticks / TimeSpan.TicksPerSecond - a.Ticks / TimeSpan.TicksPerSecond, "millisecond" or "ms" => b.Ticks / TimeSpan.TicksPerMillisecond - a.Ticks / TimeSpan.TicksPerMillisecond,
+			_ => (b.Date - a.Date).Days
+		};
+
+		/// <summary>The T-SQL functions SQLite lacks, registered on every connection.</summary>
+		static void Functions(SqliteConnection cn)
+		{
+			cn.CreateFunction("getdate", () => DateTime.Now.ToString(DateFmt, Inv));
+			cn.CreateFunction("getutcdate", () => DateTime.UtcNow.ToString(DateFmt, Inv));
+			cn.CreateFunction("newid", () => Guid.NewGuid().ToString("D").ToUpperInvariant());
+			cn.CreateFunction("len", (object? s) => Nul(s) ? null : (object)(long)Convert.ToString(s, Inv)!.TrimEnd(' ').Length);
+			cn.CreateFunction("tsql_objid", (object? s) => Nul(s) ? null : (object)ObjId(Convert.ToString(s, Inv)!));
+			cn.CreateFunction("tsql_left", (object? s, object? n) => Nul(s) || Nul(n) ? null : (object)new string(Convert.ToString(s, Inv)!.Take((int)Convert.ToInt64(n)).ToArray()));
+			cn.CreateFunction("tsql_right", (object? s, object? n) => Nul(s) || Nul(n) ? null : (object)new string(Convert.ToString(s, Inv)!.TakeLast((int)Convert.ToInt64(n)).ToArray()));
+			cn.CreateFunction("dateadd", (string p, object? n, object? d) => Nul(n) || Nul(d) ? null : (object)Add(p, Convert.ToInt64(n), Date(d)).ToString(DateFmt, Inv));
+			cn.CreateFunction("datediff", (string p, object? a, object? b) => Nul(a) || Nul(b) ? null : (object)Diff(p, Date(a), Date(b)));
+			cn.CreateFunction("datepart", (string p, object? d) => Nul(d) ? null : (object)Part(p, Date(d)));
+			cn.CreateFunction("year", (object? d) => Nul(d) ? null : (object)(long)Date(d).Year);
+			cn.CreateFunction("month", (object? d) => Nul(d) ? null : (object)(long)Date(d).Month);
+			cn.CreateFunction("day", (object? d) => Nul(d) ? null : (object)(long)Date(d).Day);
+		}
+	}
+}
