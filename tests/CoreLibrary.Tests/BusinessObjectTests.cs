@@ -78,8 +78,27 @@ namespace CoreLibrary.Tests
 		}
 	}
 
+	public class Busca : CytatorSearchBase<Busca>
+	{
+		private string _termo;
+
+		private Busca() { }
+
+		[ValueRequired]
+		public string Termo { get => _termo; set => SetValue(value, ref _termo); }
+	}
+
 	public class BusinessObjectTests
 	{
+		[Fact]
+		public void Search_object_starts_with_its_rules_checked()
+		{
+			var busca = Busca.New();
+			Assert.False(busca.IsValid);
+			busca.Termo = "abc";
+			Assert.True(busca.IsValid);
+		}
+
 		[Fact]
 		public void Validation_reports_each_broken_rule_and_clears_it_when_fixed()
 		{
