@@ -685,7 +685,7 @@ namespace CoreLibrary
 				{
 					if (bulkCopyTimeout == 0)
 					{
-						bulkCopyTimeout = CoreParameters.CytatorSqlCommandTimeout;
+						bulkCopyTimeout = CoreParameters.CytatorSqlBulkCopyTimeout;
 					}
 
 					bc.BulkCopyTimeout = bulkCopyTimeout;
