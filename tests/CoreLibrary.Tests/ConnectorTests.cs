@@ -152,7 +152,9 @@ namespace CoreLibrary.Tests
 			Assert.Equal(cliente.Id.ToString(), lido.ToString());
 
 			lido.Nome = "Ana Maria";
+			lido.Criado = default(DateTime);
 			Assert.Equal(1, lido.Save());
+			Assert.Equal(cliente.Criado, lido.Criado);
 			Assert.Equal("Ana Maria", Cliente.Get(cliente.Id).Nome);
 
 			lido.Delete();
@@ -175,6 +177,8 @@ namespace CoreLibrary.Tests
 			Assert.Equal(2, Cliente.SelectCount("Nome > ?", "c"));
 			Assert.Equal(new[] { "a", "b" }, Cliente.Select(new QueryOptions { Top = 2, OrderBy = "Nome" }, "").Select(c => c.Nome));
 			Assert.Equal(new[] { "e" }, Cliente.Select("Nome = @0", "e").Select(c => c.Nome));
+			ServerFixture.Run(ServerFixture.Principal, "CREATE VIEW ClienteVogal AS SELECT * FROM Cliente WHERE Nome IN ('a', 'e')");
+			Assert.Equal(new[] { "e" }, Cliente.Select(new QueryOptions { ViewName = "ClienteVogal", OrderBy = "Nome DESC", Top = 1 }, null).Select(c => c.Nome));
 			var pk = Cliente.SelectPk("Nome = ?", "b");
 			Assert.Equal("b", Cliente.Get(pk).Nome);
 
@@ -250,9 +254,10 @@ namespace CoreLibrary.Tests
 			Assert.Contains("Nome", invalido.Texto);
 			Assert.Null(Cliente.Select("Codigo = ?", novo.Codigo).FirstOrDefault(c => c.Id == novo.Id));
 
-			Assert.True(Cliente.TryDelete(cliente.Id, out var apagados).Sucesso);
-
 			var connector = CoreDatabase.Principal;
+			Assert.True(connector.TrySelectPk<Cliente>(out var pk, "Nome = ?", "Try").Sucesso);
+			Assert.Equal(cliente.Id, pk);
+			Assert.True(Cliente.TryDelete(cliente.Id, out var apagados).Sucesso);
 			Assert.True(connector.TrySelect<Cliente>(out var lista, null, "Nome = ?", "Try").Sucesso);
 			Assert.Empty(lista);
 			var falha = connector.TrySelectCount<Cliente>(out var total, "Inexistente = ?", 1);
@@ -269,6 +274,8 @@ namespace CoreLibrary.Tests
 			Assert.Equal(cliente.Id, Assert.Single(ClienteLeitura.Select("Nome = ?", "Leitura")).Id);
 			Assert.Equal(cliente.Id, ClienteLeitura.SelectPk("Nome = ?", "Leitura"));
 			Assert.Equal(1, ClienteLeitura.SelectCount("Nome = ?", "Leitura"));
+			Assert.True(ClienteLeitura.TrySelect(out var lista, "Nome = ?", "Leitura").Sucesso);
+			Assert.Equal("Leitura", Assert.Single(lista).Nome);
 			Assert.True(ClienteLeitura.TrySelectCount(out var total, "Nome = ?", "Leitura").Sucesso);
 			Assert.Equal(1, total);
 			Assert.False(ClienteLeitura.TrySelectCount(out total, "Inexistente = ?", 1).Sucesso);
