@@ -68,7 +68,7 @@ namespace CoreLibrary.Tests
 		public void Merge_inserts_updates_by_condition_and_deletes()
 		{
 			ServerFixture.Run(ServerFixture.Principal, "CREATE TABLE Estoque (Loja int NOT NULL, Produto nvarchar(20) NOT NULL, Quantidade int NOT NULL, Versao int NOT NULL)");
-			ServerFixture.Run(ServerFixture.Principal, "INSERT INTO Estoque (Loja, Produto, Quantidade, Versao) VALUES (1, 'lapis', 10, 1), (1, 'caneta', 5, 5), (2, 'lapis', 7, 1)");
+			ServerFixture.Run(ServerFixture.Principal, "INSERT INTO Estoque (Loja, Produto, Quantidade, Versao) VALUES (?, ?, ?, ?), (?, ?, ?, ?), (?, ?, ?, ?)", 1, "lapis", 10, 1, 1, "caneta", 5, 5, 2, "lapis", 7, 1);
 			var origem = new List<Estoque>
 			{
 				new Estoque { Loja = 1, Produto = "lapis", Quantidade = 11, Versao = 2 },

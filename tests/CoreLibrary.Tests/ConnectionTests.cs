@@ -34,7 +34,7 @@ namespace CoreLibrary.Tests
 		{
 			ServerFixture.Run(connectionString, $"CREATE TABLE {table} (Id int IDENTITY(1,1) PRIMARY KEY, Nome nvarchar(50) NULL, Cor varchar(10) NULL, Preco decimal(10,2) NULL, Data datetime NULL)");
 			foreach (var name in names)
-				ServerFixture.Run(connectionString, $"INSERT INTO {table} (Nome, Cor, Preco, Data) VALUES ('{name}', 'Azul', 2.50, '2024-01-02T03:04:05')");
+				ServerFixture.Run(connectionString, $"INSERT INTO {table} (Nome, Cor, Preco, Data) VALUES (?, ?, ?, ?)", name, "Azul", 2.50m, new DateTime(2024, 1, 2, 3, 4, 5));
 		}
 
 		[Fact]
@@ -187,7 +187,7 @@ namespace CoreLibrary.Tests
 		public void Connector_maps_rows_to_objects_and_dynamic_rows()
 		{
 			CreateItems(ServerFixture.Principal, "Mercadoria", "x", "y");
-			ServerFixture.Run(ServerFixture.Principal, "INSERT INTO Mercadoria (Nome) VALUES ('vazio')");
+			ServerFixture.Run(ServerFixture.Principal, "INSERT INTO Mercadoria (Nome) VALUES (?)", "vazio");
 			var connector = new CytatorSqlConnector(ServerFixture.Principal, LogQueryType.LogDisabled, false);
 
 			var items = connector.Query<Item>("SELECT Id, Nome, Cor, Preco, Data FROM Mercadoria ORDER BY Id");

@@ -29,6 +29,7 @@ namespace CoreLibrary.Tests
 		private static readonly string LogConnection = ConfigurationManager.AppSettings["SqlLogConnectionString"];
 		private static readonly string AccessConnection = ConfigurationManager.AppSettings["AccessRulesConnectionString"];
 		private static bool _created;
+		private const string Permissao = "INSERT INTO Acesso_PerfisPermissoes (PerfilId, PermissaoNome, Visualizar, Adicionar, Alterar, Excluir, Executar) VALUES (?, ?, ?, ?, ?, ?, ?)";
 
 		public LogAndAccessTests()
 		{
@@ -88,9 +89,9 @@ namespace CoreLibrary.Tests
 		public void Access_rules_come_from_the_profile_rights()
 		{
 			var perfil = Guid.NewGuid();
-			ServerFixture.Run(AccessConnection, $"INSERT INTO Acesso_PerfisPermissoes (PerfilId, PermissaoNome, Visualizar, Adicionar, Alterar, Excluir, Executar) VALUES ('{perfil}', 'Vendas', 1, 0, 1, 0, 0)");
-			ServerFixture.Run(AccessConnection, $"INSERT INTO Acesso_PerfisPermissoes (PerfilId, PermissaoNome, Visualizar, Adicionar, Alterar, Excluir, Executar) VALUES ('{perfil}', 'Vendas.Faturar', 0, 0, 0, 0, 1)");
-			ServerFixture.Run(AccessConnection, $"INSERT INTO Acesso_PerfisPermissoes (PerfilId, PermissaoNome, Visualizar, Adicionar, Alterar, Excluir, Executar) VALUES ('{perfil}', 'Cliente', 1, 1, 0, 0, 0)");
+			ServerFixture.Run(AccessConnection, Permissao, perfil, "Vendas", true, false, true, false, false);
+			ServerFixture.Run(AccessConnection, Permissao, perfil, "Vendas.Faturar", false, false, false, false, true);
+			ServerFixture.Run(AccessConnection, Permissao, perfil, "Cliente", true, true, false, false, false);
 
 			Csla.ApplicationContext.User = null;
 			Assert.Throws<Exception>(() => AccessRuleInfo.CanGet<Venda>());

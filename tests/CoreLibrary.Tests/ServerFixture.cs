@@ -50,12 +50,12 @@ namespace CoreLibrary.Tests
 		}
 
 		/// <summary>Runs SQL on a catalog through the library, for setting up a test.</summary>
-		public static int Run(string connectionString, string sql)
+		public static int Run(string connectionString, string sql, params object[] args)
 		{
 			using (var cn = new CytatorSqlConnection(connectionString, LogQueryType.LogDisabled))
 			using (var cmd = cn.CreateCommand())
 			{
-				cmd.SetQuery(sql);
+				cmd.SetQuery(sql, args);
 				return cmd.ExecuteNonQuery(false);
 			}
 		}
