@@ -671,7 +671,7 @@ namespace CoreLibrary
 		}
 
 		/// <summary>
-		/// A timeout of 0 is replaced with the default command timeout. RegistrosAfetados is taken
+		/// A timeout of 0 is replaced with the default bulk copy timeout. RegistrosAfetados is taken
 		/// from the source reader's RecordsAffected.
 		/// </summary>
 		public int BulkCopy(SqlBulkCopyOptions copyOptions, string destinationTableName, IDataReader reader, List<SqlBulkCopyColumnMapping> ColumnMappings, int bulkCopyTimeout = 0)
