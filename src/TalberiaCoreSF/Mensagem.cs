@@ -23,10 +23,5 @@ namespace TalberiaCoreSF
 		public bool Sucesso { get; private set; }
 
 		public string Texto { get; private set; }
-
-		public override string ToString()
-		{
-			return Texto;
-		}
 	}
 }

@@ -40,11 +40,6 @@ namespace Csla
 			return _date.HasValue ? _date.Value.ToString(format) : string.Empty;
 		}
 
-		public override string ToString()
-		{
-			return Text;
-		}
-
 		public static DateTime ConvertToLocalTime(TimeZoneInfo timeZone, DateTime value)
 		{
 			return TimeZoneInfo.ConvertTime(value, timeZone ?? TimeZoneInfo.Local);

@@ -167,9 +167,7 @@ namespace SqlServerStandIn
 
 		string? SysView(Ctx c, string sch, string name)
 		{
-			const string objs = "SELECT name COLLATE NOCASE AS name, tsql_objid(name) AS object_id, 1 AS schema_id, 0 AS parent_object_id, {0} AS type, {1} AS type_desc, '2000-01-01 00:00:00.0000000' AS create_date FROM main.sqlite_master WHERE type = '{2}' AND name NOT LIKE 'sqlite%' AND substr(name, 1, 2) <> '__' AND name NOT LIKE '#%'";
-			const string procs = "SELECT name COLLATE NOCASE AS name, tsql_objid(name) AS object_id, 1 AS schema_id, 0 AS parent_object_id, 'P' AS type, 'SQL_STORED_PROCEDURE' AS type_desc, '2000-01-01 00:00:00.0000000' AS create_date FROM main.__procs";
-			string tables = string.Format(objs, "'U'", "'USER_TABLE'", "table"), views = string.Format(objs, "'V'", "'VIEW'", "view");
+			const string tables = "SELECT name COLLATE NOCASE AS name, tsql_objid(name) AS object_id, 1 AS schema_id, 'U' AS type FROM main.sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite%' AND substr(name, 1, 2) <> '__' AND name NOT LIKE '#%'";
 			switch (sch.ToLowerInvariant() + "." + name.ToLowerInvariant())
 			{
 				case "sys.databases":
@@ -177,15 +175,10 @@ namespace SqlServerStandIn
 						+ string.Join(", ", Databases().Select(d => "(" + Lit(d.Name) + ", " + d.Id + ")")) + ")";
 				case "sys.schemas": return "SELECT column1 AS schema_id, column2 COLLATE NOCASE AS name, 1 AS principal_id FROM (VALUES (1, 'dbo'), (2, 'guest'), (3, 'INFORMATION_SCHEMA'), (4, 'sys'))";
 				case "sys.tables": return tables;
-				case "sys.views": return views;
-				case "sys.procedures": return procs;
-				case "sys.objects": return tables + " UNION ALL " + views + " UNION ALL " + procs;
 				case "sys.columns": return "SELECT tsql_objid(tbl) AS object_id, col AS name, ord AS column_id, nullable AS is_nullable, ident AS is_identity, rowguid AS is_rowguidcol, coll AS collation_name FROM main.__cols WHERE tbl NOT LIKE '#%'";
 				case "information_schema.columns":
 					return "SELECT " + Lit(c.S.Database) + " AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, tbl AS TABLE_NAME, col AS COLUMN_NAME, ord AS ORDINAL_POSITION, dflt AS COLUMN_DEFAULT, CASE WHEN nullable THEN 'YES' ELSE 'NO' END AS IS_NULLABLE, "
 						+ "CASE WHEN instr(type, '(') > 0 THEN substr(type, 1, instr(type, '(') - 1) ELSE type END AS DATA_TYPE, coll AS COLLATION_NAME FROM main.__cols WHERE tbl NOT LIKE '#%'";
-				case "information_schema.tables":
-					return "SELECT " + Lit(c.S.Database) + " AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, name COLLATE NOCASE AS TABLE_NAME, CASE type WHEN 'view' THEN 'VIEW' ELSE 'BASE TABLE' END AS TABLE_TYPE FROM main.sqlite_master WHERE type IN ('table', 'view') AND name NOT LIKE 'sqlite%' AND substr(name, 1, 2) <> '__' AND name NOT LIKE '#%'";
 			}
 			return null;
 		}

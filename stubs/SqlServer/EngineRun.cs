@@ -118,7 +118,6 @@ namespace SqlServerStandIn
 			{
 				case "BLOCK": RunList(c, s.Body!); return;
 				case "IF": if (Cond(c, t)) Run(c, s.Then!); else if (s.Else != null) Run(c, s.Else); return;
-				case "WHILE": while (!c.Returned && Cond(c, t)) Run(c, s.Then!); return;
 				case "SELECT": case "WITH": Select(c, t); return;
 				case "INSERT": if (Sql.At(t, 1).Is("BULK")) BulkStart(c, t); else Dml(c, t, StatementKind.Insert); return;
 				case "UPDATE": Dml(c, t, StatementKind.Update); return;
@@ -128,14 +127,8 @@ namespace SqlServerStandIn
 				case "DECLARE": Declare(c, t); return;
 				case "EXEC": Exec(c, t); return;
 				case "USE": Use(c, t); return;
-				case "CREATE": case "ALTER": case "DROP": case "TRUNCATE": Ddl(c, t); return;
+				case "CREATE": Ddl(c, t); return;
 				case "RAISERROR": Raise(c, t); return;
-				case "THROW":
-					{
-						var a = Sql.Split(t, 1, t.Count);
-						if (a.Count < 3) throw Syn(t, 0);
-						throw new SqlError(Convert.ToInt32(Eval(c, t, a[0].A, a[0].B)), Convert.ToString(Eval(c, t, a[1].A, a[1].B)) ?? "", 16, (byte)Convert.ToInt32(Eval(c, t, a[2].A, a[2].B)));
-					}
 				case "RETURN": c.ReturnValue = t.Count > 1 ? Convert.ToInt32(Eval(c, t, 1, t.Count)) : 0; c.Returned = true; return;
 				case "BEGIN": BeginTransaction(c.S); return;
 				case "COMMIT":
@@ -658,23 +651,13 @@ namespace SqlServerStandIn
 		{
 			if (c.St.FmtOnly) return;
 			c.Meta.Clear();
-			string verb = t[0].T.ToUpperInvariant(); int i = 1;
-			if (verb == "CREATE" && Sql.At(t, i).Is("OR")) { verb = "ALTER"; i += 2; }
-			if (verb == "TRUNCATE")
-			{
-				var (sc, tb) = ResolveAt(c, t, 2, Sql.NameEnd(t, 2))!.Value;
-				if (!Exists(c, sc, tb)) throw new SqlError(4701, $"Cannot find the object \"{Disp(tb)}\" because it does not exist or you do not have permissions.");
-				Exec(c.Cn, $"DELETE FROM {sc}.{Q(tb)}");
-				return;
-			}
-			if (verb == "DROP") { Drop(c, t); return; }
+			int i = 1;
 			switch (Sql.At(t, i).T.ToUpperInvariant())
 			{
 				case "TABLE":
 					{
 						int e = Sql.NameEnd(t, i + 1);
 						var (sc, tb) = ResolveAt(c, t, i + 1, e)!.Value;
-						if (verb == "ALTER") { AlterTable(c, t, e, sc, tb); return; }
 						if (!Sql.At(t, e).IsOp("(")) throw Syn(t, e);
 						var (defs, pk, extras) = ColumnDefs(c, t, e, Sql.Match(t, e));
 						MakeTable(c, sc, tb, defs, pk, extras);
@@ -705,107 +688,20 @@ namespace SqlServerStandIn
 						var tr = new Tr(c, t);
 						string body = tr.X(k + 1, t.Count);
 						if (tr.Params.Count > 0) throw new SqlError(137, $"Must declare the scalar variable \"{tr.Params.Keys.First()}\".");
-						if (verb == "ALTER") Exec(c.Cn, $"DROP VIEW IF EXISTS {sc}.{Q(tb)}");
-						else if (Exists(c, sc, tb) || Exists(c, sc, tb, "view")) throw new SqlError(2714, $"There is already an object named '{Disp(tb)}' in the database.");
+						if (Exists(c, sc, tb) || Exists(c, sc, tb, "view")) throw new SqlError(2714, $"There is already an object named '{Disp(tb)}' in the database.");
 						Exec(c.Cn, $"CREATE VIEW {sc}.{Q(tb)}{cols} AS {body}");
 						return;
 					}
 				case "PROC": case "PROCEDURE":
 					{
 						string name = t[Sql.NameEnd(t, i + 1) - 1].T;
-						if (verb == "CREATE" && Convert.ToInt64(Scalar(c.Cn, "SELECT count(*) FROM main.__procs WHERE name = $n", name)) > 0)
+						if (Convert.ToInt64(Scalar(c.Cn, "SELECT count(*) FROM main.__procs WHERE name = $n", name)) > 0)
 							throw new SqlError(2714, $"There is already an object named '{name}' in the database.");
-						Exec(c.Cn, "INSERT OR REPLACE INTO main.__procs VALUES ($n, $b)", name, c.Text.Substring(t[0].Pos));
-						return;
-					}
-				case "DATABASE":
-					{
-						var name = Sql.At(t, i + 1).T;
-						if (FindDb(name) != null) throw new SqlError(1801, $"Database '{name}' already exists. Choose a different database name.");
-						CreateDb(name);
+						Exec(c.Cn, "INSERT INTO main.__procs VALUES ($n, $b)", name, c.Text.Substring(t[0].Pos));
 						return;
 					}
 			}
 			throw Syn(t, i);
-		}
-
-		void AlterTable(Ctx c, List<Tok> t, int k, string sc, string tb)
-		{
-			if (!Exists(c, sc, tb)) throw new SqlError(4902, $"Cannot find the object \"{Disp(tb)}\" because it does not exist or you do not have permissions.");
-			if (Sql.At(t, k).Is("ADD"))
-			{
-				foreach (var (a, b) in Sql.Split(t, k + 1, t.Count))
-				{
-					int j = a; string? cname = null;
-					if (t[j].Is("CONSTRAINT")) { cname = Sql.At(t, j + 1).T; j += 2; }
-					if (Sql.At(t, j).Is("PRIMARY") || Sql.At(t, j).Is("UNIQUE"))
-					{
-						bool p = t[j].Is("PRIMARY"); j += p ? 2 : 1;
-						while (Sql.At(t, j).Is("CLUSTERED") || Sql.At(t, j).Is("NONCLUSTERED")) j++;
-						var names = Sql.Split(t, j + 1, Sql.Match(t, j)).Select(x => t[x.A].T).ToList();
-						Exec(c.Cn, $"CREATE UNIQUE INDEX {sc}.{Q(tb + "__" + (cname ?? (p ? "PK" : "UQ_" + string.Join("_", names))))} ON {Q(tb)} ({string.Join(", ", names.Select(Q))})");
-						if (p) foreach (var n in names) Exec(c.Cn, $"UPDATE {sc}.__cols SET pk = 1, nullable = 0 WHERE tbl = $t AND col = $c", tb, n);
-						continue;
-					}
-					if (Sql.At(t, j).Is("FOREIGN") || Sql.At(t, j).Is("CHECK") || Sql.At(t, j).Is("DEFAULT")) continue; // SQLite cannot add constraints later
-					var d = ColumnDefs(c, t, a - 1, b).Defs[0];
-					Exec(c.Cn, $"ALTER TABLE {sc}.{Q(tb)} ADD COLUMN {Q(d.Name)} {d.Type.Replace("(max)", "(-1)")}{(d.Null ? "" : " NOT NULL")}{(d.Default != null ? " DEFAULT (" + d.Default + ")" : "")}{(IsText(d.Type) ? " COLLATE NOCASE" : "")}");
-					Exec(c.Cn, $"INSERT INTO {sc}.__cols VALUES ($t, $c, (SELECT ifnull(max(ord), 0) + 1 FROM {sc}.__cols WHERE tbl = $t), $y, $n, 0, $g, 0, $l, $d)", tb, d.Name, d.Type, d.Null, d.Guid, IsText(d.Type) ? d.Coll ?? Collation : null, d.DefaultRaw);
-				}
-			}
-			else if (Sql.At(t, k).Is("DROP") && Sql.At(t, k + 1).Is("COLUMN"))
-				foreach (var (a, b) in Sql.Split(t, k + 2, t.Count))
-				{
-					Exec(c.Cn, $"ALTER TABLE {sc}.{Q(tb)} DROP COLUMN {Q(t[a].T)}");
-					Exec(c.Cn, $"DELETE FROM {sc}.__cols WHERE tbl = $t AND col = $c", tb, t[a].T);
-				}
-			c.Meta.Clear();
-		}
-
-		void Drop(Ctx c, List<Tok> t)
-		{
-			string what = Sql.At(t, 1).T.ToUpperInvariant(); int i = 2;
-			if (what == "PROC") what = "PROCEDURE";
-			bool ifExists = Sql.At(t, i).Is("IF") && Sql.At(t, i + 1).Is("EXISTS");
-			if (ifExists) i += 2;
-			foreach (var (a, b) in Sql.Split(t, i, t.Count))
-			{
-				if (what == "INDEX")
-				{
-					bool on = b - a >= 3 && t[a + 1].Is("ON");
-					string idx = on ? t[a].T : t[b - 1].T;
-					var (isc, itb) = on ? ResolveAt(c, t, a + 2, b)!.Value : ResolveAt(c, t, a, b - 2)!.Value;
-					if (Convert.ToInt64(Scalar(c.Cn, $"SELECT count(*) FROM {isc}.sqlite_master WHERE type = 'index' AND name = $n COLLATE NOCASE", itb + "__" + idx)) == 0)
-					{ if (ifExists) continue; throw new SqlError(3701, $"Cannot drop the index '{Disp(itb)}.{idx}', because it does not exist or you do not have permission."); }
-					Exec(c.Cn, $"DROP INDEX {isc}.{Q(itb + "__" + idx)}");
-					continue;
-				}
-				string name = t[b - 1].T;
-				if (what == "DATABASE")
-				{
-					var db = FindDb(name);
-					if (db == null) { if (ifExists) continue; throw new SqlError(3701, $"Cannot drop the database '{name}', because it does not exist or you do not have permission."); }
-					if (SystemDbs.Contains(db, IC) || IC.Equals(db, c.S.Database)) throw new SqlError(3702, $"Cannot drop database \"{db}\" because it is currently in use.");
-					if (c.St.Conns.Remove(db, out var old)) old.Dispose();
-					SqliteConnection.ClearAllPools();
-					foreach (var f in new[] { "", "-wal", "-shm" }) File.Delete(DbFile(db) + f);
-					continue;
-				}
-				var (sc, tb) = ResolveAt(c, t, a, b)!.Value;
-				string kind = what == "TABLE" ? "table" : what == "VIEW" ? "view" : "";
-				bool found = what switch
-				{
-					"TABLE" => Exists(c, sc, tb),
-					"VIEW" => Exists(c, sc, tb, "view"),
-					"PROCEDURE" => Convert.ToInt64(Scalar(c.Cn, "SELECT count(*) FROM main.__procs WHERE name = $n", name)) > 0,
-					_ => throw Syn(t, 1)
-				};
-				if (!found) { if (ifExists) continue; throw new SqlError(3701, $"Cannot drop the {what.ToLowerInvariant()} '{name}', because it does not exist or you do not have permission."); }
-				if (what == "TABLE") { DropTable(c.Cn, sc, tb); c.St.Temps.Remove((c.S.Database, tb)); }
-				else if (what == "VIEW") Exec(c.Cn, $"DROP VIEW {sc}.{Q(tb)}");
-				else Exec(c.Cn, "DELETE FROM main.__procs WHERE name = $n", name);
-			}
-			c.Meta.Clear();
 		}
 	}
 }
