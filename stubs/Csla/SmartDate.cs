@@ -11,14 +11,13 @@ namespace Csla
 	{
 		private DateTime? _date;
 
-		public static TimeZoneInfo DefaultTimeZoneClientInfo { get; set; } = TimeZoneInfo.Local;
+		public static TimeZoneInfo DefaultTimeZoneClientInfo { get; } = TimeZoneInfo.Local;
 
 		public bool IsEmpty => !_date.HasValue;
 
 		/// <summary>Empty text is the empty date; other text must parse as a date.</summary>
 		public string Text
 		{
-			get { return _date.HasValue ? _date.Value.ToString() : string.Empty; }
 			set { _date = string.IsNullOrWhiteSpace(value) ? (DateTime?)null : DateTime.Parse(value); }
 		}
 

@@ -58,7 +58,7 @@ namespace CoreLibrary.Tests
 		public SmartDate Nascimento { get => _nascimento; set => SetValue(value, ref _nascimento); }
 
 		[Ignore]
-		public string NascimentoTexto { get => _nascimento.Text; set => SetValue(value, ref _nascimento, nameof(Nascimento)); }
+		public string NascimentoTexto { set => SetValue(value, ref _nascimento, nameof(Nascimento)); }
 
 		[Ignore]
 		public DateTime? Cadastro { get => _cadastro.DateNullable; set => SetValue(value, ref _cadastro); }

@@ -7,129 +7,247 @@ using System.Reflection;
 
 namespace Talberia.Reflection
 {
-	/// <summary>
-	/// A forward-only IDataReader over a list of objects: one column per public readable property
-	/// of the item type, in declaration order.
-	/// </summary>
-	public class ObjectDataReader : IDataReader
-	{
-		private readonly IEnumerator _items;
-		private readonly PropertyInfo[] _properties;
-		private readonly bool _convertToDbValues;
-		private bool _closed;
-		private int _rowsRead;
+    /// <summary>
+    /// A forward-only IDataReader over a list of objects: one column per public readable property
+    /// of the item type, in declaration order.
+    /// </summary>
+    public class ObjectDataReader : IDataReader
+    {
+        private readonly IEnumerator _items;
+        private readonly PropertyInfo[] _properties;
+        private readonly bool _convertToDbValues;
+        private bool _closed;
+        private int _rowsRead;
 
-		/// <param name="convertToDbValues">Sends enums as their key, and Guid.Empty, empty ShortGuids,
-		/// DateTime.MinValue and MaxValue as NULL, the way the connector writes parameters.</param>
-		public ObjectDataReader(IEnumerable items, bool convertToDbValues)
-		{
-			var itemType = items.GetType().GetInterface(typeof(IEnumerable<>).Name)?.GetGenericArguments()[0]
-				?? items.Cast<object>().First().GetType();
-			_properties = itemType.GetProperties(BindingFlags.Public | BindingFlags.Instance)
-				.Where(p => p.CanRead && p.GetIndexParameters().Length == 0).ToArray();
-			_items = items.GetEnumerator();
-			_convertToDbValues = convertToDbValues;
-		}
+        /// <param name="convertToDbValues">Sends enums as their key, and Guid.Empty, empty ShortGuids,
+        /// DateTime.MinValue and MaxValue as NULL, the way the connector writes parameters.</param>
+        public ObjectDataReader(IEnumerable items, bool convertToDbValues)
+        {
+            var itemType = items.GetType().GetInterface(typeof(IEnumerable<>).Name)?.GetGenericArguments()[0]
+                ?? items.Cast<object>().First().GetType();
+            _properties = itemType.GetProperties(BindingFlags.Public | BindingFlags.Instance)
+                .Where(p => p.CanRead && p.GetIndexParameters().Length == 0).ToArray();
+            _items = items.GetEnumerator();
+            _convertToDbValues = convertToDbValues;
+        }
 
-		public int FieldCount => _properties.Length;
-		public int Depth => 0;
-		public bool IsClosed => _closed;
-		/// <summary>The number of items read so far: what a bulk copy fed from this reader wrote.</summary>
-		public int RecordsAffected => _rowsRead;
-		public object this[int i] => GetValue(i);
-		public object this[string name] => GetValue(GetOrdinal(name));
+        public int FieldCount
+        {
+            get
+            {
+                return _properties.Length;
+            }
+        }
 
-		public bool Read()
-		{
-			if (_closed || !_items.MoveNext())
-				return false;
-			_rowsRead++;
-			return true;
-		}
+        public int Depth
+        {
+            get
+            {
+                return 0;
+            }
+        }
 
-		public bool NextResult() => false;
-		public void Close() => _closed = true;
-		public void Dispose() => Close();
+        public bool IsClosed
+        {
+            get
+            {
+                return _closed;
+            }
+        }
 
-		public string GetName(int i) => _properties[i].Name;
-		public int GetOrdinal(string name)
-		{
-			for (int i = 0; i < _properties.Length; i++)
-				if (string.Equals(_properties[i].Name, name, StringComparison.OrdinalIgnoreCase))
-					return i;
-			throw new IndexOutOfRangeException(name);
-		}
+        /// <summary>The number of items read so far: what a bulk copy fed from this reader wrote.</summary>
+        public int RecordsAffected
+        {
+            get
+            {
+                return _rowsRead;
+            }
+        }
 
-		public Type GetFieldType(int i)
-		{
-			var type = Nullable.GetUnderlyingType(_properties[i].PropertyType) ?? _properties[i].PropertyType;
-			if (_convertToDbValues && type.IsEnum)
-				return typeof(string);
-			if (_convertToDbValues && type == typeof(ShortGuid))
-				return typeof(Guid);
-			return type;
-		}
+        public object this[int i]
+        {
+            get
+            {
+                return GetValue(i);
+            }
+        }
 
-		public string GetDataTypeName(int i) => GetFieldType(i).Name;
+        public object this[string name]
+        {
+            get
+            {
+                return GetValue(GetOrdinal(name));
+            }
+        }
 
-		public object GetValue(int i)
-		{
-			var value = _properties[i].GetValue(_items.Current, null);
-			if (value == null)
-				return DBNull.Value;
-			if (!_convertToDbValues)
-				return value;
-			if (value is Enum)
-				return ((Enum)value).GetKey();
-			if (value is ShortGuid)
-				value = ((ShortGuid)value).ToGuid();
-			if ((value is Guid && (Guid)value == Guid.Empty) || (value is DateTime && ((DateTime)value == DateTime.MinValue || (DateTime)value == DateTime.MaxValue)))
-				return DBNull.Value;
-			return value;
-		}
+        public bool Read()
+        {
+            if (_closed || !_items.MoveNext())
+                return false;
+            _rowsRead++;
+            return true;
+        }
 
-		public int GetValues(object[] values)
-		{
-			int count = Math.Min(values.Length, FieldCount);
-			for (int i = 0; i < count; i++)
-				values[i] = GetValue(i);
-			return count;
-		}
+        public bool NextResult()
+        {
+            return false;
+        }
 
-		public bool IsDBNull(int i) => GetValue(i) == DBNull.Value;
-		public bool GetBoolean(int i) => (bool)GetValue(i);
-		public byte GetByte(int i) => (byte)GetValue(i);
-		public char GetChar(int i) => (char)GetValue(i);
-		public DateTime GetDateTime(int i) => (DateTime)GetValue(i);
-		public decimal GetDecimal(int i) => Convert.ToDecimal(GetValue(i));
-		public double GetDouble(int i) => Convert.ToDouble(GetValue(i));
-		public float GetFloat(int i) => Convert.ToSingle(GetValue(i));
-		public Guid GetGuid(int i) => (Guid)GetValue(i);
-		public short GetInt16(int i) => Convert.ToInt16(GetValue(i));
-		public int GetInt32(int i) => Convert.ToInt32(GetValue(i));
-		public long GetInt64(int i) => Convert.ToInt64(GetValue(i));
-		public string GetString(int i) => Convert.ToString(GetValue(i));
-		public IDataReader GetData(int i) => throw new NotSupportedException();
-		public DataTable GetSchemaTable() => null;
+        public void Close()
+        {
+            _closed = true;
+        }
 
-		public long GetBytes(int i, long fieldOffset, byte[] buffer, int bufferoffset, int length)
-		{
-			var bytes = (byte[])GetValue(i);
-			if (buffer == null)
-				return bytes.Length;
-			int count = (int)Math.Max(0, Math.Min(length, bytes.Length - fieldOffset));
-			Array.Copy(bytes, fieldOffset, buffer, bufferoffset, count);
-			return count;
-		}
+        public void Dispose()
+        {
+            Close();
+        }
 
-		public long GetChars(int i, long fieldOffset, char[] buffer, int bufferoffset, int length)
-		{
-			var chars = GetString(i).ToCharArray();
-			if (buffer == null)
-				return chars.Length;
-			int count = (int)Math.Max(0, Math.Min(length, chars.Length - fieldOffset));
-			Array.Copy(chars, fieldOffset, buffer, bufferoffset, count);
-			return count;
-		}
-	}
+        public string GetName(int i)
+        {
+            return _properties[i].Name;
+        }
+
+        public int GetOrdinal(string name)
+        {
+            for (int i = 0; i < _properties.Length; i++)
+                if (string.Equals(_properties[i].Name, name, StringComparison.OrdinalIgnoreCase))
+                    return i;
+            throw new IndexOutOfRangeException(name);
+        }
+
+        public Type GetFieldType(int i)
+        {
+            var type = Nullable.GetUnderlyingType(_properties[i].PropertyType) ?? _properties[i].PropertyType;
+            if (_convertToDbValues && type.IsEnum)
+                return typeof(string);
+            if (_convertToDbValues && type == typeof(ShortGuid))
+                return typeof(Guid);
+            return type;
+        }
+
+        public string GetDataTypeName(int i)
+        {
+            return GetFieldType(i).Name;
+        }
+
+        public object GetValue(int i)
+        {
+            var value = _properties[i].GetValue(_items.Current, null);
+            if (value == null)
+                return DBNull.Value;
+            if (!_convertToDbValues)
+                return value;
+            if (value is Enum)
+                return ((Enum)value).GetKey();
+            if (value is ShortGuid)
+                value = ((ShortGuid)value).ToGuid();
+            if ((value is Guid && (Guid)value == Guid.Empty) || (value is DateTime && ((DateTime)value == DateTime.MinValue || (DateTime)value == DateTime.MaxValue)))
+                return DBNull.Value;
+            return value;
+        }
+
+        public int GetValues(object[] values)
+        {
+            int count = Math.Min(values.Length, FieldCount);
+            for (int i = 0; i < count; i++)
+                values[i] = GetValue(i);
+            return count;
+        }
+
+        public bool IsDBNull(int i)
+        {
+            return GetValue(i) == DBNull.Value;
+        }
+
+        public bool GetBoolean(int i)
+        {
+            return (bool)GetValue(i);
+        }
+
+        public byte GetByte(int i)
+        {
+            return (byte)GetValue(i);
+        }
+
+        public char GetChar(int i)
+        {
+            return (char)GetValue(i);
+        }
+
+        public DateTime GetDateTime(int i)
+        {
+            return (DateTime)GetValue(i);
+        }
+
+        public decimal GetDecimal(int i)
+        {
+            return Convert.ToDecimal(GetValue(i));
+        }
+
+        public double GetDouble(int i)
+        {
+            return Convert.ToDouble(GetValue(i));
+        }
+
+        public float GetFloat(int i)
+        {
+            return Convert.ToSingle(GetValue(i));
+        }
+
+        public Guid GetGuid(int i)
+        {
+            return (Guid)GetValue(i);
+        }
+
+        public short GetInt16(int i)
+        {
+            return Convert.ToInt16(GetValue(i));
+        }
+
+        public int GetInt32(int i)
+        {
+            return Convert.ToInt32(GetValue(i));
+        }
+
+        public long GetInt64(int i)
+        {
+            return Convert.ToInt64(GetValue(i));
+        }
+
+        public string GetString(int i)
+        {
+            return Convert.ToString(GetValue(i));
+        }
+
+        public IDataReader GetData(int i)
+        {
+            throw new NotSupportedException();
+        }
+
+        public DataTable GetSchemaTable()
+        {
+            return null;
+        }
+
+        public long GetBytes(int i, long fieldOffset, byte[] buffer, int bufferoffset, int length)
+        {
+            var bytes = (byte[])GetValue(i);
+            if (buffer == null)
+                return bytes.Length;
+            int count = (int)Math.Max(0, Math.Min(length, bytes.Length - fieldOffset));
+            Array.Copy(bytes, fieldOffset, buffer, bufferoffset, count);
+            return count;
+        }
+
+        public long GetChars(int i, long fieldOffset, char[] buffer, int bufferoffset, int length)
+        {
+            var chars = GetString(i).ToCharArray();
+            if (buffer == null)
+                return chars.Length;
+            int count = (int)Math.Max(0, Math.Min(length, chars.Length - fieldOffset));
+            Array.Copy(chars, fieldOffset, buffer, bufferoffset, count);
+            return count;
+        }
+    }
 }
