@@ -122,7 +122,7 @@ namespace CoreLibrary.Business
 
                 // Método possui dois parâmetros, verifica se o primeiro corresponde ao mesmo tipo da propriedade.
                 // Nota: Caso o parâmetro seja do tipo object, a verificação é ignorada, considerando que qualquer tipo pode ser passado para validação.
-                if (parameters.Length == 2 && value != null && parameters[0].ParameterType != value.GetType() && parameters[0].ParameterType != typeof(object))
+                if (parameters.Length == 2 && value != null && parameters[0].ParameterType != validationContext.ObjectType.GetProperty(validationContext.MemberName).PropertyType && parameters[0].ParameterType != typeof(object))
                 {
                     throw new Exception(string.Format("Falha no método de validação '{0}' da classe '{1}'. O primeiro parâmetro deve possuir o mesmo tipo da propriedade vinculada", MethodName, validationContext.ObjectType.FullName));
                 }

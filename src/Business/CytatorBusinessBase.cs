@@ -152,8 +152,7 @@ namespace CoreLibrary.Business
         /// </summary>        
         public T Clone()
         {
-            // Makes a copy, not a lookup; the copy carries the state ObjectCloner copies, which
-            // may include CurrentConnection.
+            // Makes a copy, not a lookup; the copy has no CurrentConnection.
             return ObjectCloner.Clone<T>(this);
         }
 

@@ -12,8 +12,7 @@ namespace CoreLibrary.Business
 		private Object _ruleValue;
 		
 		/// <summary>
-		/// maxValue must be the same type as the property value for CompareTo to work, for example
-		/// 100 for an int property, not 100.0.
+		/// maxValue is converted to the property value's type before the value's own CompareTo.
 		/// </summary>
 		public MaxValueAttribute(Object maxValue)
 		{
@@ -29,7 +28,7 @@ namespace CoreLibrary.Business
             }
 
             // Verifica se valor é válido
-            if (((IComparable)value).CompareTo(_ruleValue) <= 0)
+            if (((IComparable)value).CompareTo(Convert.ChangeType(_ruleValue, value.GetType())) <= 0)
             {
                 return ValidationResult.Success;
             }

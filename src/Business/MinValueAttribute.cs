@@ -12,8 +12,7 @@ namespace CoreLibrary.Business
         private Object _ruleValue;
 
         /// <summary>
-        /// minValue must be the same type as the property value, because the comparison uses the
-        /// value's own CompareTo.
+        /// minValue is converted to the property value's type before the value's own CompareTo.
         /// </summary>
         public MinValueAttribute(Object minValue)
         {
@@ -29,7 +28,7 @@ namespace CoreLibrary.Business
             }
 
             // Verifica se valor é válido
-            if (((IComparable)value).CompareTo(_ruleValue) >= 0)
+            if (((IComparable)value).CompareTo(Convert.ChangeType(_ruleValue, value.GetType())) >= 0)
             {
                 return ValidationResult.Success;
             }

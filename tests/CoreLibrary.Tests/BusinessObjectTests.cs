@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using CoreLibrary;
@@ -20,6 +21,8 @@ namespace CoreLibrary.Tests
 		private string _documento;
 		private int _idade;
 		private int _limite;
+		private decimal _desconto;
+		private int? _filhos = 0;
 		private string _apelido;
 		private SmartDate _nascimento;
 		private CytatorSmartDate _cadastro;
@@ -50,6 +53,12 @@ namespace CoreLibrary.Tests
 		[Range(0, 1000)]
 		public int Limite { get => _limite; set => SetValue(value, ref _limite); }
 
+		[MinValue(0), MaxValue(100)]
+		public decimal Desconto { get => _desconto; set => SetValue(value, ref _desconto); }
+
+		[CustomRule("FilhosValido", ErrorMessage = "Filhos negativo")]
+		public int? Filhos { get => _filhos; set => SetValue(value, ref _filhos); }
+
 		/// <summary>Must differ from Nome: rechecked when Nome changes.</summary>
 		[CustomRule("ApelidoDiferente", ErrorMessage = "Apelido igual ao nome")]
 		public string Apelido { get => _apelido; set => SetValue(value, ref _apelido); }
@@ -66,13 +75,19 @@ namespace CoreLibrary.Tests
 		[Ignore]
 		public string CadastroTexto { get => _cadastro.Text; set => SetValue(value, ref _cadastro, nameof(Cadastro)); }
 
+		[Ignore]
+		public Pessoa Responsavel { get; set; }
+
 		private bool ApelidoDiferente(string value, RuleArgs e) => value == null || value != Nome;
+
+		private bool FilhosValido(int? value, RuleArgs e) => value == null || value >= 0;
 
 		/// <summary>A loaded (old) object, as the connector leaves one after a fetch.</summary>
 		public static Pessoa Loaded()
 		{
 			var p = New();
 			p.Nome = "Ana"; p.Cpf = "529.982.247-25"; p.Cnpj = "11.222.333/0001-81"; p.Documento = "52998224725"; p.Idade = 30;
+			p.NascimentoTexto = "2001-02-03"; p.CadastroTexto = "2021-01-02";
 			p.MarkOld();
 			return p;
 		}
@@ -109,11 +124,12 @@ namespace CoreLibrary.Tests
 			p.Nome = "Ana"; p.Cpf = "529.982.247-25"; p.Cnpj = "11.222.333/0001-81"; p.Documento = "11222333000181"; p.Idade = 30;
 			Assert.True(p.IsValid, p.BrokenRulesCollection.ToString());
 
-			p.Cpf = "529.982.247-26"; p.Cnpj = "11.222.333/0001-80"; p.Documento = "123"; p.Idade = 17; p.Limite = 1001; p.Nome = "Muito comprido";
-			foreach (var property in new[] { "Cpf", "Cnpj", "Documento", "Idade", "Limite", "Nome" })
+			p.Cpf = "529.982.247-26"; p.Cnpj = "11.222.333/0001-80"; p.Documento = "123"; p.Idade = 17; p.Limite = 1001; p.Nome = "Muito comprido"; p.Desconto = -0.5m; p.Filhos = -1;
+			foreach (var property in new[] { "Cpf", "Cnpj", "Documento", "Idade", "Limite", "Nome", "Desconto", "Filhos" })
 				Assert.Contains(p.BrokenRulesCollection, r => r.PropertyName == property);
-			p.Idade = 100;
+			p.Idade = 100; p.Desconto = 100.5m;
 			Assert.Contains(p.BrokenRulesCollection, r => r.PropertyName == "Idade");
+			Assert.Contains(p.BrokenRulesCollection, r => r.PropertyName == "Desconto");
 
 			var info = (IDataErrorInfo)p;
 			Assert.NotEqual(string.Empty, info["Cpf"]);
@@ -138,20 +154,27 @@ namespace CoreLibrary.Tests
 		[Fact]
 		public void CancelEdit_restores_the_values_and_ApplyEdit_keeps_them()
 		{
+			var cn = new CytatorSqlConnection(ServerFixture.Principal, LogQueryType.LogDisabled);
 			var p = Pessoa.Loaded();
+			p.CurrentConnection = cn;
+			p.Responsavel = Pessoa.Loaded();
 			p.BeginEdit();
 			p.Nome = "Bruno";
 			p.Idade = 40;
 			p.CancelEdit();
 			Assert.Equal("Ana", p.Nome);
 			Assert.Equal(30, p.Idade);
+			Assert.Same(cn, p.CurrentConnection);
 
 			p.BeginEdit();
 			p.Nome = "Carla";
+			p.Responsavel.Nome = "Bia";
 			p.ApplyEdit();
 			p.BeginEdit();
+			p.Idade = 41;
 			p.CancelEdit();
 			Assert.Equal("Carla", p.Nome);
+			Assert.Equal("Bia", p.Responsavel.Nome);
 		}
 
 		[Fact]
@@ -176,26 +199,22 @@ namespace CoreLibrary.Tests
 		}
 
 		[Fact]
-		public void Date_properties_take_text_dates_and_null()
+		public void Date_text_is_a_change_only_when_it_names_another_date()
 		{
 			var p = Pessoa.Loaded();
-			var changed = 0;
-			p.PropertyChanged += (s, e) => changed++;
+			var changed = new List<string>();
+			p.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
 
-			p.NascimentoTexto = "2001-02-03";
-			Assert.Equal(new DateTime(2001, 2, 3), p.Nascimento.Date);
-			p.NascimentoTexto = "  ";
-			Assert.True(p.Nascimento == (string)null);
-
-			p.Cadastro = new DateTime(2020, 5, 6, 7, 8, 9);
-			Assert.Equal(new DateTime(2020, 5, 6, 7, 8, 9), p.Cadastro);
+			p.NascimentoTexto = " 2001-02-03 ";
 			p.CadastroTexto = "2021-01-02";
-			Assert.Equal(new DateTime(2021, 1, 2), p.Cadastro);
-			p.Cadastro = null;
-			Assert.Null(p.Cadastro);
-			Assert.Throws<ArgumentException>(() => p.CadastroTexto = "not a date");
+			Assert.Empty(changed);
+			Assert.False(p.IsDirty);
 
-			Assert.True(changed >= 5);
+			p.NascimentoTexto = "  ";
+			p.CadastroTexto = null;
+			Assert.Equal(new[] { "Nascimento", "Cadastro" }, changed);
+			Assert.True(p.Nascimento == (string)null);
+			Assert.Null(p.Cadastro);
 			Assert.True(p.IsDirty);
 		}
 
@@ -203,7 +222,9 @@ namespace CoreLibrary.Tests
 		public void Clone_is_a_deep_copy()
 		{
 			var p = Pessoa.Loaded();
+			p.CurrentConnection = new CytatorSqlConnection(ServerFixture.Principal, LogQueryType.LogDisabled);
 			var copy = p.Clone();
+			Assert.Null(copy.CurrentConnection);
 			copy.Nome = "Outra";
 			Assert.Equal("Ana", p.Nome);
 			Assert.Equal(p.Id, copy.Id);

@@ -109,7 +109,7 @@ namespace CoreLibrary.Business.Core
                 return false;
             }
 
-            if( (field == (string)null) || (!field.Date.Equals(value)) )
+            if( (field == (string)null) || (field != value) )
             {
                 // The order matters. The before hooks run while the field still holds the old
                 // value, which is when the undo snapshot and the history originals are captured.
@@ -190,7 +190,7 @@ namespace CoreLibrary.Business.Core
                 return false;
             }
 
-            if ((field == (string)null) || (!field.Date.Equals(value)))
+            if ((field == (string)null) || (field != value))
             {
                 OnBeforePropertyChange(propertyName);
                 NotifyBeforePropertyChanged(propertyName);

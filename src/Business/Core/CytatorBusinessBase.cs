@@ -18,6 +18,7 @@ namespace CoreLibrary.Business.Core
 
         [Ignore]
         [Browsable(false)]
+        [field: NonSerialized, NotUndoable]
         public CytatorSqlConnection CurrentConnection { get; set; }
 
         [Ignore]

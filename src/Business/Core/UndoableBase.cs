@@ -177,12 +177,22 @@ namespace CoreLibrary.Business.Core
 
 
         /// <summary>
-        /// Keeps the current values and discards the snapshot.
+        /// Keeps the current values and discards the snapshot, its own and its children's.
         /// </summary>
         protected internal void AcceptChanges()
         {
             _stateBuffer = null;
             IsUndoable = false;
+
+            // GetFieldList fills the cache that GetUndoableFieldList reads.
+            Type currentType = this.GetType();
+            UndoableBaseManager.GetFieldList(currentType);
+            foreach (FieldInfo field in UndoableBaseManager.GetUndoableFieldList(currentType))
+            {
+                object child = field.GetValue(this);
+                if (child != null)
+                    ((IUndoableObject)child).AcceptChanges();
+            }
             AcceptChangesComplete();
         }
 
