@@ -107,9 +107,14 @@ namespace CoreLibrary.Business
             }
             else
             {
-                // Unlike Update and DeleteSelf, the insert without a connection does not use
-                // ConnectionStringIndex.
-                return Connector.Add(this);
+                // The insert may fail over to a later connection string; its index is recorded, as
+                // loading does, so Update and DeleteSelf go to the same string.
+                using (CytatorSqlConnection cn = Connector.CreateConnection())
+                {
+                    int result = Connector.Add(cn, this);
+                    ConnectionStringIndex = cn.ConnectionStringIndex;
+                    return result;
+                }
             }
         }
 
@@ -353,9 +358,9 @@ namespace CoreLibrary.Business
 
             try
             {
-                // Validation runs before Save, so an invalid object never reaches the database and
+                // Validation runs before Save, so an invalid object is never inserted or updated and
                 // the broken rules are put into the message.
-                if (!this.IsValid)
+                if (!IsDeleted && !this.IsValid)
                 {
                     mensagem = new Mensagem(string.Format(MensagemErroSF.ObjetoNaoValido, this.BrokenRulesCollection.ToString()));
 

@@ -49,9 +49,14 @@ namespace CoreLibrary.BusinessHistory
             bool isDirty = IsDirty && !IsNew;
                        
             int result = base.Save();            
+
+            // A handled database error leaves IsNew as it was and the object dirty: nothing took
+            // effect, so nothing is reported and the baseline is kept.
+            if (IsNew == isNew && IsDirty)
+                return result;
             
             // Deletion wins because a deleted object is also dirty. If base.Save throws, nothing
-            // is reported; after a handled database error, history is still reported.
+            // is reported.
             if (isDeleted)
                 NotifyDeleted();
             else if (isDirty)

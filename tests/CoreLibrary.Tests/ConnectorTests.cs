@@ -99,6 +99,27 @@ namespace CoreLibrary.Tests
 
 		protected override void OnSaveHistory(HistoryLogPropertyValueInfo[] historyLogProperties, OperationTypes operationType)
 			=> Historico.Add(Tuple.Create(operationType, historyLogProperties));
+
+		protected override void CheckDataBaseRules(CheckDatabaseRulesEventArgs e) => e.Handled = true;
+	}
+
+	/// <summary>Saves through two connection strings, the first of which never answers.</summary>
+	[Serializable]
+	[Table("Cliente")]
+	public class ClienteReserva : CytatorBusinessBase<ClienteReserva>
+	{
+		private Guid _id = Guid.NewGuid();
+		private string _nome;
+
+		private ClienteReserva() { }
+
+		public override CytatorSqlConnector GetConnector()
+			=> new CytatorSqlConnector(new[] { "Data Source=127.0.0.1,1;Initial Catalog=CoreTests;User ID=sa;Password=x;Pooling=false;Connect Timeout=2", ServerFixture.Principal }, LogQueryType.LogDisabled, false);
+
+		[PrimaryKey]
+		public Guid Id { get => _id; set => SetValue(value, ref _id); }
+
+		public string Nome { get => _nome; set => SetValue(value, ref _nome); }
 	}
 
 	public class Soma
@@ -119,7 +140,7 @@ namespace CoreLibrary.Tests
 			_created = true;
 			ServerFixture.Run(ServerFixture.Principal, "CREATE TABLE Cliente (Id uniqueidentifier NOT NULL PRIMARY KEY, Codigo int IDENTITY(1,1) NOT NULL, Nome nvarchar(50) NULL, Criado datetime NOT NULL DEFAULT GETDATE())");
 			ServerFixture.Run(ServerFixture.Principal, "CREATE TABLE Pedido (Id uniqueidentifier NOT NULL PRIMARY KEY, Descricao nvarchar(100) NULL, Versao int NOT NULL)");
-			ServerFixture.Run(ServerFixture.Principal, "CREATE TABLE Contato (Id uniqueidentifier NOT NULL PRIMARY KEY, Nome nvarchar(50) NULL, Telefone varchar(20) NULL)");
+			ServerFixture.Run(ServerFixture.Principal, "CREATE TABLE Contato (Id uniqueidentifier NOT NULL PRIMARY KEY, Nome nvarchar(50) NULL, Telefone varchar(20) NULL CHECK (Telefone <> 'erro'))");
 			ServerFixture.Run(ServerFixture.Principal, "CREATE PROCEDURE Pedido_Get @Id uniqueidentifier AS SELECT Id, Descricao, Versao FROM Pedido WHERE Id = @Id");
 			ServerFixture.Run(ServerFixture.Principal, "CREATE PROCEDURE Pedido_Add @Id uniqueidentifier, @Descricao nvarchar(100), @Versao int OUTPUT AS BEGIN IF @Descricao = 'proibido' RAISERROR('Descricao proibida', 16, 1) SET @Versao = 1 INSERT INTO Pedido (Id, Descricao, Versao) VALUES (@Id, @Descricao, @Versao) END");
 			ServerFixture.Run(ServerFixture.Principal, "CREATE PROCEDURE Pedido_Update @Id uniqueidentifier, @Descricao nvarchar(100), @Versao int OUTPUT AS BEGIN SET @Versao = @Versao + 1 UPDATE Pedido SET Descricao = @Descricao, Versao = @Versao WHERE Id = @Id END");
@@ -157,13 +178,26 @@ namespace CoreLibrary.Tests
 			Assert.Equal(cliente.Criado, lido.Criado);
 			Assert.Equal("Ana Maria", Cliente.Get(cliente.Id).Nome);
 
+			lido.Nome = null;
 			lido.Delete();
-			lido.Save();
+			Assert.True(lido.TrySave().Sucesso);
 			Assert.Null(Cliente.Get(cliente.Id));
 
 			var outro = NovoCliente("Bia");
 			Assert.Equal(1, Cliente.Delete(outro.Id));
 			Assert.Equal(0, Cliente.Delete(outro.Id));
+		}
+
+		[Fact]
+		public void Object_inserted_through_a_later_connection_string_is_updated_there()
+		{
+			var cliente = ClienteReserva.New();
+			cliente.Nome = "Reserva";
+			cliente.Save();
+			Assert.Equal(1, cliente.ConnectionStringIndex);
+			cliente.Nome = "Reserva 2";
+			Assert.Equal(1, cliente.Save());
+			Assert.Equal("Reserva 2", Cliente.Get(cliente.Id).Nome);
 		}
 
 		[Fact]
@@ -308,6 +342,26 @@ namespace CoreLibrary.Tests
 			var apagado = contato.Historico.Last();
 			Assert.Equal(OperationTypes.Delete, apagado.Item1);
 			Assert.Equal("222", apagado.Item2.Single(p => p.PropertyInfo.Name == "Telefone").Value);
+		}
+
+		[Fact]
+		public void History_is_reported_only_for_a_save_that_took_effect()
+		{
+			var contato = ContatoCliente.New();
+			contato.Telefone = "erro";
+			contato.Save();
+			Assert.Empty(contato.Historico);
+
+			contato.Telefone = "333";
+			contato.Save();
+			contato.Telefone = "erro";
+			contato.Save();
+			Assert.Equal(OperationTypes.Create, Assert.Single(contato.Historico).Item1);
+
+			contato.Telefone = "444";
+			contato.Save();
+			var alterado = Assert.Single(contato.Historico.Last().Item2);
+			Assert.Equal("333", alterado.OriginalValue);
 		}
 	}
 }

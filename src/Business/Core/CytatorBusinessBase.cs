@@ -169,9 +169,9 @@ namespace CoreLibrary.Business.Core
             if (!IsNew && !IsDirty)
                 return result;
 
-            // Validation happens before any database call, and the broken rules are listed in the
-            // message.
-            if (!IsValid)
+            // Validation happens before an insert or update, and the broken rules are listed in the
+            // message. Deleting needs no valid object.
+            if (!IsDeleted && !IsValid)
                 throw new Exception(string.Format("O objeto não é válido e não pode ser salvo. Regras violadas:\r\n{0}", BrokenRulesCollection.ToString()));
 
             try
