@@ -20,7 +20,7 @@ namespace CoreLibrary.CytatorSqlLog
 		#region Business Properties and Methods
 		#region The fields
 		/// <summary>
-		/// A new log gets its key at construction, so Id is read-only and never set from outside.
+		/// A new log gets its key at construction; Id has only a protected setter, for loading.
 		/// </summary>
 		private Guid _id = SequentialGuid.NewGuid();
 		private String _connectionString = String.Empty;
@@ -81,6 +81,7 @@ namespace CoreLibrary.CytatorSqlLog
 			{
 				return _id;
 			}
+			protected set { _id = value; }
 		}
 
 		public String ConnectionString
@@ -151,7 +152,7 @@ namespace CoreLibrary.CytatorSqlLog
 					_tempoProcessamentoFormatado = UnitConverter.FormatMilliseconds(_tempoProcessamento * 1000.0);
 			}
 		}
-		public String TempoProcessamentoFormatado { get { return _tempoProcessamentoFormatado; } }
+		public String TempoProcessamentoFormatado { get { return _tempoProcessamentoFormatado; } protected set { _tempoProcessamentoFormatado = value; } }
 
 		public Int32 NumeroRegistrosAfetados
 		{
@@ -203,7 +204,7 @@ namespace CoreLibrary.CytatorSqlLog
 					_bytesEnviadosFormatado = UnitConverter.FormatBytes(_bytesEnviados);
 			}
 		}
-		public String BytesEnviadosFormatado { get { return _bytesEnviadosFormatado; } }
+		public String BytesEnviadosFormatado { get { return _bytesEnviadosFormatado; } protected set { _bytesEnviadosFormatado = value; } }
 
 		public Int64 BytesRecebidos
 		{
@@ -214,7 +215,7 @@ namespace CoreLibrary.CytatorSqlLog
 					_bytesRecebidosFormatado = UnitConverter.FormatBytes(_bytesRecebidos);
 			}
 		}
-		public String BytesRecebidosFormatado { get { return _bytesRecebidosFormatado; } }
+		public String BytesRecebidosFormatado { get { return _bytesRecebidosFormatado; } protected set { _bytesRecebidosFormatado = value; } }
 
 		public Int64 TempoExecucao
 		{
@@ -227,7 +228,7 @@ namespace CoreLibrary.CytatorSqlLog
 					_tempoExecucaoFormatado = UnitConverter.FormatMilliseconds(_tempoExecucao);
 			}
 		}
-		public String TempoExecucaoFormatado { get { return _tempoExecucaoFormatado; } }
+		public String TempoExecucaoFormatado { get { return _tempoExecucaoFormatado; } protected set { _tempoExecucaoFormatado = value; } }
 
 		public Boolean Transacional
 		{
@@ -301,7 +302,7 @@ namespace CoreLibrary.CytatorSqlLog
 					_comandoTempoExecucaoFormatado = UnitConverter.FormatMilliseconds(_comandoTempoExecucao);
 			}
 		}
-		public String ComandoTempoExecucaoFormatado { get { return _comandoTempoExecucaoFormatado; } }
+		public String ComandoTempoExecucaoFormatado { get { return _comandoTempoExecucaoFormatado; } protected set { _comandoTempoExecucaoFormatado = value; } }
 
 		/// <summary>
 		/// Identity for CSLA equality is the sequential Guid key.

@@ -3,6 +3,7 @@ using System.Configuration;
 using System.Linq;
 using System.Security.Principal;
 using CoreLibrary.Connector;
+using CoreLibrary.CytatorSqlLog;
 using Otimiza;
 using Xunit;
 
@@ -41,10 +42,9 @@ namespace CoreLibrary.Tests
 			ServerFixture.Run(ServerFixture.Principal, "CREATE TABLE Registro (Id int)");
 		}
 
-		private static dynamic LogRow(string comandoSql)
+		private static SqlLog LogRow(string comandoSql)
 		{
-			var log = new CytatorSqlConnector(LogConnection, LogQueryType.LogDisabled, false);
-			return log.DynamicQuery("SELECT * FROM SqlLog WHERE ComandoSql LIKE ?", comandoSql).SingleOrDefault();
+			return SqlLog.Select("ComandoSql LIKE ?", comandoSql).SingleOrDefault();
 		}
 
 		[Fact]
@@ -58,13 +58,14 @@ namespace CoreLibrary.Tests
 				Assert.Equal(1, connector.Execute("INSERT INTO Registro (Id) VALUES (?)", 41).RowsAffected);
 				var row = LogRow("INSERT INTO Registro (Id) VALUES (@0)");
 				Assert.NotNull(row);
-				Assert.Contains("@0=41", (string)row.ComandoParametros);
+				Assert.Contains("@0=41", row.ComandoParametros);
 				Assert.Equal("Registro", row.ObjetoNome);
 				Assert.Equal(1, row.NumeroRegistrosAfetados);
 				Assert.Equal("maria", row.LoginUsuarioLogado);
 				Assert.Equal(usuario.ContextId, row.WebServiceLogId);
 				Assert.Equal(CoreParameters.NomeAplicacao, row.NomeAplicacao);
 				Assert.Equal(0, row.NumeroChaveamentos);
+				Assert.Equal(row.Id, SqlLog.Get(row.Id).Id);
 
 				Assert.Equal(LogQueryType.LogByRule, CoreParameters.RegistrarLogSql);
 				var byRule = new CytatorSqlConnector(ServerFixture.Principal);
@@ -73,11 +74,11 @@ namespace CoreLibrary.Tests
 
 				using (var cn = new CytatorSqlConnection(new[] { "Data Source=127.0.0.1,1;Initial Catalog=Nada;User ID=sa;Password=segredo;Pooling=false;Connect Timeout=2", ServerFixture.Principal }, LogQueryType.LogAllQueries))
 					cn.Open();
-				var falha = new CytatorSqlConnector(LogConnection, LogQueryType.LogDisabled, false).DynamicQuery("SELECT * FROM SqlLog WHERE ComandoTipo = ?", "Connection").Single();
-				Assert.Contains("Nada", (string)falha.ConnectionString);
-				Assert.DoesNotContain("segredo", (string)falha.ConnectionString);
-				Assert.Contains("***", (string)falha.ConnectionString);
-				Assert.False(string.IsNullOrEmpty((string)falha.PilhaExecucao));
+				var falha = SqlLog.Select("ComandoTipo = ?", "Connection").Single();
+				Assert.Contains("Nada", falha.ConnectionString);
+				Assert.DoesNotContain("segredo", falha.ConnectionString);
+				Assert.Contains("***", falha.ConnectionString);
+				Assert.False(string.IsNullOrEmpty(falha.PilhaExecucao));
 			}
 			finally
 			{
