@@ -50,9 +50,9 @@ namespace CoreLibrary.BusinessHistory
                        
             int result = base.Save();            
 
-            // A handled database error leaves IsNew as it was and the object dirty: nothing took
-            // effect, so nothing is reported and the baseline is kept.
-            if (IsNew == isNew && IsDirty)
+            // A handled database error leaves IsNew as it was, and an old object dirty: nothing
+            // took effect, so nothing is reported and the baseline is kept.
+            if (IsNew == isNew && (isNew || IsDirty))
                 return result;
             
             // Deletion wins because a deleted object is also dirty. If base.Save throws, nothing
