@@ -463,7 +463,7 @@ namespace CoreLibrary.Connector
                         {
                             SqlDbType dataType = parameter.ColumnSchema.DataType;
                             int size = parameter.ColumnSchema.Size;
-                            if (dataType == SqlDbType.VarChar || dataType == SqlDbType.VarBinary)
+                            if (dataType == SqlDbType.VarChar || dataType == SqlDbType.NVarChar || dataType == SqlDbType.Char || dataType == SqlDbType.NChar || dataType == SqlDbType.VarBinary || dataType == SqlDbType.Binary)
                             {
                                 p = cmd.Parameters.Add(parameter.ColumnSchema.ParameterName, dataType, size);
                             }
@@ -616,7 +616,7 @@ namespace CoreLibrary.Connector
                         {
                             SqlDbType dataType = parameter.ColumnSchema.DataType;
                             int size = parameter.ColumnSchema.Size;
-                            if (dataType == SqlDbType.VarChar || dataType == SqlDbType.VarBinary)
+                            if (dataType == SqlDbType.VarChar || dataType == SqlDbType.NVarChar || dataType == SqlDbType.Char || dataType == SqlDbType.NChar || dataType == SqlDbType.VarBinary || dataType == SqlDbType.Binary)
                             {
                                 p = cmd.Parameters.Add(parameter.ColumnSchema.ParameterName, dataType, size);
                             }
@@ -705,11 +705,12 @@ namespace CoreLibrary.Connector
                 List<SqlBulkCopyColumnMapping> columnMappingList = new List<SqlBulkCopyColumnMapping>();
                 foreach (CytatorSqlColumnSchema columnSchema in schema.Columns.Values)
                 {
-                    // Identity columns are left out so the database generates their values. This
-                    // means BulkInsert cannot preserve existing key values.
-                    if (!columnSchema.IsAutoIncrement)
+                    // Identity and get-only columns are left out so the database generates their
+                    // values. This means BulkInsert cannot preserve existing key values. The reader
+                    // names its fields by property.
+                    if (!columnSchema.IsAutoIncrement && !columnSchema.IsGetOnly)
                     {
-                        columnMappingList.Add(new SqlBulkCopyColumnMapping(columnSchema.Name, columnSchema.Name));
+                        columnMappingList.Add(new SqlBulkCopyColumnMapping(columnSchema.Property.Name, columnSchema.Name));
                     }
                 }
                 rowsAfected = cmd.BulkCopy(options, tableName, rdr, columnMappingList, bulkCopyTimeout);
@@ -740,7 +741,7 @@ namespace CoreLibrary.Connector
             {
                 foreach (CytatorSqlSchemaParameter parameter in customParametersIn)
                 {
-                    if (parametersIn[parameter.ColumnSchema.Name] == null)
+                    if (!parametersIn.Contains(parameter.ColumnSchema.Name))
                     {
                         parametersIn.Add(parameter);
                     }
@@ -758,7 +759,7 @@ namespace CoreLibrary.Connector
             {
                 foreach (CytatorSqlSchemaParameter parameter in customParametersOut)
                 {
-                    if (parametersOut[parameter.ColumnSchema.Name] == null)
+                    if (!parametersOut.Contains(parameter.ColumnSchema.Name))
                     {
                         parametersOut.Add(parameter);
                     }
@@ -819,7 +820,7 @@ namespace CoreLibrary.Connector
             {
                 foreach (CytatorSqlSchemaParameter parameter in customParametersIn)
                 {
-                    if (paramIn[parameter.ColumnSchema.Name] == null)
+                    if (!paramIn.Contains(parameter.ColumnSchema.Name))
                     {
                         paramIn.Add(parameter);
                     }
@@ -866,8 +867,7 @@ namespace CoreLibrary.Connector
             ExecuteResult exeResult = ProcedureExecute(cn, procedureName, hasQueryOutput, paramIn, paramOut);
             foreach (CytatorSqlSchemaParameter parameter in paramOut)
             {
-                // Null outputs are skipped here. ProcedureUpdate, by contrast, writes every output
-                // back, null included.
+                // Null outputs are skipped, so the property keeps its value.
                 if (parameter.Value != null)
                 {
                     SetPropertyValue(parameter.ColumnSchema.Property, obj, parameter.Value);
@@ -977,10 +977,11 @@ namespace CoreLibrary.Connector
             ExecuteResult exeResult = ProcedureExecute(cn, procedureName, hasQueryOutput, paramIn, paramOut);
             foreach (CytatorSqlSchemaParameter parameter in paramOut)
             {
-                // Every output parameter is written back even when it is null. SetPropertyValue
-                // calls value.GetType() on a non-enum property, so a null value that reaches it
-                // will throw.
-                SetPropertyValue(parameter.ColumnSchema.Property, obj, parameter.Value);
+                // Null outputs are skipped, as in ProcedureAdd.
+                if (parameter.Value != null)
+                {
+                    SetPropertyValue(parameter.ColumnSchema.Property, obj, parameter.Value);
+                }
             }
 
             if (exeResult.OutputData != null)
@@ -1074,6 +1075,10 @@ namespace CoreLibrary.Connector
                 procedureName = procedureSchema.ProcedureName;
             }
 
+            // As in ProcedureGet, the single pk value cannot bind more than one key column.
+            if (procedureSchema.In.Count > 1)
+                throw new Exception("Apenas permitido para chave primária única");
+
             CytatorSqlSchemaParameterCollection paramIn = new CytatorSqlSchemaParameterCollection();
             foreach (CytatorSqlColumnSchema col in procedureSchema.In)
             {
@@ -1084,7 +1089,7 @@ namespace CoreLibrary.Connector
             {
                 foreach (CytatorSqlSchemaParameter parameter in customParametersIn)
                 {
-                    if (paramIn[parameter.ColumnSchema.Name] == null)
+                    if (!paramIn.Contains(parameter.ColumnSchema.Name))
                     {
                         paramIn.Add(parameter);
                     }
@@ -1667,6 +1672,7 @@ namespace CoreLibrary.Connector
                 return QueryDelete<T>((ConnectionOptions)null, pk, tableName);
 
             CytatorSqlQuerySchema querySchema = CytatorSqlQuerySchema.GetQuerySchemaDelete<T>();
+            CheckPrimaryKeySchema<T>(querySchema.Schema);
 
             if (string.IsNullOrEmpty(tableName))
             {
@@ -1676,8 +1682,6 @@ namespace CoreLibrary.Connector
             string query = querySchema.Query.Replace("{TABLE}", tableName);
 
             List<CytatorSqlColumnSchemaValue> args = new List<CytatorSqlColumnSchemaValue>();
-            // Unlike QueryDeleteSelf, the key count is not checked here, and PrimaryKeyColumns[0]
-            // throws if the type has no key.
             args.Add(new CytatorSqlColumnSchemaValue
             {
                 Schema = querySchema.Schema.PrimaryKeyColumns[0],
@@ -1867,7 +1871,7 @@ namespace CoreLibrary.Connector
         /// <summary>
         /// Nullable types are unwrapped first. Enums map to VarChar because they are stored by
         /// their key text. Unsigned types map to the signed type of the same size, so values above
-        /// the signed maximum do not fit. double maps to Decimal and not Float.
+        /// the signed maximum do not fit. double maps to Float.
         /// </summary>
         internal static SqlDbType GetSqlDbType(Type nativeType)
         {
@@ -1899,7 +1903,7 @@ namespace CoreLibrary.Connector
                 case "decimal":
                     return SqlDbType.Decimal;
                 case "double":
-                    return SqlDbType.Decimal;
+                    return SqlDbType.Float;
                 case "shortguid":
                     return SqlDbType.UniqueIdentifier;
                 case "guid":
@@ -2001,23 +2005,25 @@ namespace CoreLibrary.Connector
                 return;
             }
 
-            if (typeof(Enum).IsAssignableFrom(property.PropertyType))
+            // A Nullable property converts to its underlying type, so a nullable enum is read as
+            // its enum.
+            Type propertyType = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
+
+            if (typeof(Enum).IsAssignableFrom(propertyType))
             {
                 if (value == null)
                 {
                     value = string.Empty;
                 }
 
-                value = Talberia.EnumKeyValue.GetEnum(property.PropertyType, value.ToString());
+                value = Talberia.EnumKeyValue.GetEnum(propertyType, value.ToString());
             }
 
 
-            // Conversion is skipped for Nullable properties, so a value whose type differs from
-            // the underlying type (for example Int16 into int?) is passed to SetValue unconverted.
-            if (value.GetType() != property.PropertyType && Nullable.GetUnderlyingType(property.PropertyType) == null)
+            if (value.GetType() != propertyType)
             {
                 //Ajuste para diferença de tipos entre o que retorna do banco (Int16 para enum)
-                value = Convert.ChangeType(value, property.PropertyType);
+                value = Convert.ChangeType(value, propertyType);
             }
 
             property.SetValue(obj, value, null);
@@ -2152,8 +2158,9 @@ namespace CoreLibrary.Connector
             foreach (CytatorSqlColumnSchema col in schema.Columns.Values)
             {
                 // Identity and get-only columns are never copied to the temp table or merged.
-                // Merge-key columns are inserted but never updated, and primary-key columns that
-                // are not merge keys are also excluded from the update set.
+                // Merge-key columns are inserted but never updated, and primary-key and
+                // ignore-update columns that are not merge keys are also excluded from the update
+                // set.
                 if (!col.IsAutoIncrement && !col.IsGetOnly)
                 {
                     if (col.IsMergeKey)
@@ -2161,7 +2168,7 @@ namespace CoreLibrary.Connector
                         int order = col.GetMergeOrderIndex();
                         colunasMerge.Add(new KeyValuePair<int, string>(order, col.Name));
                     }
-                    else if (!col.IsPrimaryKeyMember)
+                    else if (!col.IsPrimaryKeyMember && !col.IsIgnoreUpdate)
                     {
                         colunasUpdate.Add(col.Name);
                     }
@@ -2247,10 +2254,9 @@ namespace CoreLibrary.Connector
             // Each flag in mergeOptions adds one WHEN clause. With only Delete set, every target
             // row that has no match in the source is deleted, so the source list must be complete
             // for that table.
-            if (mergeOptions.HasFlag(MergeOptionsEnum.Update))
+            // With no column to update there is no WHEN MATCHED clause.
+            if (mergeOptions.HasFlag(MergeOptionsEnum.Update) && colunasUpdate.Count > 0)
             {
-                // If no column qualifies for update, {UPDATE_COLUMNS} becomes empty and the
-                // generated UPDATE SET clause has nothing after it.
                 strMergeQuery += "WHEN MATCHED {UPDATE_CONDITION} THEN\r\n" +
                     "UPDATE SET\r\n" +
                     "{UPDATE_COLUMNS}\r\n";

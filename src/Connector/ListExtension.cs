@@ -35,10 +35,10 @@ namespace CoreLibrary.Connector
 
                 Object dataValue = row[columnIndex];
 
-                // A direct cast, not a conversion: a boxed Int32 read as Int64 throws
-                // InvalidCastException.
+                // Converted to T (its underlying type when T is Nullable), so an Int32 reads as
+                // Int64.
                 if (dataValue != null)
-                    value = (T)dataValue;
+                    value = (T)Convert.ChangeType(dataValue, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T));
 
                 yield return value;
             }
@@ -69,7 +69,7 @@ namespace CoreLibrary.Connector
 
                 // A null cell yields default(T), such as 0 or null.
                 if (dataValue != null)
-                    value = (T)dataValue;
+                    value = (T)Convert.ChangeType(dataValue, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T));
 
                 yield return value;
             }

@@ -7,9 +7,6 @@ namespace CoreLibrary.Connector
         None = 0,
         Add = 1,
         Update = 2,
-        /// <summary>
-        /// All is its own bit, 4, and not the union Add | Update.
-        /// </summary>
-        All = 4,
+        All = Add | Update,
     }
 }

@@ -236,6 +236,10 @@ namespace SqlServerStandIn
 					IsText(d.Type) ? d.Coll ?? Collation : null, d.DefaultRaw);
 			if (ident != null && !alias)
 				Exec(c.Cn, $"CREATE TRIGGER {sc}.{Q(tb + "__identity")} AFTER INSERT ON {Q(tb)} FOR EACH ROW WHEN NEW.{Q(ident.Name)} IS NULL BEGIN UPDATE {Q(tb)} SET {Q(ident.Name)} = NEW.rowid WHERE rowid = NEW.rowid; END");
+			// A rowversion takes the table's next number on every insert and update.
+			foreach (var v in defs.Where(d => d.Type == "timestamp"))
+				foreach (var e in new[] { "INSERT", "UPDATE" })
+					Exec(c.Cn, $"CREATE TRIGGER {sc}.{Q(tb + "__" + e)} AFTER {e} ON {Q(tb)} FOR EACH ROW BEGIN UPDATE {Q(tb)} SET {Q(v.Name)} = (SELECT coalesce(max({Q(v.Name)}), 0) + 1 FROM {Q(tb)}) WHERE rowid = NEW.rowid; END");
 			if (tb.StartsWith("##")) c.St.Temps.Add((c.S.Database, tb));
 			c.Meta.Clear();
 		}

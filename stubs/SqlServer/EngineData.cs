@@ -50,7 +50,7 @@ namespace SqlServerStandIn
 					if (a == "max" || a == "-1" || int.TryParse(a, out var n) && n > (bb.StartsWith("n") ? 4000 : 8000)) return bb + "(max)";
 					return bb + "(" + a + ")";
 				case "sysname": return "nvarchar(128)";
-				case "timestamp": case "rowversion": return "varbinary(8)";
+				case "timestamp": case "rowversion": return "timestamp";
 				default: return "nvarchar(max)";
 			}
 		}
@@ -98,7 +98,7 @@ namespace SqlServerStandIn
 						return b == "date" ? d.Date : d;
 					case "char": case "varchar": case "nchar": case "nvarchar": case "text": case "ntext":
 						return v switch { string s3 => s3, byte[] by => Encoding.Unicode.GetString(by), bool bo => bo ? "1" : "0", Guid or DateTime => ToDb(v), double dd => dd.ToString("R", Inv), _ => Convert.ToString(v, Inv) };
-					case "varbinary": case "image":
+					case "varbinary": case "image": case "timestamp":
 						return v switch { byte[] by => by, string s4 => Encoding.Unicode.GetBytes(s4), Guid g => g.ToByteArray(), _ => BitConverter.GetBytes(Convert.ToInt64(v, Inv)).Reverse().ToArray() };
 					case "table": return v;
 				}

@@ -301,6 +301,15 @@ namespace SqlServerStandIn
 			else if (kind == StatementKind.Delete) { if (!Sql.At(toks, 1).Is("FROM")) toks.Insert(1, Tok.W("FROM")); ti = 2; }
 			else StripSet(toks, Find(toks, 1, "SET"));
 			var (sc, tb) = ResolveAt(c, toks, ti, Sql.NameEnd(toks, ti))!.Value;
+			// SQL Server refuses an identity column in an UPDATE's SET and a timestamp column there or
+			// in an INSERT's column list.
+			int e = Sql.NameEnd(toks, ti), s = Find(toks, 1, "SET");
+			var named = kind == StatementKind.Update ? Sql.Split(toks, s + 1, Find(toks, s, "WHERE", "FROM", "OUTPUT"))
+				: kind == StatementKind.Insert && Sql.At(toks, e).IsOp("(") ? Sql.Split(toks, e + 1, Sql.Match(toks, e)) : new List<(int A, int B)>();
+			foreach (var k in named.Select(p => Cols(c, sc, tb).FirstOrDefault(m => IC.Equals(m.Name, toks[p.A].T))))
+				if (k != null && (k.Type == "timestamp" || k.Ident && kind == StatementKind.Update))
+					throw kind == StatementKind.Insert ? new SqlError(273, "Cannot insert an explicit value into a timestamp column. Use INSERT with a column list to exclude the timestamp column, or insert a DEFAULT into the timestamp column.")
+						: k.Ident ? new SqlError(8102, $"Cannot update identity column '{k.Name}'.") : new SqlError(272, "Cannot update a timestamp column.");
 			var tr = new Tr(c, toks);
 			long n;
 			using (var cmd = Cmd(c, tr.X(0, toks.Count), tr)) n = cmd.ExecuteNonQuery();

@@ -31,6 +31,29 @@ namespace CoreLibrary.Tests
 		public int Versao { get; set; }
 	}
 
+	[Table("Preco")]
+	public class Preco
+	{
+		[MergeKey(1)]
+		public int Produto { get; set; }
+		public decimal Valor { get; set; }
+		[IgnoreUpdate]
+		public string Origem { get; set; }
+		[GetOnly]
+		public DateTime Criado { get; set; }
+		[Column(Name = "Moeda_Codigo")]
+		public string Moeda { get; set; }
+	}
+
+	[Table("ProdutoTag")]
+	public class ProdutoTag
+	{
+		[MergeKey(1)]
+		public int Produto { get; set; }
+		[MergeKey(2)]
+		public int Tag { get; set; }
+	}
+
 	[Table("SemChave")]
 	public class SemChave
 	{
@@ -88,6 +111,24 @@ namespace CoreLibrary.Tests
 			Assert.Equal(3, (int)_connector.ExecuteScalar("SELECT COUNT(*) FROM Estoque"));
 
 			Assert.Contains("MergeKey", Assert.Throws<Exception>(() => _connector.Merge(MergeOptionsEnum.Insert, new List<SemChave> { new SemChave() })).Message);
+		}
+
+		[Fact]
+		public void Merge_and_BulkInsert_leave_get_only_and_ignore_update_columns_and_map_renamed_properties()
+		{
+			ServerFixture.Run(ServerFixture.Principal, "CREATE TABLE Preco (Produto int NOT NULL, Valor decimal(10,2) NOT NULL, Origem nvarchar(10) NULL, Criado datetime NOT NULL DEFAULT GETDATE(), Moeda_Codigo varchar(3) NULL)");
+			var antigo = new DateTime(2000, 1, 1);
+			Assert.Equal(1, _connector.BulkInsert(SqlBulkCopyOptions.Default, "Preco", new List<Preco> { new Preco { Produto = 1, Valor = 1, Origem = "carga", Criado = antigo, Moeda = "BRL" } }));
+
+			var result = _connector.Merge(MergeOptionsEnum.InsertUpdate, new List<Preco> { new Preco { Produto = 1, Valor = 2, Origem = "merge", Moeda = "USD" }, new Preco { Produto = 2, Valor = 3, Origem = "merge", Moeda = "EUR" } });
+			Assert.Equal(1, result.Update);
+			Assert.Equal(1, result.Insert);
+			var precos = _connector.Query<Preco>("SELECT Produto, Valor, Origem, Criado, Moeda_Codigo FROM Preco ORDER BY Produto");
+			Assert.Equal(new[] { "1 2 carga USD", "2 3 merge EUR" }, precos.Select(p => $"{p.Produto} {(int)p.Valor} {p.Origem} {p.Moeda}"));
+			Assert.NotEqual(antigo, precos[0].Criado);
+
+			ServerFixture.Run(ServerFixture.Principal, "CREATE TABLE ProdutoTag (Produto int NOT NULL, Tag int NOT NULL)");
+			Assert.Equal(2, _connector.Merge(MergeOptionsEnum.InsertUpdate, new List<ProdutoTag> { new ProdutoTag { Produto = 1, Tag = 1 }, new ProdutoTag { Produto = 1, Tag = 2 } }).Insert);
 		}
 
 		[Fact]

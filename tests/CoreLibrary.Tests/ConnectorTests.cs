@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 using CoreLibrary.Business;
 using CoreLibrary.BusinessHistory;
@@ -105,6 +106,41 @@ namespace CoreLibrary.Tests
 	{
 		public int Id { get; set; }
 		public string Nome { get; set; }
+	}
+
+	[Table("Matricula")]
+	public class Matricula
+	{
+		[PrimaryKey]
+		public int Turma { get; set; }
+		[PrimaryKey]
+		public int Aluno { get; set; }
+		[AutoIncrement]
+		public int Numero { get; set; }
+		public string Nota { get; set; }
+		[RowVersion, OutputQuery(OutputQueryType.All)]
+		public byte[] Versao { get; set; }
+	}
+
+	public enum Situacao { Ativa, Encerrada }
+
+	[Table("dbo.Medida")]
+	public class Medida
+	{
+		[PrimaryKey]
+		public int Id { get; set; }
+		public int? Pequeno { get; set; }
+		public Situacao? Estado { get; set; }
+	}
+
+	[Procedures(Get = "Tarefa_Get", Add = "Tarefa_Add", Update = "Tarefa_Update", Delete = "Tarefa_Delete")]
+	public class Tarefa
+	{
+		[PrimaryKey]
+		public int Id { get; set; }
+		public double Peso { get; set; }
+		[OutputParameter(OutputParameterType.Update)]
+		public string Codigo { get; set; }
 	}
 
 	[Collection("Server")]
@@ -235,6 +271,68 @@ namespace CoreLibrary.Tests
 
 			var rows = connector.ProcedureQuery<Soma>("Somar", new CytatorSqlSchemaParameterCollection { a, new CytatorSqlSchemaParameter("B", 1) });
 			Assert.Equal("soma", Assert.Single(rows).Nome);
+		}
+
+		[Fact]
+		public void Two_column_keys_update_one_row_refuse_a_single_key_value_and_leave_identity_and_rowversion_to_the_server()
+		{
+			ServerFixture.Run(ServerFixture.Principal, "CREATE TABLE Matricula (Turma int NOT NULL, Aluno int NOT NULL, Numero int IDENTITY(1,1) NOT NULL, Nota nvarchar(10) NULL, Versao rowversion, PRIMARY KEY (Turma, Aluno))");
+			ServerFixture.Run(ServerFixture.Principal, "CREATE PROCEDURE Matricula_Delete @Turma int, @Aluno int AS DELETE FROM Matricula WHERE Turma = @Turma AND Aluno = @Aluno");
+			var connector = CoreDatabase.Principal;
+			var matricula = new Matricula { Turma = 1, Aluno = 1, Nota = "a" };
+			connector.Add(matricula);
+			connector.Add(new Matricula { Turma = 2, Aluno = 1, Nota = "b" });
+			var inserida = matricula.Versao;
+			Assert.NotNull(inserida);
+
+			matricula.Nota = "c";
+			Assert.Equal(1, connector.Update(matricula));
+			Assert.NotEqual(inserida, matricula.Versao);
+			Assert.Equal(new[] { "c", "b" }, connector.Select<Matricula>(new QueryOptions { OrderBy = "Turma" }, null).Select(m => m.Nota));
+
+			Assert.Contains("mais de uma chave", Assert.Throws<Exception>(() => connector.Delete<Matricula>(1)).Message);
+			Assert.Throws<Exception>(() => connector.ProcedureDelete<Matricula>("Matricula_Delete", 1));
+			Assert.Equal(2, connector.SelectCount<Matricula>(null));
+		}
+
+		[Fact]
+		public void Dotted_table_names_and_reads_into_nullable_and_wider_types()
+		{
+			ServerFixture.Run(ServerFixture.Principal, "CREATE TABLE Medida (Id int NOT NULL PRIMARY KEY, Pequeno smallint NULL, Estado varchar(20) NULL)");
+			ServerFixture.Run(ServerFixture.Principal, "INSERT INTO Medida (Id, Pequeno, Estado) VALUES (?, ?, ?)", 1, (short)7, "Encerrada");
+			var connector = CoreDatabase.Principal;
+			var medida = connector.Get<Medida>(1);
+			Assert.Equal(7, medida.Pequeno);
+			Assert.Equal(Situacao.Encerrada, medida.Estado);
+
+			var linhas = connector.DynamicQuery("SELECT Id FROM Medida");
+			Assert.Equal(new long[] { 1 }, linhas.Columns<long>(0));
+			Assert.Equal(new long[] { 1 }, linhas.Columns<long>("Id"));
+		}
+
+		[Fact]
+		public void Procedures_take_custom_parameters_sized_text_outputs_doubles_and_null_outputs()
+		{
+			ServerFixture.Run(ServerFixture.Principal, "CREATE TABLE Tarefa (Id int NOT NULL PRIMARY KEY, Peso float NULL, Codigo varchar(20) NULL, Origem nvarchar(10) NULL)");
+			ServerFixture.Run(ServerFixture.Principal, "CREATE PROCEDURE Tarefa_Add @Id int, @Peso float, @Codigo varchar(20), @Origem nvarchar(10) AS INSERT INTO Tarefa (Id, Peso, Codigo, Origem) VALUES (@Id, @Peso, @Codigo, @Origem)");
+			ServerFixture.Run(ServerFixture.Principal, "CREATE PROCEDURE Tarefa_Get @Id int, @Origem nvarchar(10), @Resumo nvarchar(20) OUTPUT AS BEGIN SELECT @Resumo = Origem FROM Tarefa WHERE Id = @Id SELECT Id, Peso, Codigo FROM Tarefa WHERE Id = @Id AND Origem = @Origem END");
+			ServerFixture.Run(ServerFixture.Principal, "CREATE PROCEDURE Tarefa_Update @Id int, @Peso float, @Codigo varchar(20) OUTPUT, @Resumo nvarchar(20) OUTPUT AS BEGIN UPDATE Tarefa SET Peso = @Peso WHERE Id = @Id SELECT @Resumo = Origem FROM Tarefa WHERE Id = @Id END");
+			ServerFixture.Run(ServerFixture.Principal, "CREATE PROCEDURE Tarefa_Delete @Id int, @Origem nvarchar(10) AS DELETE FROM Tarefa WHERE Id = @Id AND Origem = @Origem");
+			var connector = CoreDatabase.Principal;
+			var origem = new CytatorSqlSchemaParameterCollection { new CytatorSqlSchemaParameter("Origem", "carga") };
+			var tarefa = new Tarefa { Id = 1, Peso = 1.0 / 3 };
+			connector.ProcedureAdd(tarefa, origem);
+
+			var resumo = new CytatorSqlSchemaParameter("Resumo", SqlDbType.NVarChar, 20);
+			Assert.Equal(1.0 / 3, connector.ProcedureGet<Tarefa>(1, origem, new CytatorSqlSchemaParameterCollection { resumo }).Peso);
+			Assert.Equal("carga", resumo.Value);
+
+			resumo.Value = null;
+			connector.ProcedureUpdate(tarefa, null, new CytatorSqlSchemaParameterCollection { resumo });
+			Assert.Equal("carga", resumo.Value);
+			Assert.Null(tarefa.Codigo);
+
+			Assert.Equal(1, connector.ProcedureDelete<Tarefa>(1, origem));
 		}
 
 		[Fact]

@@ -285,7 +285,7 @@ namespace CoreLibrary.Connector.Core
 							pkCondition += columnSchema.Name + "=" + columnSchema.ParameterName + " AND ";
 
 							// Applies to every non-auto-increment column, not just key members.
-							if (!columnSchema.IsGetOnly)
+							if (!columnSchema.IsGetOnly && !columnSchema.IsRowVersion)
 							{
 								querySchema.Parameters.Add(columnSchema);
 								columns += "[" + columnSchema.Name + "], ";
@@ -362,25 +362,23 @@ namespace CoreLibrary.Connector.Core
 						querySchema.QueryOutputParameters.Add(columnSchema);
 					}
 
-					if (!columnSchema.IsGetOnly && !columnSchema.IsIgnoreUpdate)
+					if (!columnSchema.IsGetOnly && !columnSchema.IsIgnoreUpdate && !columnSchema.IsRowVersion)
 					{
-						if (!columnSchema.IsPrimaryKeyMember)
+						if (!columnSchema.IsPrimaryKeyMember && !columnSchema.IsAutoIncrement)
 						{
 							querySchema.Parameters.Add(columnSchema);
 							columnValues += "[" + columnSchema.Name + "]=" + columnSchema.ParameterName + ", ";
 						}
-						else
+						else if (columnSchema.IsPrimaryKeyMember)
 						{
-							// Assignment, not append: only the last key member forms the WHERE
-							// condition.
-							pkCondition = "[" + columnSchema.Name + "]=" + columnSchema.ParameterName + ", ";
+							pkCondition += "[" + columnSchema.Name + "]=" + columnSchema.ParameterName + " AND ";
 							querySchema.Parameters.Add(columnSchema);
 						}
 					}
 				}
 
 				//Corta o ultimo separador
-				pkCondition = String.IsNullOrEmpty(pkCondition) ? pkCondition : pkCondition.Remove(pkCondition.Length - 2, 2);
+				pkCondition = String.IsNullOrEmpty(pkCondition) ? pkCondition : pkCondition.Remove(pkCondition.Length - 5, 5);
 
 				if (!String.IsNullOrEmpty(outputs))
 				{

@@ -252,11 +252,8 @@ namespace CoreLibrary.Connector.Core
                 tableName = ((IEnumerable<TableAttribute>)(type.GetCustomAttributes(tableAttributeType, true)))
                         .ToList()[0].Name;
 
-                // Formatar nome da tabela
-                if (!tableName.StartsWith("["))
-                {
-                    tableName = "[" + tableName + "]";
-                }
+                // Formatar nome da tabela, cada parte entre colchetes
+                tableName = string.Join(".", tableName.Split('.').Select(p => p.StartsWith("[") ? p : "[" + p + "]"));
             }
 
             return tableName;
