@@ -81,9 +81,9 @@ namespace SqlServerStandIn
 	{
 		/// <summary>Login: selects the catalog (creating it when missing; "" means master).</summary>
 		void Open(Session session, string database);
-		/// <summary>A SQL batch, or the @stmt of sp_executesql with its parameters (output ones get their new Value).</summary>
-		BatchResult ExecuteBatch(Session session, string sql, IList<Parameter> parameters);
-		/// <summary>A stored procedure called by RPC by name.</summary>
+		/// <summary>A SQL batch.</summary>
+		BatchResult ExecuteBatch(Session session, string sql);
+		/// <summary>A stored procedure or sp_executesql called by RPC (output parameters get their new Value).</summary>
 		BatchResult ExecuteProcedure(Session session, string name, IList<Parameter> parameters);
 		void BeginTransaction(Session session);
 		void CommitTransaction(Session session);

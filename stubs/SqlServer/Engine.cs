@@ -255,16 +255,10 @@ namespace SqlServerStandIn
 			Conn(session);
 		}
 
-		public BatchResult ExecuteBatch(Session session, string sql, IList<Parameter> parameters)
+		public BatchResult ExecuteBatch(Session session, string sql)
 		{
 			var c = new Ctx(this, session, new BatchResult()) { Text = sql };
-			Guard(c, () =>
-			{
-				foreach (var p in parameters) c.Vars[p.Name.ToLowerInvariant()] = new Var { Type = NormType(p.SqlType), Value = ToNet(p.Value, NormType(p.SqlType)) };
-				RunList(c, Sql.Parse(Sql.Lex(sql)));
-			});
-			foreach (var p in parameters)
-				if (p.Output && c.Vars.TryGetValue(p.Name.ToLowerInvariant(), out var v)) p.Value = Out(v.Value, p.SqlType);
+			Guard(c, () => RunList(c, Sql.Parse(Sql.Lex(sql))));
 			return c.R;
 		}
 

@@ -210,7 +210,7 @@ namespace SqlServerStandIn
 			int start = SkipAllHeaders(data);
 			string sql = Encoding.Unicode.GetString(data, start, data.Length - start);
 			BatchResult result;
-			try { result = engine.ExecuteBatch(session, sql, new List<Parameter>()); }
+			try { result = engine.ExecuteBatch(session, sql); }
 			catch (Exception e) { result = Failed(e); }
 			WriteOutcomes(w, result.Outcomes, Done, true);
 		}
@@ -341,97 +341,45 @@ namespace SqlServerStandIn
 				int procId = 0;
 				if (nameLen == 0xFFFF) procId = r.U16(); else name = r.Str(nameLen);
 				r.U16();	// option flags
-				var ps = new List<(Parameter p, TdsType t)>();
+				var ps = new List<Parameter>();
 				while (r.More && r.Data[r.Pos] != 0x80 && r.Data[r.Pos] != 0xFF && r.Data[r.Pos] != 0xFE)
 				{
 					var p = new Parameter { Name = r.BVarChar() };
 					p.Output = (r.U8() & 0x01) != 0;
 					var t = TdsType.ReadInfo(r, false);
 					p.SqlType = t.SqlType;
-					p.Value = t.ReadValue(r, false);
-					ps.Add((p, t));
+					p.Value = TdsType.Coerce(t.ReadValue(r, false), p.SqlType);
+					ps.Add(p);
 				}
 				bool last = !r.More;
 				if (!last) r.U8();	// batch separator
-				RunRpc(w, name, procId, ps, last);
+				RunRpc(w, name ?? (procId == 10 ? "sp_executesql" : null), procId, ps, last);
 				if (last) break;
 			}
 		}
 
-		void RunRpc(TdsWriter w, string? name, int procId, List<(Parameter p, TdsType t)> ps, bool last)
+		/// <summary>A procedure call, or sp_executesql, whose parameter declarations the engine reads.</summary>
+		void RunRpc(TdsWriter w, string? name, int procId, List<Parameter> args, bool last)
 		{
-			string bare = name == null ? "" : name.Trim().Replace("[", "").Replace("]", "");
-			if (bare.StartsWith("sys.", StringComparison.OrdinalIgnoreCase) || bare.StartsWith("dbo.", StringComparison.OrdinalIgnoreCase)) bare = bare.Substring(4);
-			bool executeSql = procId == 10 || string.Equals(bare, "sp_executesql", StringComparison.OrdinalIgnoreCase);
 			BatchResult result;
-			List<Parameter> args;
-			if (executeSql)
-			{
-				args = ps.Skip(2).Select(x => x.p).ToList();
-				string sql = ps.Count > 0 ? TdsType.ToStr(ps[0].p.Value) : "";
-				if (ps.Count > 1) ApplyDeclarations(TdsType.ToStr(ps[1].p.Value), args);
-				foreach (var p in args) p.Value = TdsType.Coerce(p.Value, p.SqlType);
-				try { result = sql.Length == 0 ? Failed(new ArgumentException("sp_executesql: no statement")) : engine.ExecuteBatch(session, sql, args); }
-				catch (Exception e) { result = Failed(e); }
-			}
-			else if (name != null)
-			{
-				args = ps.Select(x => x.p).ToList();
-				foreach (var p in args) p.Value = TdsType.Coerce(p.Value, p.SqlType);
-				try { result = engine.ExecuteProcedure(session, name, args); }
-				catch (Exception e) { result = Failed(e); }
-			}
-			else
-			{
-				args = new List<Parameter>();
-				result = Failed(new NotSupportedException("RPC procedure id " + procId + " is not supported by this stand-in"));
-			}
+			try { result = name != null ? engine.ExecuteProcedure(session, name, args) : Failed(new NotSupportedException("RPC procedure id " + procId + " is not supported by this stand-in")); }
+			catch (Exception e) { result = Failed(e); }
 			WriteOutcomes(w, result.Outcomes, DoneInProc, false);
 			bool failed = result.Outcomes.Any(o => o is ErrorOutcome);
 			w.U8(0x79); w.I32(result.ReturnStatus);
 			if (!failed)
 			{
-				int offset = executeSql ? 2 : 0;
 				for (int i = 0; i < args.Count; i++)
 				{
 					var p = args[i];
 					if (!p.Output) continue;
 					object? v = p.Value is DBNull ? null : p.Value;
 					var t = TdsType.Of(p.SqlType, true).FitTo(v);
-					w.U8(0xAC); w.U16(i + offset); w.BVarChar(p.Name); w.U8(0x01); w.I32(0); w.U16(0x01);
+					w.U8(0xAC); w.U16(i); w.BVarChar(p.Name); w.U8(0x01); w.I32(0); w.U16(0x01);
 					t.WriteInfo(w); t.WriteValue(w, v);
 				}
 			}
 			WriteDone(w, DoneProc, (last ? 0 : More) | (failed ? Error : 0), 0xE0, 0);
-		}
-
-		/// <summary>"@i int,@s nvarchar(5),@o int output": sets each parameter's SqlType (and OUTPUT) from its declaration.</summary>
-		static void ApplyDeclarations(string declarations, List<Parameter> args)
-		{
-			var parts = new List<string>();
-			int depth = 0, from = 0;
-			for (int i = 0; i <= declarations.Length; i++)
-			{
-				char ch = i < declarations.Length ? declarations[i] : ',';
-				if (ch == '(') depth++;
-				else if (ch == ')') depth--;
-				else if (ch == ',' && depth == 0) { parts.Add(declarations.Substring(from, i - from).Trim()); from = i + 1; }
-			}
-			foreach (var part in parts)
-			{
-				if (part.Length == 0) continue;
-				int sp = 0;
-				while (sp < part.Length && !char.IsWhiteSpace(part[sp])) sp++;
-				string name = part.Substring(0, sp), type = part.Substring(sp).Trim();
-				bool output = false;
-				foreach (var suffix in new[] { " output", " out", " readonly" })
-					if (type.EndsWith(suffix, StringComparison.OrdinalIgnoreCase)) { type = type.Substring(0, type.Length - suffix.Length).Trim(); output |= suffix != " readonly"; }
-				if (type.StartsWith("as ", StringComparison.OrdinalIgnoreCase)) type = type.Substring(3).Trim();
-				var p = args.FirstOrDefault(a => string.Equals(a.Name, name, StringComparison.OrdinalIgnoreCase));
-				if (p == null) continue;
-				if (type.Length > 0) p.SqlType = TdsType.Norm(type);
-				p.Output |= output;
-			}
 		}
 
 		// ---- transactions ----
@@ -510,7 +458,7 @@ namespace SqlServerStandIn
 		/// <summary>Save points go to the engine as T-SQL; false when it answered with an error (already written).</summary>
 		bool Savepoint(TdsWriter w, string sql)
 		{
-			var result = engine.ExecuteBatch(session, sql, new List<Parameter>());
+			var result = engine.ExecuteBatch(session, sql);
 			var error = result.Outcomes.OfType<ErrorOutcome>().FirstOrDefault();
 			if (error == null) return true;
 			WriteError(w, error);
