@@ -537,9 +537,10 @@ namespace SqlServerStandIn
 					: throw new SqlError(201, $"Procedure or function '{name}' expects parameter '{p.Raw}', which was not supplied.");
 				pc.Vars[p.Name] = new Var { Type = p.Type, Value = ToNet(val, p.Type) };
 			}
-			bool nc = pc.St.NoCount;
+			// SET options made inside a procedure or sp_executesql end with it, as SQL Server restores them.
+			var (nc, fmt, browse) = (pc.St.NoCount, pc.St.FmtOnly, pc.St.Browse);
 			try { body(); }
-			finally { pc.St.NoCount = nc; DropVars(pc); }
+			finally { (pc.St.NoCount, pc.St.FmtOnly, pc.St.Browse) = (nc, fmt, browse); DropVars(pc); }
 			foreach (var (p, g) in pairs) if (g != null && g.Output) { g.Result = p.Output ? pc.Vars[p.Name].Value : g.Value; g.Type = p.Type; g.HasResult = true; }
 		}
 

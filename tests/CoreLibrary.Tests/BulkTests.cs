@@ -91,7 +91,7 @@ namespace CoreLibrary.Tests
 		}
 
 		[Fact]
-		public void Fill_reads_rows_with_and_without_schema_and_BulkCopy_writes_a_table()
+		public void Fill_reads_rows_with_and_without_schema_and_parameters_and_BulkCopy_writes_a_table()
 		{
 			ServerFixture.Run(ServerFixture.Principal, "CREATE TABLE Cidade (Id int NOT NULL PRIMARY KEY, Nome nvarchar(40) NULL)");
 			var origem = new DataTable();
@@ -118,7 +118,7 @@ namespace CoreLibrary.Tests
 				var comSchema = new DataTable();
 				using (var cmd = cn.CreateCommand())
 				{
-					cmd.SetQuery("SELECT Id, Nome FROM Cidade ORDER BY Id");
+					cmd.SetQuery("SELECT Id, Nome FROM Cidade WHERE Id > ? ORDER BY Id", 0);
 					cmd.Fill(comSchema, true);
 				}
 				Assert.Equal("Id", Assert.Single(comSchema.PrimaryKey).ColumnName);
