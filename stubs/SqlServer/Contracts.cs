@@ -44,8 +44,10 @@ namespace SqlServerStandIn
 	/// <summary>An INSERT, UPDATE, DELETE or MERGE (DONE with COUNT and its CurCmd).</summary>
 	public sealed class CountOutcome : Outcome { public StatementKind Kind; public long Count; }
 
-	/// <summary>An error (RAISERROR is Number 50000, Class 16); the rest of the batch is not run.</summary>
-	public sealed class ErrorOutcome : Outcome { public int Number = 50000; public byte Class = 16; public byte State = 1; public string Message = ""; public int Line = 1; }
+	/// <summary>An error (RAISERROR is Number 50000, Class 16); the rest of the batch is not run. A failure that has
+	/// no SQL Server error of its own (a .NET or SQLite error, an internal fault) is 8630, SQL Server's "unexpected
+	/// error during execution": not 50000, which the library takes for a business rule, nor 102, a syntax error.</summary>
+	public sealed class ErrorOutcome : Outcome { public const int Unexpected = 8630; public int Number = Unexpected; public byte Class = 16; public byte State = 1; public string Message = ""; public int Line = 1; }
 
 	/// <summary>USE changed the session's catalog (ENVCHANGE 1).</summary>
 	public sealed class DatabaseChangedOutcome : Outcome { public string Old = ""; public string New = ""; }

@@ -210,7 +210,7 @@ namespace SqlServerStandIn
 			if ((x = Regex.Match(m, @"(?:table|view|index|trigger) (?:\w+\.)?(.+) already exists")).Success) return new SqlError(2714, $"There is already an object named '{Disp(x.Groups[1].Value.Trim('"'))}' in the database.");
 			if (e.SqliteErrorCode is 5 or 6) return new SqlError(1222, "Lock request time out period exceeded.");
 			if ((x = Regex.Match(m, @"no such function: (.+)$")).Success) return new SqlError(195, $"'{x.Groups[1].Value}' is not a recognized built-in function name.");
-			return new SqlError(50000, m);
+			return new SqlError(ErrorOutcome.Unexpected, m);
 		}
 
 		static bool Nul(object? o) => o == null || o is DBNull;

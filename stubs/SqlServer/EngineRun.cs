@@ -38,8 +38,7 @@ namespace SqlServerStandIn
 				{
 					SqlError s => s,
 					SqliteException q => Map(q, c),
-					ArgumentOutOfRangeException or IndexOutOfRangeException or NullReferenceException or KeyNotFoundException => new SqlError(102, "Incorrect syntax near the end of the statement."),
-					_ => new SqlError(50000, e.Message)
+					_ => new SqlError(ErrorOutcome.Unexpected, e.Message)
 				};
 				c.R.Outcomes.Add(new ErrorOutcome { Number = x.Number, Class = x.Class, State = x.State, Message = x.Message, Line = c.St.Line });
 			}

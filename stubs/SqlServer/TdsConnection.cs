@@ -54,7 +54,7 @@ namespace SqlServerStandIn
 					{
 						Console.Error.WriteLine("sqlserver stand-in: " + e);
 						w = new TdsWriter();
-						WriteError(w, new ErrorOutcome { Number = 0, Message = e.Message });
+						WriteError(w, new ErrorOutcome { Message = e.Message });
 						WriteDone(w, Done, Error, 0, 0);
 						if (type == 0x10) { Send(w); break; }
 					}
@@ -219,7 +219,7 @@ namespace SqlServerStandIn
 		{
 			Console.Error.WriteLine("sqlserver stand-in: engine: " + e);
 			var r = new BatchResult();
-			r.Outcomes.Add(new ErrorOutcome { Number = 0, Message = e.Message });
+			r.Outcomes.Add(new ErrorOutcome { Message = e.Message });
 			return r;
 		}
 
@@ -244,7 +244,7 @@ namespace SqlServerStandIn
 						{
 							Console.Error.WriteLine("sqlserver stand-in: encoding a result: " + e);
 							w.Length = start;
-							WriteError(w, new ErrorOutcome { Number = 0, Message = "cannot send the result: " + e.Message });
+							WriteError(w, new ErrorOutcome { Message = "cannot send the result: " + e.Message });
 							WriteDone(w, doneToken, more | Error, 0xC1, 0);
 						}
 						break;
@@ -431,7 +431,7 @@ namespace SqlServerStandIn
 			{
 				Console.Error.WriteLine("sqlserver stand-in: transaction: " + e);
 				w.Length = 0;
-				WriteError(w, new ErrorOutcome { Number = 0, Message = e.Message });
+				WriteError(w, new ErrorOutcome { Message = e.Message });
 				WriteDone(w, Done, Error, 0, 0);
 			}
 		}
