@@ -11,7 +11,7 @@ namespace SqlServerStandIn
 		public string Name = "";
 		/// <summary>T-SQL type text, lower case: int, bigint, smallint, tinyint, bit, float, real, decimal(18,2),
 		/// numeric(p,s), money, uniqueidentifier, datetime, datetime2, date, nvarchar(50), nvarchar(max),
-		/// varchar(20), nchar(n), char(n), varbinary(max), varbinary(n), ntext, text, image.</summary>
+		/// varchar(20), nchar(n), char(n), varbinary(max), varbinary(n).</summary>
 		public string SqlType = "nvarchar(max)";
 		public bool Nullable = true;
 		public bool Identity;
@@ -20,7 +20,6 @@ namespace SqlServerStandIn
 		/// <summary>KeyInfo: base table and column, null for an expression.</summary>
 		public string? BaseTable;
 		public string? BaseColumn;
-		public bool Hidden;
 	}
 
 	/// <summary>Values: null, bool, byte, short, int, long, float, double, decimal, string, byte[], Guid, DateTime.</summary>
@@ -67,8 +66,6 @@ namespace SqlServerStandIn
 	public sealed class BatchResult
 	{
 		public List<Outcome> Outcomes = new List<Outcome>();
-		/// <summary>Procedure calls only (RETURNSTATUS).</summary>
-		public int ReturnStatus;
 	}
 
 	/// <summary>One client connection's state. The front end keeps it; the engine owns EngineState.</summary>

@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Microsoft.Data.Sqlite;
 
 namespace SqlServerStandIn
@@ -18,7 +17,6 @@ namespace SqlServerStandIn
 		readonly string data;
 		readonly object dbLock = new object();
 		readonly HashSet<string> cleaned = new HashSet<string>(IC);
-		int sessions;
 
 		public Engine(string dataFolder)
 		{
@@ -29,22 +27,21 @@ namespace SqlServerStandIn
 		/// <summary>Per-session state (Session.EngineState).</summary>
 		sealed class St
 		{
-			public int Id, TranCount, Line = 1;
+			public int TranCount, Line = 1;
 			public readonly Dictionary<string, SqliteConnection> Conns = new Dictionary<string, SqliteConnection>(IC);
 			public readonly HashSet<SqliteConnection> Tx = new HashSet<SqliteConnection>();
 			public bool NoCount, FmtOnly, Browse, KeepNulls;
 			public long RowCount; public long? Identity;
 			/// <summary>Temporary tables (# and ##) this session created, dropped when it ends.</summary>
 			public readonly List<(string Db, string Table)> Temps = new List<(string, string)>();
-			public readonly HashSet<string> Savepoints = new HashSet<string>(IC);
 		}
 
-		St State(Session s) => (St)(s.EngineState ??= new St { Id = Interlocked.Increment(ref sessions) });
+		St State(Session s) => (St)(s.EngineState ??= new St());
 
 		/// <summary>One column as the catalog (__cols) keeps it.</summary>
 		sealed class ColDef
 		{
-			public string Name = "", Type = "int"; public bool Null = true, Ident, Guid, Key; public string? Coll, Default, DefaultRaw, Extra; public int Ord;
+			public string Name = "", Type = "int"; public bool Null = true, Ident, Guid, Key; public string? Coll, Default, DefaultRaw; public int Ord;
 			public Column ToColumn(string? table) => new Column { Name = Name, SqlType = Type, Nullable = Null, Identity = Ident, IsKey = Key, BaseTable = table == null ? null : Disp(table), BaseColumn = table == null ? null : Name };
 		}
 
@@ -105,7 +102,7 @@ namespace SqlServerStandIn
 			try
 			{
 				Functions(cn);
-				Exec(cn, "PRAGMA busy_timeout=15000; PRAGMA journal_mode=WAL; PRAGMA foreign_keys=ON");
+				Exec(cn, "PRAGMA busy_timeout=15000; PRAGMA journal_mode=WAL");
 				foreach (var sc in new[] { "main", "temp" })
 					Exec(cn, $"CREATE TABLE IF NOT EXISTS {sc}.__cols(tbl TEXT COLLATE NOCASE, col TEXT COLLATE NOCASE, ord INTEGER, type TEXT, nullable INTEGER, ident INTEGER, rowguid INTEGER, pk INTEGER, coll TEXT, dflt TEXT, PRIMARY KEY(tbl, col))");
 				Exec(cn, "CREATE TABLE IF NOT EXISTS main.__procs(name TEXT COLLATE NOCASE PRIMARY KEY, body TEXT)");
@@ -215,7 +212,7 @@ namespace SqlServerStandIn
 
 		/// <summary>Creates a table from column definitions: T-SQL types kept as SQLite declared types, text
 		/// compared case-insensitively, IDENTITY as AUTOINCREMENT key or a trigger numbering rows by rowid.</summary>
-		void MakeTable(Ctx c, string sc, string tb, List<ColDef> defs, List<string>? pk, List<string>? extras)
+		void MakeTable(Ctx c, string sc, string tb, List<ColDef> defs, List<string>? pk)
 		{
 			if (Exists(c, sc, tb) || Exists(c, sc, tb, "view")) throw new SqlError(2714, $"There is already an object named '{Disp(tb)}' in the database.");
 			pk ??= defs.Where(d => d.Key).Select(d => d.Name).ToList();
@@ -226,9 +223,8 @@ namespace SqlServerStandIn
 			bool alias = ident != null && pk.Count == 1 && IC.Equals(pk[0], ident.Name) && IsInt(ident.Type);
 			var parts = defs.Select(d => Q(d.Name) + " " + (alias && d == ident ? "INTEGER PRIMARY KEY AUTOINCREMENT"
 				: d.Type.Replace("(max)", "(-1)") + (!d.Null && !d.Ident ? " NOT NULL" : "") + (d.Default != null ? " DEFAULT (" + d.Default + ")" : "")
-					+ (IsText(d.Type) || d.Type == "uniqueidentifier" ? " COLLATE NOCASE" : "") + d.Extra)).ToList();
+					+ (IsText(d.Type) || d.Type == "uniqueidentifier" ? " COLLATE NOCASE" : ""))).ToList();
 			if (!alias && pk.Count > 0) parts.Add("PRIMARY KEY (" + string.Join(", ", pk.Select(Q)) + ")");
-			if (extras != null) parts.AddRange(extras);
 			Exec(c.Cn, $"CREATE TABLE {sc}.{Q(tb)} ({string.Join(", ", parts)})");
 			int ord = 0;
 			foreach (var d in defs)
@@ -269,7 +265,7 @@ namespace SqlServerStandIn
 			Guard(c, () =>
 			{
 				var t = Sql.Lex(name);
-				c.R.ReturnStatus = CallProc(c, t.Count > 0 ? t[t.Count - 1].T : name, args);
+				CallProc(c, t.Count > 0 ? t[t.Count - 1].T : name, args);
 			});
 			// Output values come back typed as the procedure declares them, as SQL Server does.
 			for (int i = 0; i < parameters.Count; i++)
@@ -293,7 +289,7 @@ namespace SqlServerStandIn
 		void EndTx(Session s, string verb)
 		{
 			var st = State(s); Exception? err = null;
-			st.TranCount = 0; st.Savepoints.Clear();
+			st.TranCount = 0;
 			foreach (var cn in st.Tx)
 				try { if (!cn.AutoCommitOff()) continue; Exec(cn, verb); }
 				catch (Exception e) { try { Exec(cn, "ROLLBACK"); } catch { } err ??= e is SqliteException se ? Map(se, null) : e; }

@@ -25,7 +25,7 @@ namespace SqlServerStandIn
 
 		static string BaseType(string t) { int p = t.IndexOf('('); return (p < 0 ? t : t.Substring(0, p)).Trim().ToLowerInvariant(); }
 		static string TypeArg(string t) { int p = t.IndexOf('('); return p < 0 ? "" : t.Substring(p + 1).TrimEnd(')').Trim(); }
-		static bool IsText(string t) => BaseType(t) is "char" or "varchar" or "nchar" or "nvarchar" or "text" or "ntext";
+		static bool IsText(string t) => BaseType(t) is "char" or "varchar" or "nchar" or "nvarchar";
 		static bool IsInt(string t) => BaseType(t) is "int" or "bigint" or "smallint" or "tinyint";
 
 		/// <summary>T-SQL type text in the contract's lower-case form.</summary>
@@ -35,21 +35,14 @@ namespace SqlServerStandIn
 			string b = BaseType(s), a = TypeArg(s);
 			switch (b)
 			{
-				case "integer": return "int";
-				case "int": case "bigint": case "smallint": case "tinyint": case "bit": case "money": case "uniqueidentifier": case "datetime": case "date": case "text": case "ntext": case "image": case "real": case "table": return b;
-				case "smallmoney": return "money";
-				case "smalldatetime": return "datetime";
-				case "datetime2": case "datetimeoffset": return "datetime2";
+				case "int": case "bigint": case "smallint": case "tinyint": case "bit": case "money": case "uniqueidentifier": case "datetime": case "datetime2": case "date": case "real": case "table": return b;
 				case "float": return int.TryParse(a, out var p) && p <= 24 ? "real" : "float";
-				case "double precision": return "float";
-				case "decimal": case "numeric": case "dec": return (b == "numeric" ? "numeric" : "decimal") + "(" + (a == "" ? "18,0" : a.Contains(',') ? a : a + ",0") + ")";
+				case "decimal": case "numeric": return b + "(" + (a == "" ? "18,0" : a.Contains(',') ? a : a + ",0") + ")";
 				case "char": case "varchar": case "nchar": case "nvarchar": case "binary": case "varbinary":
-				case "character": case "character varying": case "national character varying": case "national char varying": case "nvarchar2":
-					string bb = b switch { "binary" => "varbinary", "character" => "char", "character varying" => "varchar", "nvarchar2" => "nvarchar", "national character varying" or "national char varying" => "nvarchar", _ => b };
+					string bb = b == "binary" ? "varbinary" : b;
 					if (a == "") return bb + (bb is "char" or "nchar" ? "(1)" : "(max)");
 					if (a == "max" || a == "-1" || int.TryParse(a, out var n) && n > (bb.StartsWith("n") ? 4000 : 8000)) return bb + "(max)";
 					return bb + "(" + a + ")";
-				case "sysname": return "nvarchar(128)";
 				case "timestamp": case "rowversion": return "varbinary(8)";
 				default: return "nvarchar(max)";
 			}
@@ -61,7 +54,6 @@ namespace SqlServerStandIn
 			null or DBNull => DBNull.Value,
 			Guid g => g.ToString("D").ToUpperInvariant(),
 			DateTime d => d.ToString(DateFmt, Inv),
-			DateTimeOffset o => o.DateTime.ToString(DateFmt, Inv),
 			bool b => b ? 1L : 0L,
 			decimal m => (double)m,
 			float f => (double)f,
@@ -96,9 +88,9 @@ namespace SqlServerStandIn
 					case "datetime": case "datetime2": case "date":
 						var d = v is DateTime dt ? dt : DateTime.Parse(Convert.ToString(v, Inv)!, Inv, DateTimeStyles.AllowWhiteSpaces);
 						return b == "date" ? d.Date : d;
-					case "char": case "varchar": case "nchar": case "nvarchar": case "text": case "ntext":
+					case "char": case "varchar": case "nchar": case "nvarchar":
 						return v switch { string s3 => s3, byte[] by => Encoding.Unicode.GetString(by), bool bo => bo ? "1" : "0", Guid or DateTime => ToDb(v), double dd => dd.ToString("R", Inv), _ => Convert.ToString(v, Inv) };
-					case "varbinary": case "image":
+					case "varbinary":
 						return v switch { byte[] by => by, string s4 => Encoding.Unicode.GetBytes(s4), Guid g => g.ToByteArray(), _ => BitConverter.GetBytes(Convert.ToInt64(v, Inv)).Reverse().ToArray() };
 					case "table": return v;
 				}
@@ -134,11 +126,6 @@ namespace SqlServerStandIn
 			"@@microsoftversion" => (16L << 24) | 1000,
 			"@@version" => "Microsoft SQL Server 2022 (RTM) - 16.0.1000.6 (X64) (stand-in over SQLite " + SqliteVersion + ")",
 			"@@identity" => c.St.Identity,
-			"@@spid" => 50 + c.St.Id,
-			"@@error" => 0,
-			"@@servername" => Environment.MachineName,
-			"@@language" => "us_english",
-			"@@max_precision" => 38,
 			_ => throw new SqlError(137, $"Must declare the scalar variable \"{name}\".")
 		};
 
@@ -192,19 +179,10 @@ namespace SqlServerStandIn
 			Match x;
 			if ((x = Regex.Match(m, @"no such table: (?:\w+\.)?(.+)$")).Success) return new SqlError(208, $"Invalid object name '{Disp(x.Groups[1].Value)}'.");
 			if ((x = Regex.Match(m, @"no such column: (?:.+\.)?(.+)$")).Success) return new SqlError(207, $"Invalid column name '{x.Groups[1].Value}'.");
-			if ((x = Regex.Match(m, @"UNIQUE constraint failed: ([^.]+)\.(.+)$")).Success)
-			{
-				string t = x.Groups[1].Value, d = Disp(t);
-				var cols = x.Groups[2].Value.Split(", ").Select(s => s.Substring(s.LastIndexOf('.') + 1)).ToList();
-				bool pk = false;
-				if (c != null) try { var meta = Cols(c, "main", t); if (meta.Count == 0) meta = Cols(c, "temp", t); pk = meta.Where(k => k.Key).Select(k => k.Name).OrderBy(k => k, StringComparer.OrdinalIgnoreCase).SequenceEqual(cols.OrderBy(k => k, StringComparer.OrdinalIgnoreCase), StringComparer.OrdinalIgnoreCase); } catch { }
-				return pk ? new SqlError(2627, $"Violation of PRIMARY KEY constraint 'PK_{d}'. Cannot insert duplicate key in object 'dbo.{d}'.", 14)
-					: new SqlError(2601, $"Cannot insert duplicate key row in object 'dbo.{d}' with unique index 'IX_{d}'.", 14);
-			}
+			if ((x = Regex.Match(m, @"UNIQUE constraint failed: ([^.]+)\.")).Success)
+				return new SqlError(2627, $"Violation of PRIMARY KEY constraint 'PK_{Disp(x.Groups[1].Value)}'. Cannot insert duplicate key in object 'dbo.{Disp(x.Groups[1].Value)}'.", 14);
 			if ((x = Regex.Match(m, @"NOT NULL constraint failed: ([^.]+)\.(.+)$")).Success)
 				return new SqlError(515, $"Cannot insert the value NULL into column '{x.Groups[2].Value}', table '{c?.S.Database}.dbo.{Disp(x.Groups[1].Value)}'; column does not allow nulls. INSERT fails.");
-			if (m.Contains("FOREIGN KEY constraint failed")) return new SqlError(547, "The statement conflicted with a FOREIGN KEY constraint.");
-			if (m.Contains("CHECK constraint failed")) return new SqlError(547, "The statement conflicted with a CHECK constraint.");
 			if ((x = Regex.Match(m, "near \"(.*)\": syntax error")).Success) return new SqlError(102, $"Incorrect syntax near '{x.Groups[1].Value}'.");
 			if (m.Contains("incomplete input")) return new SqlError(102, "Incorrect syntax near the end of the statement.");
 			if ((x = Regex.Match(m, @"(?:table|view|index|trigger) (?:\w+\.)?(.+) already exists")).Success) return new SqlError(2714, $"There is already an object named '{Disp(x.Groups[1].Value.Trim('"'))}' in the database.");
@@ -216,31 +194,6 @@ namespace SqlServerStandIn
 		static bool Nul(object? o) => o == null || o is DBNull;
 		static DateTime Date(object? o) => o is string s ? DateTime.Parse(s, Inv, DateTimeStyles.AllowWhiteSpaces) : Convert.ToDateTime(o, Inv);
 
-		static long Part(string p, DateTime d) => p.ToLowerInvariant() switch
-		{
-			"year" or "yy" or "yyyy" => d.Year, "quarter" or "qq" or "q" => (d.Month + 2) / 3, "month" or "mm" or "m" => d.Month,
-			"dayofyear" or "dy" or "y" => d.DayOfYear, "day" or "dd" or "d" => d.Day, "week" or "wk" or "ww" => ISOWeek.GetWeekOfYear(d),
-			"weekday" or "dw" or "w" => (int)d.DayOfWeek + 1, "hour" or "hh" => d.Hour, "minute" or "mi" or "n" => d.Minute,
-			"second" or "ss" or "s" => d.Second, "millisecond" or "ms" => d.Millisecond,
-			_ => throw new ArgumentException("datepart " + p)
-		};
-
-		static DateTime Add(string p, long n, DateTime d) => p.ToLowerInvariant() switch
-		{
-			"year" or "yy" or "yyyy" => d.AddYears((int)n), "quarter" or "qq" or "q" => d.AddMonths(3 * (int)n), "month" or "mm" or "m" => d.AddMonths((int)n),
-			"week" or "wk" or "ww" => d.AddDays(7 * n), "hour" or "hh" => d.AddHours(n), "minute" or "mi" or "n" => d.AddMinutes(n),
-			"second" or "ss" or "s" => d.AddSeconds(n), "millisecond" or "ms" => d.AddMilliseconds(n), _ => d.AddDays(n)
-		};
-
-		static long Diff(string p, DateTime a, DateTime b) => p.ToLowerInvariant() switch
-		{
-			"year" or "yy" or "yyyy" => b.Year - a.Year, "quarter" or "qq" or "q" => (b.Year - a.Year) * 4 + (b.Month + 2) / 3 - (a.Month + 2) / 3,
-			"month" or "mm" or "m" => (b.Year - a.Year) * 12 + b.Month - a.Month, "week" or "wk" or "ww" => ((b.Date - a.Date).Days + (int)a.DayOfWeek - (int)b.DayOfWeek) / 7,
-			"hour" or "hh" => b.Ticks / TimeSpan.TicksPerHour - a.Ticks / TimeSpan.TicksPerHour, "minute" or "mi" or "n" => b.Ticks / TimeSpan.TicksPerMinute - a.Ticks / TimeSpan.TicksPerMinute,
-			"second" or "ss" or "s" => b.Ticks / TimeSpan.TicksPerSecond - a.Ticks / TimeSpan.TicksPerSecond, "millisecond" or "ms" => b.Ticks / TimeSpan.TicksPerMillisecond - a.Ticks / TimeSpan.TicksPerMillisecond,
-			_ => (b.Date - a.Date).Days
-		};
-
 		/// <summary>The T-SQL functions SQLite lacks, registered on every connection.</summary>
 		static void Functions(SqliteConnection cn)
 		{
@@ -249,11 +202,6 @@ namespace SqlServerStandIn
 			cn.CreateFunction("newid", () => Guid.NewGuid().ToString("D").ToUpperInvariant());
 			cn.CreateFunction("len", (object? s) => Nul(s) ? null : (object)(long)Convert.ToString(s, Inv)!.TrimEnd(' ').Length);
 			cn.CreateFunction("tsql_objid", (object? s) => Nul(s) ? null : (object)ObjId(Convert.ToString(s, Inv)!));
-			cn.CreateFunction("tsql_left", (object? s, object? n) => Nul(s) || Nul(n) ? null : (object)new string(Convert.ToString(s, Inv)!.Take((int)Convert.ToInt64(n)).ToArray()));
-			cn.CreateFunction("tsql_right", (object? s, object? n) => Nul(s) || Nul(n) ? null : (object)new string(Convert.ToString(s, Inv)!.TakeLast((int)Convert.ToInt64(n)).ToArray()));
-			cn.CreateFunction("dateadd", (string p, object? n, object? d) => Nul(n) || Nul(d) ? null : (object)Add(p, Convert.ToInt64(n), Date(d)).ToString(DateFmt, Inv));
-			cn.CreateFunction("datediff", (string p, object? a, object? b) => Nul(a) || Nul(b) ? null : (object)Diff(p, Date(a), Date(b)));
-			cn.CreateFunction("datepart", (string p, object? d) => Nul(d) ? null : (object)Part(p, Date(d)));
 			cn.CreateFunction("year", (object? d) => Nul(d) ? null : (object)(long)Date(d).Year);
 			cn.CreateFunction("month", (object? d) => Nul(d) ? null : (object)(long)Date(d).Month);
 			cn.CreateFunction("day", (object? d) => Nul(d) ? null : (object)(long)Date(d).Day);

@@ -23,7 +23,7 @@ namespace SqlServerStandIn
 			public readonly Dictionary<string, Var> Vars = new Dictionary<string, Var>();
 			public readonly List<(SqliteConnection Cn, string Table)> TableVars = new List<(SqliteConnection, string)>();
 			public readonly Dictionary<string, List<ColDef>> Meta = new Dictionary<string, List<ColDef>>(IC);
-			public string Text = ""; public int Depth; public bool Returned; public int? ReturnValue;
+			public string Text = ""; public int Depth;
 			public Ctx(Engine e, Session s, BatchResult r) { E = e; S = s; R = r; }
 			public St St => E.State(S);
 			public SqliteConnection Cn => E.Conn(S);
@@ -106,7 +106,7 @@ namespace SqlServerStandIn
 
 		void RunList(Ctx c, List<Stmt> l)
 		{
-			foreach (var s in l) { if (c.Returned) return; Run(c, s); }
+			foreach (var s in l) Run(c, s);
 		}
 
 		void Run(Ctx c, Stmt s)
@@ -128,7 +128,6 @@ namespace SqlServerStandIn
 				case "USE": Use(c, t); return;
 				case "CREATE": Ddl(c, t); return;
 				case "RAISERROR": Raise(c, t); return;
-				case "RETURN": c.ReturnValue = t.Count > 1 ? Convert.ToInt32(Eval(c, t, 1, t.Count)) : 0; c.Returned = true; return;
 				case "BEGIN": BeginTransaction(c.S); return;
 				case "COMMIT":
 					if (c.St.TranCount == 0) throw new SqlError(3902, "The COMMIT TRANSACTION request has no corresponding BEGIN TRANSACTION.");
@@ -137,18 +136,8 @@ namespace SqlServerStandIn
 				case "ROLLBACK":
 					if (c.St.TranCount == 0) throw new SqlError(3903, "The ROLLBACK TRANSACTION request has no corresponding BEGIN TRANSACTION.");
 					c.Meta.Clear();
-					if (Sql.At(t, 2).Ident && c.St.Savepoints.Contains(t[2].T))
-						foreach (var cn in c.St.Tx) try { Exec(cn, "ROLLBACK TO " + Q(t[2].T)); } catch (SqliteException) { }
-					else RollbackTransaction(c.S);
+					RollbackTransaction(c.S);
 					return;
-				case "SAVE":
-					if (c.St.TranCount == 0) throw new SqlError(628, "Cannot issue SAVE TRANSACTION when there is no active transaction.");
-					_ = c.Cn;
-					if (!Sql.At(t, 2).Ident) throw Syn(t, 2);
-					foreach (var cn in c.St.Tx) Exec(cn, "SAVEPOINT " + Q(t[2].T));
-					c.St.Savepoints.Add(t[2].T);
-					return;
-				case "PRINT": case "GRANT": return;
 			}
 			throw Syn(t, 0);
 		}
@@ -190,7 +179,7 @@ namespace SqlServerStandIn
 			var (sc, tb) = ResolveAt(c, t, sl.Into + 1, sl.IntoEnd)!.Value;
 			if (rs.Columns.Any(k => k.Name == "")) throw new SqlError(1038, "An object or column name is missing or empty. For SELECT INTO statements, verify each column has a name.");
 			var defs = rs.Columns.Select(k => new ColDef { Name = k.Name, Type = k.SqlType, Null = k.Nullable }).ToList();
-			MakeTable(c, sc, tb, defs, new List<string>(), null);
+			MakeTable(c, sc, tb, defs, new List<string>());
 			if (rs.Rows.Count > 0)
 			{
 				using var cmd = c.Cn.CreateCommand();
@@ -252,16 +241,15 @@ namespace SqlServerStandIn
 		{
 			int a = it.A, n = it.B - it.A;
 			if (n == 1 && t[a].K == TK.Var)
-				return t[a].T switch { "@@spid" => "smallint", "@@identity" => "numeric(38,0)", "@@version" or "@@servername" or "@@language" => "nvarchar(128)", _ => t[a].T.StartsWith("@@") ? "int" : c.Vars.TryGetValue(t[a].T, out var v) && v.Table == null ? v.Type : null };
+				return t[a].T switch { "@@identity" => "numeric(38,0)", "@@version" => "nvarchar(128)", _ => t[a].T.StartsWith("@@") ? "int" : c.Vars.TryGetValue(t[a].T, out var v) && v.Table == null ? v.Type : null };
 			if (n >= 3 && (t[a].Is("ROW_NUMBER") || t[a].Is("RANK") || t[a].Is("DENSE_RANK")) && t[a + 1].IsOp("(")) return "bigint";
 			if (n < 3 || t[a].K != TK.Word || !t[a + 1].IsOp("(") || Sql.Match(t, a + 1) != it.B - 1) return null;
 			switch (t[a].T.ToUpperInvariant())
 			{
-				case "COUNT": case "LEN": case "DATEDIFF": case "DATEPART": case "CHARINDEX": case "YEAR": case "MONTH": case "DAY": case "OBJECT_ID": return "int";
-				case "COUNT_BIG": return "bigint";
+				case "COUNT": case "LEN": case "YEAR": case "MONTH": case "DAY": case "OBJECT_ID": return "int";
 				case "SCOPE_IDENTITY": case "IDENT_CURRENT": return "numeric(38,0)";
-				case "GETDATE": case "GETUTCDATE": case "DATEADD": return "datetime";
-				case "SYSDATETIME": case "SYSUTCDATETIME": return "datetime2";
+				case "GETDATE": case "GETUTCDATE": return "datetime";
+				case "SYSUTCDATETIME": return "datetime2";
 				case "NEWID": return "uniqueidentifier";
 				case "CONVERT": return NormType(Sql.Text(t, a + 2, Sql.Split(t, a + 2, it.B - 1)[0].B));
 				case "CAST":
@@ -389,16 +377,8 @@ namespace SqlServerStandIn
 			var x = Sql.At(t, 1);
 			if (x.K == TK.Var)
 			{
-				var op = Sql.At(t, 2);
-				object? val;
-				if (op.IsOp("=")) val = Eval(c, t, 3, t.Count);
-				else if (op.K == TK.Op && op.T.Length == 2 && op.T[1] == '=')
-				{
-					var l = new List<Tok> { x, Tok.O(op.T.Substring(0, 1)), Tok.O("(") }; l.AddRange(t.Skip(3)); l.Add(Tok.O(")"));
-					val = Eval(c, l, 0, l.Count);
-				}
-				else throw Syn(t, 2);
-				SetVar(c, x.T, val); c.St.RowCount = 1;
+				if (!Sql.At(t, 2).IsOp("=")) throw Syn(t, 2);
+				SetVar(c, x.T, Eval(c, t, 3, t.Count)); c.St.RowCount = 1;
 				return;
 			}
 			bool on = t[t.Count - 1].Is("ON");
@@ -419,20 +399,13 @@ namespace SqlServerStandIn
 				var name = t[i++].T;
 				if (c.Vars.ContainsKey(name)) throw new SqlError(134, $"The variable name '{name}' has already been declared. Variable names must be unique within a query batch or stored procedure.");
 				if (Sql.At(t, i).Is("AS")) i++;
-				if (Sql.At(t, i).Is("TABLE"))
-				{
-					var (defs, pk, extras) = ColumnDefs(c, t, i + 1, Sql.Match(t, i + 1));
-					var tb = name + "~" + c.Depth;
-					DropTable(c.Cn, "temp", tb);
-					MakeTable(c, "temp", tb, defs, pk, extras);
-					c.TableVars.Add((c.Cn, tb));
-					c.Vars[name] = new Var { Type = "table", Table = tb };
-					continue;
-				}
-				int e = Find(t, i, "=");
-				var v = new Var { Type = NormType(Sql.Text(t, i, Math.Min(e, b))) };
-				if (e < b) v.Value = ToNet(Eval(c, t, e + 1, b), v.Type);
-				c.Vars[name] = v;
+				if (!Sql.At(t, i).Is("TABLE")) throw Syn(t, i);
+				var (defs, pk) = ColumnDefs(c, t, i + 1, Sql.Match(t, i + 1));
+				var tb = name + "~" + c.Depth;
+				DropTable(c.Cn, "temp", tb);
+				MakeTable(c, "temp", tb, defs, pk);
+				c.TableVars.Add((c.Cn, tb));
+				c.Vars[name] = new Var { Type = "table", Table = tb };
 			}
 		}
 
@@ -467,16 +440,7 @@ namespace SqlServerStandIn
 		void Exec(Ctx c, List<Tok> t)
 		{
 			if (c.St.FmtOnly) return;
-			int i = 1; string? rv = null;
-			if (Sql.At(t, i).K == TK.Var && Sql.At(t, i + 1).IsOp("=")) { rv = t[i].T; i += 2; }
-			if (Sql.At(t, i).IsOp("("))
-			{
-				var text = Convert.ToString(Eval(c, t, i + 1, Sql.Match(t, i)), Inv) ?? "";
-				var nc = new Ctx(this, c.S, c.R) { Text = text, Depth = c.Depth + 1 };
-				try { RunList(nc, Sql.Parse(Sql.Lex(text))); } finally { DropVars(nc); }
-				return;
-			}
-			int a = i; i = Sql.NameEnd(t, i);
+			int a = 1, i = Sql.NameEnd(t, a);
 			if (i == a) throw Syn(t, a);
 			var args = new List<Arg>();
 			foreach (var (pa, pb) in Sql.Split(t, i, t.Count))
@@ -490,9 +454,8 @@ namespace SqlServerStandIn
 				else g.Value = Eval(c, t, k, e);
 				args.Add(g);
 			}
-			int ret = CallProc(c, t[i - 1].T, args);
+			CallProc(c, t[i - 1].T, args);
 			foreach (var g in args) if (g.Output && g.Source != null && g.HasResult) SetVar(c, g.Source, g.Result);
-			if (rv != null) SetVar(c, rv, ret);
 		}
 
 		/// <summary>The parameter list of CREATE PROCEDURE or of sp_executesql's declarations.</summary>
@@ -543,10 +506,10 @@ namespace SqlServerStandIn
 			foreach (var (p, g) in pairs) if (g != null && g.Output) { g.Result = p.Output ? pc.Vars[p.Name].Value : g.Value; g.Type = p.Type; g.HasResult = true; }
 		}
 
-		int CallProc(Ctx c, string name, List<Arg> args)
+		void CallProc(Ctx c, string name, List<Arg> args)
 		{
 			if (c.Depth >= 32) throw new SqlError(217, "Maximum stored procedure, function, trigger, or view nesting level exceeded (limit 32).");
-			if (IC.Equals(name, "sp_tablecollations_100")) { Collations(c, Convert.ToString(args.FirstOrDefault()?.Value, Inv) ?? ""); return 0; }
+			if (IC.Equals(name, "sp_tablecollations_100")) { Collations(c, Convert.ToString(args.FirstOrDefault()?.Value, Inv) ?? ""); return; }
 			if (IC.Equals(name, "sp_executesql"))
 			{
 				var stmt = Convert.ToString(args.ElementAtOrDefault(0)?.Value, Inv) ?? "";
@@ -554,7 +517,7 @@ namespace SqlServerStandIn
 				int k = 0; var ps = Params(dt, ref k);
 				var nc = new Ctx(this, c.S, c.R) { Text = stmt, Depth = c.Depth + 1 };
 				Invoke(nc, name, ps, dt, args.Skip(2).ToList(), () => RunList(nc, Sql.Parse(Sql.Lex(stmt))));
-				return 0;
+				return;
 			}
 			var text = Scalar(c.Cn, "SELECT body FROM main.__procs WHERE name = $n", name) as string ?? throw new SqlError(2812, $"Could not find stored procedure '{name}'.");
 			var t = Sql.Lex(text);
@@ -563,7 +526,6 @@ namespace SqlServerStandIn
 			i = Find(t, i, "AS");
 			var pc = new Ctx(this, c.S, c.R) { Text = text, Depth = c.Depth + 1 };
 			Invoke(pc, name, prms, t, args, () => RunList(pc, Sql.Parse(t, i + 1)));
-			return pc.ReturnValue ?? 0;
 		}
 
 		void Collations(Ctx c, string table)
@@ -596,23 +558,21 @@ namespace SqlServerStandIn
 
 		// ---- definitions ----
 
-		(List<ColDef> Defs, List<string>? Pk, List<string> Extras) ColumnDefs(Ctx c, List<Tok> t, int open, int close)
+		(List<ColDef> Defs, List<string>? Pk) ColumnDefs(Ctx c, List<Tok> t, int open, int close)
 		{
 			var tr = new Tr(c, t) { Schema = true };
-			var defs = new List<ColDef>(); List<string>? pk = null; var extras = new List<string>();
+			var defs = new List<ColDef>(); List<string>? pk = null;
 			foreach (var (a, b) in Sql.Split(t, open + 1, close))
 			{
 				int i = a;
 				if (t[i].Is("CONSTRAINT")) i += 2;
-				if (Sql.At(t, i).Is("PRIMARY") || Sql.At(t, i).Is("UNIQUE"))
+				if (Sql.At(t, i).Is("PRIMARY"))
 				{
-					bool p = t[i].Is("PRIMARY"); i += p ? 2 : 1;
+					i += 2;
 					while (Sql.At(t, i).Is("CLUSTERED") || Sql.At(t, i).Is("NONCLUSTERED")) i++;
-					var names = Sql.Split(t, i + 1, Sql.Match(t, i)).Select(x => t[x.A].T).ToList();
-					if (p) pk = names; else extras.Add("UNIQUE (" + string.Join(", ", names.Select(Q)) + ")");
+					pk = Sql.Split(t, i + 1, Sql.Match(t, i)).Select(x => t[x.A].T).ToList();
 					continue;
 				}
-				if (Sql.At(t, i).Is("FOREIGN") || Sql.At(t, i).Is("CHECK")) { extras.Add(tr.X(i, b)); continue; }
 				if (Sql.At(t, i).Is("INDEX")) continue;
 				var d = new ColDef { Name = t[i].T }; int ta = ++i;
 				i++;
@@ -626,7 +586,7 @@ namespace SqlServerStandIn
 					else if (x.Is("NOT") && Sql.At(t, i + 1).Is("NULL")) { d.Null = false; i += 2; }
 					else if (x.Is("NOT") && Sql.At(t, i + 1).Is("FOR")) i += 3;
 					else if (x.Is("ROWGUIDCOL")) { d.Guid = true; i++; }
-					else if (x.Is("NULL") || x.Is("SPARSE") || x.Is("CLUSTERED") || x.Is("NONCLUSTERED") || x.Is("ASC") || x.Is("DESC")) i++;
+					else if (x.Is("NULL") || x.Is("CLUSTERED") || x.Is("NONCLUSTERED") || x.Is("ASC") || x.Is("DESC")) i++;
 					else if (x.Is("CONSTRAINT")) i += 2;
 					else if (x.Is("DEFAULT"))
 					{
@@ -635,16 +595,12 @@ namespace SqlServerStandIn
 						d.Default = tr.X(s, i); d.DefaultRaw = "(" + Sql.Text(t, s, i) + ")";
 					}
 					else if (x.Is("PRIMARY")) { d.Key = true; i += 2; }
-					else if (x.Is("UNIQUE")) { d.Extra += " UNIQUE"; i++; }
 					else if (x.Is("COLLATE")) { d.Coll = Sql.At(t, i + 1).T; i += 2; }
-					else if (x.Is("CHECK")) { int m = Sql.Match(t, i + 1); d.Extra += " CHECK " + tr.X(i + 1, m + 1); i = m + 1; }
-					else if (x.Is("FOREIGN")) i += 2;
-					else if (x.Is("REFERENCES")) { d.Extra += " " + tr.X(i, b); i = b; }
 					else throw Syn(t, i);
 				}
 				defs.Add(d);
 			}
-			return (defs, pk, extras);
+			return (defs, pk);
 		}
 
 		void Ddl(Ctx c, List<Tok> t)
@@ -659,23 +615,19 @@ namespace SqlServerStandIn
 						int e = Sql.NameEnd(t, i + 1);
 						var (sc, tb) = ResolveAt(c, t, i + 1, e)!.Value;
 						if (!Sql.At(t, e).IsOp("(")) throw Syn(t, e);
-						var (defs, pk, extras) = ColumnDefs(c, t, e, Sql.Match(t, e));
-						MakeTable(c, sc, tb, defs, pk, extras);
+						var (defs, pk) = ColumnDefs(c, t, e, Sql.Match(t, e));
+						MakeTable(c, sc, tb, defs, pk);
 						return;
 					}
-				case "UNIQUE": case "CLUSTERED": case "NONCLUSTERED": case "INDEX":
+				case "CLUSTERED": case "NONCLUSTERED": case "INDEX":
 					{
-						bool uniq = false;
-						for (; !Sql.At(t, i).Is("INDEX"); i++) { if (i >= t.Count) throw Syn(t, 1); uniq |= t[i].Is("UNIQUE"); }
+						if (!Sql.At(t, i).Is("INDEX")) i++;
 						string name = Sql.At(t, i + 1).T; i += 2;
 						if (!Sql.At(t, i).Is("ON")) throw Syn(t, i);
 						int e = Sql.NameEnd(t, ++i), m = Sql.Match(t, e);
 						var (sc, tb) = ResolveAt(c, t, i, e)!.Value;
 						var cols = Sql.Split(t, e + 1, m).Select(p => Q(t[p.A].T) + (t[p.B - 1].Is("DESC") ? " DESC" : ""));
-						int k = m + 1; string where = "";
-						if (Sql.At(t, k).Is("INCLUDE")) k = Sql.Match(t, k + 1) + 1;
-						if (Sql.At(t, k).Is("WHERE")) where = " WHERE " + new Tr(c, t).X(k + 1, Find(t, k, "WITH", "ON"));
-						Exec(c.Cn, $"CREATE {(uniq ? "UNIQUE " : "")}INDEX {sc}.{Q(tb + "__" + name)} ON {Q(tb)} ({string.Join(", ", cols)}){where}");
+						Exec(c.Cn, $"CREATE INDEX {sc}.{Q(tb + "__" + name)} ON {Q(tb)} ({string.Join(", ", cols)})");
 						return;
 					}
 				case "VIEW":

@@ -29,7 +29,7 @@ namespace SqlServerStandIn
 
 	static class Sql
 	{
-		static readonly string[] Ops2 = { "<=", ">=", "<>", "!=", "!<", "!>", "+=", "-=", "*=", "/=" };
+		static readonly string[] Ops2 = { "<=", ">=", "<>", "!=", "!<", "!>" };
 
 		public static List<Tok> Lex(string s)
 		{
@@ -141,7 +141,7 @@ namespace SqlServerStandIn
 
 		public static string Text(List<Tok> t, int a, int b) => string.Join(" ", t.Skip(a).Take(b - a).Select(x => x.K == TK.Name ? x.T : x.ToString()));
 
-		static readonly HashSet<string> Starts = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "SELECT", "INSERT", "UPDATE", "DELETE", "MERGE", "SET", "DECLARE", "EXEC", "EXECUTE", "USE", "CREATE", "DROP", "ALTER", "RAISERROR", "THROW", "RETURN", "BEGIN", "END", "IF", "ELSE", "WHILE", "PRINT", "TRUNCATE", "COMMIT", "ROLLBACK", "SAVE", "BREAK", "CONTINUE", "GRANT" };
+		static readonly HashSet<string> Starts = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "SELECT", "INSERT", "UPDATE", "DELETE", "MERGE", "SET", "DECLARE", "EXEC", "EXECUTE", "USE", "CREATE", "RAISERROR", "BEGIN", "END", "IF", "ELSE", "COMMIT", "ROLLBACK" };
 		public static bool IsStart(Tok t) => t.K == TK.Word && Starts.Contains(t.T);
 
 		public static List<Stmt> Parse(List<Tok> t, int i = 0)
@@ -167,9 +167,9 @@ namespace SqlServerStandIn
 					s.Body.Add(One(t, ref i)!);
 				}
 			}
-			if (f.Is("IF") || f.Is("WHILE"))
+			if (f.Is("IF"))
 			{
-				s.Kind = f.T.ToUpperInvariant(); i++;
+				s.Kind = "IF"; i++;
 				int d = 0;
 				while (i < t.Count && !(d == 0 && IsStart(t[i]) && !t[i - 1].IsOp("(")))
 				{
@@ -178,17 +178,13 @@ namespace SqlServerStandIn
 				}
 				s.Then = One(t, ref i) ?? throw new SqlError(102, "Incorrect syntax near '" + f.T + "'.");
 				int j = i; while (At(t, j).IsOp(";")) j++;
-				if (s.Kind == "IF" && At(t, j).Is("ELSE")) { i = j + 1; s.Else = One(t, ref i); }
+				if (At(t, j).Is("ELSE")) { i = j + 1; s.Else = One(t, ref i); }
 				return s;
 			}
 			s.Kind = f.K == TK.Word ? f.T.ToUpperInvariant() : "";
 			if (s.Kind == "EXECUTE") s.Kind = "EXEC";
-			if (s.Kind == "CREATE" || s.Kind == "ALTER")
-			{
-				int k = i + 1; if (At(t, k).Is("OR")) k += 2;
-				if (At(t, k).Is("PROC") || At(t, k).Is("PROCEDURE") || At(t, k).Is("VIEW") || At(t, k).Is("FUNCTION") || At(t, k).Is("TRIGGER"))
-				{ s.T = t.GetRange(i, t.Count - i); i = t.Count; return s; }
-			}
+			if (s.Kind == "CREATE" && (At(t, i + 1).Is("PROC") || At(t, i + 1).Is("PROCEDURE") || At(t, i + 1).Is("VIEW")))
+			{ s.T = t.GetRange(i, t.Count - i); i = t.Count; return s; }
 			s.T.Add(f); i++;
 			int depth = 0, cases = 0; bool set = false, values = false;
 			while (i < t.Count)
@@ -202,7 +198,7 @@ namespace SqlServerStandIn
 				else if (x.Is("ELSE") && cases > 0) { }
 				else if (depth == 0 && IsStart(x))
 				{
-					bool go = s.Kind == "MERGE" || s.Kind == "GRANT" || s.Kind == "WITH" && x.Is("SELECT") && !values || p.Is("ON") && (x.Is("DELETE") || x.Is("UPDATE")) || p.Is("TABLE") && x.Is("IF")
+					bool go = s.Kind == "MERGE" || s.Kind == "WITH" && x.Is("SELECT") && !values || p.Is("ON") && (x.Is("DELETE") || x.Is("UPDATE"))
 						|| x.Is("SELECT") && (p.Is("UNION") || p.Is("ALL") || p.Is("EXCEPT") || p.Is("INTERSECT") || s.Kind == "INSERT" && !values)
 						|| (x.Is("EXEC") || x.Is("EXECUTE")) && s.Kind == "INSERT" && !values
 						|| x.Is("SET") && (p.Is("DELETE") || p.Is("UPDATE") || s.Kind == "UPDATE" && !set);
@@ -219,9 +215,8 @@ namespace SqlServerStandIn
 
 	public sealed partial class Engine
 	{
-		static readonly HashSet<string> Hints = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "NOLOCK", "READUNCOMMITTED", "READCOMMITTED", "UPDLOCK", "ROWLOCK", "HOLDLOCK", "TABLOCK", "TABLOCKX", "READPAST", "PAGLOCK", "XLOCK", "NOWAIT", "SERIALIZABLE", "REPEATABLEREAD", "INDEX", "FORCESEEK" };
 		static readonly HashSet<string> Clauses = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "WHERE", "JOIN", "INNER", "LEFT", "RIGHT", "FULL", "CROSS", "OUTER", "ON", "ORDER", "GROUP", "HAVING", "UNION", "EXCEPT", "INTERSECT", "WITH", "OPTION", "FOR", "USING", "WHEN", "THEN", "OUTPUT", "SET", "VALUES", "FROM", "INTO" };
-		static readonly HashSet<string> TextFuncs = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "UPPER", "LOWER", "LTRIM", "RTRIM", "TRIM", "SUBSTRING", "REPLACE", "LEFT", "RIGHT", "CONCAT", "REPLICATE", "DB_NAME", "NEWID" };
+		static readonly HashSet<string> TextFuncs = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "UPPER", "LOWER", "LTRIM", "RTRIM", "TRIM", "SUBSTRING", "REPLACE", "CONCAT", "REPLICATE", "DB_NAME", "NEWID" };
 
 		/// <summary>Rewrites T-SQL tokens as SQLite text; variables become SQLite parameters (Params).</summary>
 		sealed class Tr
@@ -259,7 +254,6 @@ namespace SqlServerStandIn
 						case TK.Var: Put(sb, VarRef(t.T)); break;
 						case TK.Op:
 							if (t.T == ";") break;
-							if (t.T == "(" && Sql.At(T, i + 2).IsOp(")") && Hints.Contains(Sql.At(T, i + 1).T) && Sql.At(T, i - 1).Ident) { i += 2; break; }
 							Put(sb, t.T == "+" && (Texty(i - 1) || Texty(i + 1)) ? "||" : t.T == "!<" ? ">=" : t.T == "!>" ? "<=" : t.T);
 							break;
 						default: i = Word(sb, i, b); break;
@@ -279,7 +273,7 @@ namespace SqlServerStandIn
 			{
 				var t = Sql.At(T, i);
 				if (t.K == TK.Str) return true;
-				if (t.K == TK.Var) return C.Vars.TryGetValue(t.T, out var v) && IsText(v.Type) || t.T == "@@version" || t.T == "@@servername";
+				if (t.K == TK.Var) return C.Vars.TryGetValue(t.T, out var v) && IsText(v.Type) || t.T == "@@version";
 				if (t.Ident) return !Sql.At(T, i + 1).IsOp("(") && Cols().TryGetValue(t.T, out var ty) && IsText(ty);
 				if (t.IsOp(")"))
 				{
@@ -339,16 +333,12 @@ namespace SqlServerStandIn
 					{
 						case "ISNULL": Put(sb, "ifnull"); return i;
 						case "SUBSTRING": Put(sb, "substr"); return i;
-						case "COUNT_BIG": Put(sb, "count"); return i;
-						case "LEFT": Put(sb, "tsql_left"); return i;
-						case "RIGHT": Put(sb, "tsql_right"); return i;
-						case "GETDATE": case "SYSDATETIME": case "GETUTCDATE": case "SYSUTCDATETIME":
+						case "GETDATE": case "GETUTCDATE": case "SYSUTCDATETIME":
 							if (Schema) { Put(sb, u.Contains("UTC") ? "strftime('%Y-%m-%d %H:%M:%f0000','now')" : "strftime('%Y-%m-%d %H:%M:%f0000','now','localtime')"); return close; }
 							Put(sb, u.Contains("UTC") ? "getutcdate" : "getdate"); return i;
-						case "NEWID": case "NEWSEQUENTIALID":
+						case "NEWID":
 							if (Schema) { Put(sb, "upper(hex(randomblob(4))||'-'||hex(randomblob(2))||'-'||hex(randomblob(2))||'-'||hex(randomblob(2))||'-'||hex(randomblob(6)))"); return close; }
 							Put(sb, "newid"); return i;
-						case "CHARINDEX": { var a = Args(i + 1); Put(sb, "instr(" + X(a[1].A, a[1].B) + ", " + X(a[0].A, a[0].B) + ")"); return close; }
 						case "CONVERT": { var a = Args(i + 1); Put(sb, "CAST(" + X(a[1].A, a[1].B) + " AS " + CastType(NormType(Sql.Text(T, a[0].A, a[0].B))) + ")"); return close; }
 						case "CAST":
 							{
@@ -359,17 +349,10 @@ namespace SqlServerStandIn
 						case "OBJECT_ID": Put(sb, Lit(E.ObjectId(C, Convert.ToString(E.Eval(C, T, i + 2, close), CultureInfo.InvariantCulture) ?? ""))); return close;
 						case "SCOPE_IDENTITY": Put(sb, Lit(C.St.Identity)); return close;
 						case "DB_NAME": Put(sb, Lit(C.S.Database)); return close;
-						case "SCHEMA_NAME": Put(sb, "'dbo'"); return close;
-						case "SUSER_SNAME": case "SUSER_NAME": case "USER_NAME": Put(sb, "'dbo'"); return close;
-						case "APP_NAME": case "HOST_NAME": Put(sb, "''"); return close;
-						case "DATEADD": case "DATEDIFF": case "DATEPART":
-							{ var a = Args(i + 1); Put(sb, u.ToLowerInvariant() + "(" + Lit(T[a[0].A].T) + ", " + X(a[1].A, a[a.Count - 1].B) + ")"); return close; }
 					}
 				}
 				switch (u)
 				{
-					case "CURRENT_TIMESTAMP": Put(sb, Schema ? "strftime('%Y-%m-%d %H:%M:%f0000','now','localtime')" : "getdate()"); return i;
-					case "WITH": if (Sql.At(T, i + 1).IsOp("(") && Hints.Contains(Sql.At(T, i + 2).T)) return Sql.Match(T, i + 1); break;
 					case "COLLATE": return i + 1;
 					case "SELECT": return Select(sb, i, b);
 					case "OFFSET":
@@ -403,8 +386,6 @@ namespace SqlServerStandIn
 				{
 					j++;
 					if (Sql.At(T, j).IsOp("(")) { int m = Sql.Match(T, j); limit = X(j + 1, m); j = m + 1; } else { limit = X(j, j + 1); j++; }
-					if (Sql.At(T, j).Is("PERCENT")) throw new SqlError(102, "TOP ... PERCENT is not supported by this server.");
-					if (Sql.At(T, j).Is("WITH") && Sql.At(T, j + 1).Is("TIES")) j += 2;
 				}
 				Range(sb, j, e);
 				if (limit != null) Put(sb, "LIMIT " + limit);
@@ -430,7 +411,7 @@ namespace SqlServerStandIn
 			"int" or "bigint" or "smallint" or "tinyint" or "bit" => "INTEGER",
 			"float" or "real" => "REAL",
 			"decimal" or "numeric" or "money" => "NUMERIC",
-			"varbinary" or "image" => "BLOB",
+			"varbinary" => "BLOB",
 			_ => "TEXT"
 		};
 
@@ -448,8 +429,6 @@ namespace SqlServerStandIn
 			if (Sql.At(t, i).Is("TOP"))
 			{
 				i++; i = Sql.At(t, i).IsOp("(") ? Sql.Match(t, i) + 1 : i + 1;
-				if (Sql.At(t, i).Is("PERCENT")) i++;
-				if (Sql.At(t, i).Is("WITH") && Sql.At(t, i + 1).Is("TIES")) i += 2;
 			}
 			var l = new SelList { Start = i };
 			int a = i, d = 0;

@@ -22,7 +22,6 @@ namespace SqlServerStandIn
 		readonly IEngine engine;
 		readonly Session session = new Session();
 		readonly int spid = Interlocked.Increment(ref lastSpid);
-		readonly HashSet<string> savepoints = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 		int packetSize = 4096;
 		byte packetId;
 		bool loggedIn;
@@ -75,7 +74,6 @@ namespace SqlServerStandIn
 		{
 			engine.Reset(session, loginDatabase);
 			session.TransactionDescriptor = 0;
-			savepoints.Clear();
 			bulk = null;
 		}
 
@@ -292,9 +290,8 @@ namespace SqlServerStandIn
 				int flags = nullable[c] ? 0x01 : 0;
 				if (col.Identity) flags |= 0x10;
 				else if (!rs.KeyInfo || col.BaseColumn != null) flags |= 0x08;	// updateable: unknown
-				if (col.Hidden) flags |= 0x2000;
 				w.U16(flags);
-				types[c].WriteInfo(w, withTableName: true);
+				types[c].WriteInfo(w);
 				w.BVarChar(col.Name);
 			}
 			if (rs.KeyInfo)
@@ -313,7 +310,7 @@ namespace SqlServerStandIn
 				{
 					var col = rs.Columns[c];
 					int table = col.BaseTable == null ? 0 : tables.FindIndex(t => string.Equals(t, col.BaseTable, StringComparison.OrdinalIgnoreCase)) + 1;
-					int status = (col.IsKey ? 0x08 : 0) | (col.BaseColumn == null ? 0x04 : 0) | (col.Hidden ? 0x10 : 0);
+					int status = (col.IsKey ? 0x08 : 0) | (col.BaseColumn == null ? 0x04 : 0);
 					bool renamed = col.BaseColumn != null && col.BaseColumn != col.Name;
 					if (renamed) status |= 0x20;
 					w.U8(c + 1); w.U8(table); w.U8(status);
@@ -346,9 +343,9 @@ namespace SqlServerStandIn
 				{
 					var p = new Parameter { Name = r.BVarChar() };
 					p.Output = (r.U8() & 0x01) != 0;
-					var t = TdsType.ReadInfo(r, false);
+					var t = TdsType.ReadInfo(r);
 					p.SqlType = t.SqlType;
-					p.Value = TdsType.Coerce(t.ReadValue(r, false), p.SqlType);
+					p.Value = TdsType.Coerce(t.ReadValue(r), p.SqlType);
 					ps.Add(p);
 				}
 				bool last = !r.More;
@@ -366,7 +363,7 @@ namespace SqlServerStandIn
 			catch (Exception e) { result = Failed(e); }
 			WriteOutcomes(w, result.Outcomes, DoneInProc, false);
 			bool failed = result.Outcomes.Any(o => o is ErrorOutcome);
-			w.U8(0x79); w.I32(result.ReturnStatus);
+			w.U8(0x79); w.I32(0);
 			if (!failed)
 			{
 				for (int i = 0; i < args.Count; i++)
@@ -403,26 +400,12 @@ namespace SqlServerStandIn
 						EndTransaction(w, 9);
 						if (r.More && r.U8() != 0) Begin(w);
 						break;
-					case 8:	// rollback, or rollback to a save point
-						{
-							string name = ReadName();
-							if (name.Length > 0 && savepoints.Contains(name))
-							{
-								if (!Savepoint(w, "ROLLBACK TRANSACTION [" + name + "]")) return;
-								break;
-							}
-							engine.RollbackTransaction(session);
-							EndTransaction(w, 10);
-							if (r.More && r.U8() != 0) Begin(w);
-							break;
-						}
-					case 9:	// save point
-						{
-							string name = ReadName();
-							if (!Savepoint(w, "SAVE TRANSACTION [" + name + "]")) return;
-							savepoints.Add(name);
-							break;
-						}
+					case 8:	// rollback
+						ReadName();
+						engine.RollbackTransaction(session);
+						EndTransaction(w, 10);
+						if (r.More && r.U8() != 0) Begin(w);
+						break;
 					default: break;
 				}
 				WriteDone(w, Done, 0, 0, 0);
@@ -440,7 +423,6 @@ namespace SqlServerStandIn
 		{
 			engine.BeginTransaction(session);
 			session.TransactionDescriptor = Interlocked.Increment(ref lastDescriptor);
-			savepoints.Clear();
 			w.U8(0xE3); int m = w.Mark(); w.U8(8);
 			w.U8(8); w.I64(session.TransactionDescriptor); w.U8(0);
 			w.Patch(m);
@@ -452,18 +434,6 @@ namespace SqlServerStandIn
 			w.U8(0); w.U8(8); w.I64(session.TransactionDescriptor);
 			w.Patch(m);
 			session.TransactionDescriptor = 0;
-			savepoints.Clear();
-		}
-
-		/// <summary>Save points go to the engine as T-SQL; false when it answered with an error (already written).</summary>
-		bool Savepoint(TdsWriter w, string sql)
-		{
-			var result = engine.ExecuteBatch(session, sql);
-			var error = result.Outcomes.OfType<ErrorOutcome>().FirstOrDefault();
-			if (error == null) return true;
-			WriteError(w, error);
-			WriteDone(w, Done, Error, 0, 0);
-			return false;
 		}
 
 		// ---- bulk load ----
@@ -484,21 +454,21 @@ namespace SqlServerStandIn
 					for (int i = 0; i < n; i++)
 					{
 						r.I32(); r.U16();
-						types.Add(TdsType.ReadInfo(r, true));
+						types.Add(TdsType.ReadInfo(r));
 						names.Add(r.BVarChar());
 					}
 				}
 				else if (token == 0xD1)
 				{
 					var row = new object?[types.Count];
-					for (int i = 0; i < row.Length; i++) row[i] = types[i].ReadValue(r, true);
+					for (int i = 0; i < row.Length; i++) row[i] = types[i].ReadValue(r);
 					rows.Add(row);
 				}
 				else if (token == 0xD2)
 				{
 					var bitmap = r.Bytes((types.Count + 7) / 8);
 					var row = new object?[types.Count];
-					for (int i = 0; i < row.Length; i++) row[i] = (bitmap[i / 8] & (1 << (i % 8))) != 0 ? null : types[i].ReadValue(r, true);
+					for (int i = 0; i < row.Length; i++) row[i] = (bitmap[i / 8] & (1 << (i % 8))) != 0 ? null : types[i].ReadValue(r);
 					rows.Add(row);
 				}
 				else if (token == Done) break;

@@ -68,11 +68,10 @@ namespace SqlServerStandIn
 		/// <summary>T-SQL type text (decoded TYPE_INFO).</summary>
 		public string SqlType = "";
 
-		public bool Nullable => !(Code is 0x30 or 0x32 or 0x34 or 0x38 or 0x7F or 0x3B or 0x3E or 0x3D or 0x3A or 0x3C or 0x7A);
+		public bool Nullable => !(Code is 0x30 or 0x32 or 0x34 or 0x38 or 0x7F or 0x3B or 0x3E or 0x3D or 0x3C);
 		bool UShortLen => Code is 0xE7 or 0xEF or 0xA7 or 0xAF or 0xA5 or 0xAD;
-		bool Lob => Code is 0x63 or 0x23 or 0x22;
-		bool Unicode => Code is 0xE7 or 0xEF or 0x63 or 0xF1;
-		bool Ansi => Code is 0xA7 or 0xAF or 0x23;
+		bool Unicode => Code is 0xE7 or 0xEF;
+		bool Ansi => Code is 0xA7 or 0xAF;
 		int TimeBytes => Scale <= 2 ? 3 : Scale <= 4 ? 4 : 5;
 
 		/// <summary>Normalized type text: lower case, no blanks inside the parentheses.</summary>
@@ -111,28 +110,20 @@ namespace SqlServerStandIn
 				case "float": return a > 0 && a <= 24 ? N(0x6D, 0x3B, 4) : N(0x6D, 0x3E, 8);
 				case "real": return N(0x6D, 0x3B, 4);
 				case "datetime": return N(0x6F, 0x3D, 8);
-				case "smalldatetime": return N(0x6F, 0x3A, 4);
 				case "money": return N(0x6E, 0x3C, 8);
-				case "smallmoney": return N(0x6E, 0x7A, 4);
 				case "decimal": case "numeric":
 					return new TdsType { Code = (byte)(name == "decimal" ? 0x6A : 0x6C), Len = 17, Prec = (byte)(a > 0 && a <= 38 ? a : 18), Scale = (byte)(b >= 0 && b <= 38 ? b : 0), looseScale = a < 0 };
 				case "uniqueidentifier": return new TdsType { Code = 0x24, Len = 16 };
 				case "date": return new TdsType { Code = 0x28, Len = 3 };
-				case "time": return new TdsType { Code = 0x29, Scale = (byte)(a >= 0 && a <= 7 ? a : 7) };
 				case "datetime2": return new TdsType { Code = 0x2A, Scale = (byte)(a >= 0 && a <= 7 ? a : 7) };
-				case "datetimeoffset": return new TdsType { Code = 0x2B, Scale = (byte)(a >= 0 && a <= 7 ? a : 7) };
 				case "nvarchar": return V(0xE7, a < 0 ? 8000 : a * 2, 8000);
-				case "sysname": return V(0xE7, 256, 8000);
 				case "nchar": return V(0xEF, a < 0 ? 2 : a * 2, 8000);
 				case "varchar": return V(0xA7, a < 0 ? 8000 : a, 8000);
 				case "char": return V(0xAF, a < 0 ? 1 : a, 8000);
 				case "varbinary": return V(0xA5, a < 0 ? 8000 : a, 8000);
 				case "binary": return V(0xAD, a < 0 ? 1 : a, 8000);
 				case "timestamp": case "rowversion": return new TdsType { Code = 0xAD, Len = 8 };
-				case "ntext": return new TdsType { Code = 0x63, Len = 0x7FFFFFFE };
-				case "text": return new TdsType { Code = 0x23, Len = 0x7FFFFFFF };
-				case "image": return new TdsType { Code = 0x22, Len = 0x7FFFFFFF };
-				default: return new TdsType { Code = 0xE7, Len = 0xFFFF, Plp = true };	// xml, sql_variant and the unknown as nvarchar(max)
+				default: return new TdsType { Code = 0xE7, Len = 0xFFFF, Plp = true };	// the unknown as nvarchar(max)
 			}
 		}
 
@@ -148,26 +139,21 @@ namespace SqlServerStandIn
 				return t;
 			}
 			if (!UShortLen || Plp || v == null || v is DBNull) return this;
-			int n = Unicode ? ToStr(v).Length * 2 : Ansi ? Encoding(Collation).GetByteCount(ToStr(v)) : ToBytes(v).Length;
+			int n = Unicode ? ToStr(v).Length * 2 : Ansi ? CodePage.GetByteCount(ToStr(v)) : ToBytes(v).Length;
 			if (n <= Len) return this;
 			return new TdsType { Code = (byte)(Unicode ? 0xE7 : Ansi ? 0xA7 : 0xA5), Len = 0xFFFF, Plp = true, Collation = Collation };
 		}
 
-		public void WriteInfo(TdsWriter w, bool withTableName = false)
+		public void WriteInfo(TdsWriter w)
 		{
 			w.U8(Code);
 			switch (Code)
 			{
 				case 0x26: case 0x68: case 0x6D: case 0x6F: case 0x6E: case 0x24: w.U8(Len); break;
 				case 0x6A: case 0x6C: w.U8(17); w.U8(Prec); w.U8(Scale); break;
-				case 0x29: case 0x2A: case 0x2B: w.U8(Scale); break;
+				case 0x2A: w.U8(Scale); break;
 				case 0xE7: case 0xEF: case 0xA7: case 0xAF: w.U16(Plp ? 0xFFFF : Len); w.Bytes(Collation); break;
 				case 0xA5: case 0xAD: w.U16(Plp ? 0xFFFF : Len); break;
-				case 0x63: case 0x23: case 0x22:
-					w.I32(Len);
-					if (Code != 0x22) w.Bytes(Collation);
-					if (withTableName) w.U8(0);
-					break;
 			}
 		}
 
@@ -184,20 +170,17 @@ namespace SqlServerStandIn
 				case 0x3B: w.I32(BitConverter.SingleToInt32Bits((float)ToDouble(v))); return;
 				case 0x3E: w.I64(BitConverter.DoubleToInt64Bits(ToDouble(v))); return;
 				case 0x3D: WriteDateTime(w, ToDateTime(v)); return;
-				case 0x3A: WriteSmallDateTime(w, ToDateTime(v)); return;
 				case 0x3C: WriteMoney(w, ToDecimal(v)); return;
-				case 0x7A: w.I32((int)decimal.Round(ToDecimal(v) * 10000m)); return;
 			}
-			if (UShortLen || Lob)
+			if (UShortLen)
 			{
 				if (v == null)
 				{
 					if (Plp) w.I64(-1);
-					else if (Lob) w.U8(0);
 					else w.U16(0xFFFF);
 					return;
 				}
-				byte[] data = Unicode ? System.Text.Encoding.Unicode.GetBytes(ToStr(v)) : Ansi ? Encoding(Collation).GetBytes(ToStr(v)) : ToBytes(v);
+				byte[] data = Unicode ? System.Text.Encoding.Unicode.GetBytes(ToStr(v)) : Ansi ? CodePage.GetBytes(ToStr(v)) : ToBytes(v);
 				if (Code is 0xEF or 0xAF or 0xAD && data.Length < Len)
 				{
 					var padded = new byte[Len];
@@ -215,11 +198,6 @@ namespace SqlServerStandIn
 					}
 					w.I32(0);
 				}
-				else if (Lob)
-				{
-					w.U8(16); w.Bytes(new byte[16]); w.Bytes(new byte[8]);
-					w.I32(data.Length); w.Bytes(data);
-				}
 				else { w.U16(data.Length); w.Bytes(data); }
 				return;
 			}
@@ -236,8 +214,8 @@ namespace SqlServerStandIn
 					w.U8(Len);
 					if (Len == 4) w.I32(BitConverter.SingleToInt32Bits((float)ToDouble(v))); else w.I64(BitConverter.DoubleToInt64Bits(ToDouble(v)));
 					return;
-				case 0x6F: w.U8(Len); if (Len == 4) WriteSmallDateTime(w, ToDateTime(v)); else WriteDateTime(w, ToDateTime(v)); return;
-				case 0x6E: w.U8(Len); if (Len == 4) w.I32((int)decimal.Round(ToDecimal(v) * 10000m)); else WriteMoney(w, ToDecimal(v)); return;
+				case 0x6F: w.U8(Len); WriteDateTime(w, ToDateTime(v)); return;
+				case 0x6E: w.U8(Len); WriteMoney(w, ToDecimal(v)); return;
 				case 0x6A: case 0x6C:
 					{
 						decimal d = decimal.Round(ToDecimal(v), Math.Min((int)Scale, 28), MidpointRounding.AwayFromZero);
@@ -252,9 +230,7 @@ namespace SqlServerStandIn
 					}
 				case 0x24: w.U8(16); w.Bytes(ToGuid(v).ToByteArray()); return;
 				case 0x28: w.U8(3); WriteDays(w, ToDateTime(v)); return;
-				case 0x29: w.U8(TimeBytes); WriteTime(w, ToDateTime(v)); return;
 				case 0x2A: { var dt = ToDateTime(v); w.U8(TimeBytes + 3); WriteTime(w, dt); WriteDays(w, dt); return; }
-				case 0x2B: { var dt = ToDateTime(v); w.U8(TimeBytes + 5); WriteTime(w, dt); WriteDays(w, dt); w.U16(0); return; }
 			}
 			throw new NotSupportedException("cannot send TDS type 0x" + Code.ToString("X2"));
 		}
@@ -267,12 +243,6 @@ namespace SqlServerStandIn
 			long ticks = (long)(dt.TimeOfDay.Ticks / (double)TimeSpan.TicksPerMillisecond * 0.3 + 0.5);
 			if (ticks >= 300L * 86400) { days++; ticks = 0; }
 			w.I32(days); w.I32((int)ticks);
-		}
-
-		static void WriteSmallDateTime(TdsWriter w, DateTime dt)
-		{
-			var r = dt.AddSeconds(30);
-			w.U16((r.Date - Base1900).Days); w.U16((int)r.TimeOfDay.TotalMinutes);
 		}
 
 		static void WriteMoney(TdsWriter w, decimal d)
@@ -296,8 +266,8 @@ namespace SqlServerStandIn
 
 		// ---- decoding (RPC parameters, BULK LOAD) ----
 
-		/// <summary>Reads a TYPE_INFO; COLMETADATA (bulk load) adds a table name to text, ntext and image.</summary>
-		public static TdsType ReadInfo(TdsReader r, bool colMetadata)
+		/// <summary>Reads a TYPE_INFO.</summary>
+		public static TdsType ReadInfo(TdsReader r)
 		{
 			var t = new TdsType { Code = r.U8() };
 			switch (t.Code)
@@ -311,23 +281,19 @@ namespace SqlServerStandIn
 				case 0x3B: t.Len = 4; t.SqlType = "real"; break;
 				case 0x3E: t.Len = 8; t.SqlType = "float"; break;
 				case 0x3D: t.Len = 8; t.SqlType = "datetime"; break;
-				case 0x3A: t.Len = 4; t.SqlType = "smalldatetime"; break;
 				case 0x3C: t.Len = 8; t.SqlType = "money"; break;
-				case 0x7A: t.Len = 4; t.SqlType = "smallmoney"; break;
 				case 0x26: t.Len = r.U8(); t.SqlType = t.Len switch { 1 => "tinyint", 2 => "smallint", 4 => "int", _ => "bigint" }; break;
 				case 0x68: t.Len = r.U8(); t.SqlType = "bit"; break;
 				case 0x6D: t.Len = r.U8(); t.SqlType = t.Len == 4 ? "real" : "float"; break;
-				case 0x6F: t.Len = r.U8(); t.SqlType = t.Len == 4 ? "smalldatetime" : "datetime"; break;
-				case 0x6E: t.Len = r.U8(); t.SqlType = t.Len == 4 ? "smallmoney" : "money"; break;
+				case 0x6F: t.Len = r.U8(); t.SqlType = "datetime"; break;
+				case 0x6E: t.Len = r.U8(); t.SqlType = "money"; break;
 				case 0x24: t.Len = r.U8(); t.SqlType = "uniqueidentifier"; break;
 				case 0x6A: case 0x6C:
 					t.Len = r.U8(); t.Prec = r.U8(); t.Scale = r.U8();
 					t.SqlType = (t.Code == 0x6A ? "decimal(" : "numeric(") + t.Prec + "," + t.Scale + ")";
 					break;
 				case 0x28: t.SqlType = "date"; break;
-				case 0x29: t.Scale = r.U8(); t.SqlType = t.Scale == 7 ? "time" : "time(" + t.Scale + ")"; break;
 				case 0x2A: t.Scale = r.U8(); t.SqlType = t.Scale == 7 ? "datetime2" : "datetime2(" + t.Scale + ")"; break;
-				case 0x2B: t.Scale = r.U8(); t.SqlType = t.Scale == 7 ? "datetimeoffset" : "datetimeoffset(" + t.Scale + ")"; break;
 				case 0xE7: case 0xEF: case 0xA7: case 0xAF: case 0xA5: case 0xAD:
 					{
 						t.Len = r.U16(); t.Plp = t.Len == 0xFFFF;
@@ -337,23 +303,13 @@ namespace SqlServerStandIn
 						t.SqlType = n + "(" + (t.Plp ? "max" : Math.Max(1, chars).ToString(CultureInfo.InvariantCulture)) + ")";
 						break;
 					}
-				case 0x63: case 0x23: case 0x22:
-					t.Len = r.I32();
-					if (t.Code != 0x22) t.Collation = r.Bytes(5);
-					if (colMetadata) { int parts = r.U8(); for (int i = 0; i < parts; i++) r.UsVarChar(); }
-					t.SqlType = t.Code == 0x63 ? "ntext" : t.Code == 0x23 ? "text" : "image";
-					break;
-				case 0xF1:
-					if (r.U8() != 0) { r.BVarChar(); r.BVarChar(); r.UsVarChar(); }
-					t.Plp = true; t.SqlType = "xml";
-					break;
 				default: throw new NotSupportedException("TDS type 0x" + t.Code.ToString("X2") + " is not supported by this stand-in");
 			}
 			return t;
 		}
 
-		/// <summary>Reads one value of this type; inRow: a ROW token (text types carry a text pointer there).</summary>
-		public object? ReadValue(TdsReader r, bool inRow)
+		/// <summary>Reads one value of this type.</summary>
+		public object? ReadValue(TdsReader r)
 		{
 			switch (Code)
 			{
@@ -365,28 +321,15 @@ namespace SqlServerStandIn
 				case 0x7F: return r.I64();
 				case 0x3B: return BitConverter.Int32BitsToSingle(r.I32());
 				case 0x3E: return BitConverter.Int64BitsToDouble(r.I64());
-				case 0x3D: return ReadDateTime(r, 8);
-				case 0x3A: return ReadDateTime(r, 4);
-				case 0x3C: return ReadMoney(r, 8);
-				case 0x7A: return ReadMoney(r, 4);
+				case 0x3D: return ReadDateTime(r);
+				case 0x3C: return ReadMoney(r);
 			}
-			if (UShortLen || Code == 0xF1)
+			if (UShortLen)
 			{
 				byte[]? data;
 				if (Plp) data = ReadPlp(r);
 				else { int n = r.U16(); data = n == 0xFFFF ? null : r.Bytes(n); }
 				return data == null ? null : Decode(data);
-			}
-			if (Lob)
-			{
-				if (inRow)
-				{
-					int p = r.U8();
-					if (p == 0) return null;
-					r.Bytes(p + 8);
-				}
-				int n = r.I32();
-				return n == -1 ? null : Decode(r.Bytes(n));
 			}
 			int len = r.U8();
 			if (len == 0) return null;
@@ -395,8 +338,8 @@ namespace SqlServerStandIn
 				case 0x26: { long v = (long)r.UInt(len); return len switch { 1 => (byte)v, 2 => (short)v, 4 => (int)v, _ => v }; }
 				case 0x68: return r.U8() != 0;
 				case 0x6D: return len == 4 ? BitConverter.Int32BitsToSingle(r.I32()) : BitConverter.Int64BitsToDouble(r.I64());
-				case 0x6F: return ReadDateTime(r, len);
-				case 0x6E: return ReadMoney(r, len);
+				case 0x6F: return ReadDateTime(r);
+				case 0x6E: return ReadMoney(r);
 				case 0x24: return new Guid(r.Bytes(16));
 				case 0x6A: case 0x6C:
 					{
@@ -411,9 +354,7 @@ namespace SqlServerStandIn
 						return (decimal)((double)m / Math.Pow(10, Scale));
 					}
 				case 0x28: return ReadDays(r);
-				case 0x29: return new DateTime(ReadTime(r, len)).ToString("HH:mm:ss.fffffff", CultureInfo.InvariantCulture);
 				case 0x2A: { long t = ReadTime(r, len - 3); return ReadDays(r).AddTicks(t); }
-				case 0x2B: { long t = ReadTime(r, len - 5); var d = ReadDays(r).AddTicks(t); short off = (short)r.U16(); return d.AddMinutes(off); }
 			}
 			throw new NotSupportedException("TDS type 0x" + Code.ToString("X2") + " is not supported by this stand-in");
 		}
@@ -421,7 +362,7 @@ namespace SqlServerStandIn
 		object Decode(byte[] data)
 		{
 			if (Unicode) return System.Text.Encoding.Unicode.GetString(data);
-			if (Ansi) return Encoding(Collation).GetString(data);
+			if (Ansi) return CodePage.GetString(data);
 			return data;
 		}
 
@@ -434,16 +375,14 @@ namespace SqlServerStandIn
 			return ms.ToArray();
 		}
 
-		static DateTime ReadDateTime(TdsReader r, int len)
+		static DateTime ReadDateTime(TdsReader r)
 		{
-			if (len == 4) { int d = r.U16(), m = r.U16(); return Base1900.AddDays(d).AddMinutes(m); }
 			int days = r.I32(); uint ticks = r.U32();
 			return Base1900.AddDays(days).AddMilliseconds((int)(ticks / 0.3 + 0.5));
 		}
 
-		static decimal ReadMoney(TdsReader r, int len)
+		static decimal ReadMoney(TdsReader r)
 		{
-			if (len == 4) return r.I32() / 10000m;
 			long hi = r.I32(); uint lo = r.U32();
 			return (hi << 32 | lo) / 10000m;
 		}
@@ -452,24 +391,8 @@ namespace SqlServerStandIn
 
 		long ReadTime(TdsReader r, int n) { return (long)r.UInt(n) * (long)Math.Pow(10, 7 - Scale); }
 
-		// ---- code pages ----
-
-		static readonly Dictionary<int, int> CodePages = new Dictionary<int, int>
-		{
-			{ 0x05, 1250 }, { 0x0E, 1250 }, { 0x15, 1250 }, { 0x18, 1250 }, { 0x1A, 1250 }, { 0x1B, 1250 }, { 0x1C, 1250 }, { 0x24, 1250 },
-			{ 0x19, 1251 }, { 0x22, 1251 }, { 0x23, 1251 }, { 0x02, 1251 }, { 0x08, 1253 }, { 0x1F, 1254 }, { 0x0D, 1255 }, { 0x01, 1256 },
-			{ 0x25, 1257 }, { 0x26, 1257 }, { 0x27, 1257 }, { 0x2A, 1258 }, { 0x1E, 874 }, { 0x11, 932 }, { 0x04, 936 }, { 0x12, 949 },
-		};
-
-		/// <summary>The code page of a 5-byte collation (SQL sort ids are all Latin-1 here).</summary>
-		public static Encoding Encoding(byte[] collation)
-		{
-			int lcid = collation[0] | collation[1] << 8 | (collation[2] & 0x0F) << 16;
-			int cp = 1252;
-			if (collation[4] == 0 && CodePages.TryGetValue(lcid & 0x3FF, out int c)) cp = lcid == 0x0404 || lcid == 0x0C04 ? 950 : c;
-			try { return System.Text.Encoding.GetEncoding(cp); }
-			catch { return System.Text.Encoding.Latin1; }
-		}
+		/// <summary>The code page of varchar data: that of the one collation in use (SQL_Latin1_General_CP1_CI_AS).</summary>
+		static readonly Encoding CodePage = System.Text.Encoding.GetEncoding(1252);
 
 		// ---- lenient conversions of engine values ----
 
@@ -489,9 +412,9 @@ namespace SqlServerStandIn
 					case "bit": return ToBool(v);
 					case "real": return (float)ToDouble(v);
 					case "float": return ToDouble(v);
-					case "decimal": case "numeric": case "money": case "smallmoney": return ToDecimal(v);
+					case "decimal": case "numeric": case "money": return ToDecimal(v);
 					case "uniqueidentifier": return ToGuid(v);
-					case "datetime": case "smalldatetime": case "datetime2": case "date": return v is string ? ToDateTime(v) : v;
+					case "datetime": case "datetime2": case "date": return v is string ? ToDateTime(v) : v;
 					default: return v;
 				}
 			}
@@ -563,7 +486,6 @@ namespace SqlServerStandIn
 			switch (v)
 			{
 				case DateTime dt: return dt;
-				case DateTimeOffset o: return o.DateTime;
 				case string s:
 					s = s.Trim();
 					if (DateTime.TryParse(s, Inv, DateTimeStyles.None, out var r)) return r;
