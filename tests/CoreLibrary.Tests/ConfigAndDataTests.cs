@@ -56,7 +56,7 @@ namespace CoreLibrary.Tests
 			table.Columns.Add("Chave", typeof(Guid));
 			table.Columns.Add("Data", typeof(DateTime));
 			table.Columns.Add("Valor", typeof(decimal));
-			table.Rows.Add(1, "um", Guid.NewGuid(), new DateTime(2020, 1, 2, 3, 4, 5), 1.5m);
+			table.Rows.Add(1, "2020-01-02T03:04:05", Guid.NewGuid(), new DateTime(2020, 1, 2, 3, 4, 5), 12345678901234.5678m);
 			table.Rows.Add(2, DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value);
 			return table;
 		}

@@ -47,25 +47,53 @@ namespace ReplicacaoLibrary.Core
         }
 
         /// <summary>
-        /// Reads the object at the reader's position and leaves the reader on its end.
+        /// Reads the object at the reader's position and leaves the reader on its end. Each value is
+        /// read once its column's type is known: strings are not parsed as dates, and a decimal
+        /// column's numbers are read as decimals, not as doubles.
         /// </summary>
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
-            JObject json = JObject.Load(reader);
-            DataTable table = new DataTable((string)json["TableName"]);
-
-            foreach (JToken column in json["Columns"])
-                table.Columns.Add((string)column["Name"], Type.GetType((string)column["Type"], true));
-
-            foreach (JArray values in json["Rows"])
+            DataTable table = new DataTable();
+            DateParseHandling dateParseHandling = reader.DateParseHandling;
+            FloatParseHandling floatParseHandling = reader.FloatParseHandling;
+            reader.DateParseHandling = DateParseHandling.None;
+            try
             {
-                DataRow row = table.NewRow();
-                for (int i = 0; i < table.Columns.Count; i++)
+                while (reader.Read() && reader.TokenType == JsonToken.PropertyName)
                 {
-                    JToken item = values[i];
-                    row[i] = item.Type == JTokenType.Null ? DBNull.Value : item.ToObject(table.Columns[i].DataType, serializer);
+                    string property = (string)reader.Value;
+                    reader.Read();
+                    if (property == "TableName")
+                    {
+                        table.TableName = (string)reader.Value;
+                    }
+                    else if (property == "Columns")
+                    {
+                        foreach (JToken column in JArray.Load(reader))
+                            table.Columns.Add((string)column["Name"], Type.GetType((string)column["Type"], true));
+                    }
+                    else if (property == "Rows")
+                    {
+                        while (reader.Read() && reader.TokenType == JsonToken.StartArray)
+                        {
+                            DataRow row = table.NewRow();
+                            for (int i = 0; i < table.Columns.Count; i++)
+                            {
+                                reader.FloatParseHandling = table.Columns[i].DataType == typeof(decimal) ? FloatParseHandling.Decimal : FloatParseHandling.Double;
+                                reader.Read();
+                                JToken item = JToken.ReadFrom(reader);
+                                row[i] = item.Type == JTokenType.Null ? DBNull.Value : item.ToObject(table.Columns[i].DataType, serializer);
+                            }
+                            reader.Read();
+                            table.Rows.Add(row);
+                        }
+                    }
                 }
-                table.Rows.Add(row);
+            }
+            finally
+            {
+                reader.DateParseHandling = dateParseHandling;
+                reader.FloatParseHandling = floatParseHandling;
             }
 
             return table;
