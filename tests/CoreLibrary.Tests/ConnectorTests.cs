@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using CoreLibrary.Business;
 using CoreLibrary.BusinessHistory;
@@ -188,7 +189,21 @@ namespace CoreLibrary.Tests
 
 			// A server that does not answer the version query counts as older: the ROW_NUMBER form.
 			var older = new CytatorSqlConnector(new[] { "Data Source=127.0.0.1,1;Initial Catalog=CoreTests;User ID=sa;Password=x;Pooling=false;Connect Timeout=2", ServerFixture.Principal }, LogQueryType.LogDisabled, false);
-			Assert.Equal(new[] { "c", "d" }, older.Select<ClienteLeitura>(new QueryOptions { PageNumber = 2, RowsPerPage = 2, OrderBy = "Nome" }, null).Select(c => c.Nome));
+			var trace = new System.IO.StringWriter();
+			var listener = new TextWriterTraceListener(trace);
+			Trace.Listeners.Add(listener);
+			CoreParameters.ConsoleLogQuery = true;
+			try
+			{
+				Assert.Equal(new[] { "c", "d" }, older.Select<ClienteLeitura>(new QueryOptions { PageNumber = 2, RowsPerPage = 2, OrderBy = "Nome" }, null).Select(c => c.Nome));
+			}
+			finally
+			{
+				CoreParameters.ConsoleLogQuery = false;
+				Trace.Listeners.Remove(listener);
+			}
+			listener.Flush();
+			Assert.Contains("ROW_NUMBER()", trace.ToString());
 
 			Assert.Contains("OrderBy", Assert.Throws<Exception>(() => Cliente.Select(new QueryOptions { PageNumber = 2, RowsPerPage = 2 }, null)).Message);
 			Assert.Contains("RowsPerPage", Assert.Throws<Exception>(() => Cliente.Select(new QueryOptions { PageNumber = 1 }, null)).Message);
