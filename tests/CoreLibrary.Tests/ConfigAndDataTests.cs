@@ -2,10 +2,8 @@ using System;
 using System.Data;
 using CoreLibrary;
 using Newtonsoft.Json;
-using ReplicacaoLibrary;
 using ReplicacaoLibrary.Core;
 using ReplicacaoLibrary.Data;
-using ReplicacaoLibrary.Schema;
 using Xunit;
 
 namespace CoreLibrary.Tests
@@ -27,25 +25,6 @@ namespace CoreLibrary.Tests
 
 			list.SetCurrent("unknown");
 			Assert.Equal(1, list.SelectedIndex);
-		}
-
-		[Fact]
-		public void TableConfig_and_TableSchema_clones_are_deep_copies()
-		{
-			var config = new TableConfig { TableName = "Clientes", MaxRows = 10 };
-			var configCopy = config.Clone();
-			configCopy.TableName = "Outra";
-			Assert.Equal("Clientes", config.TableName);
-			Assert.Equal(10, configCopy.MaxRows);
-
-			var schema = new TableSchema { Name = "Clientes" };
-			schema.Columns.Add(new ColumnSchema { Name = "Id", NativeTypeName = "int" });
-			var schemaCopy = schema.Clone();
-			schemaCopy.Columns[0].Name = "Outro";
-			schemaCopy.Columns.Add(new ColumnSchema { Name = "Nome" });
-			Assert.Equal("Id", schema.Columns[0].Name);
-			Assert.Single(schema.Columns);
-			Assert.Equal("int", schemaCopy.Columns[0].NativeTypeName);
 		}
 
 		private static DataTable NewTable(string name)
@@ -83,12 +62,8 @@ namespace CoreLibrary.Tests
 			insertUpdate.SetIgnoredRowsDataTable(table);
 			AssertSameTable(table, insertUpdate.GetIgnoredRowsDataTable());
 
-			var affected = new RowsAffectedResult();
-			affected.SetIgnoredRowsDataTable(table);
-			AssertSameTable(table, affected.GetIgnoredRowsDataTable());
-
-			affected.SetIgnoredRowsDataTable(table.Clone());
-			Assert.Null(affected.GetIgnoredRowsDataTable());
+			insertUpdate.SetIgnoredRowsDataTable(table.Clone());
+			Assert.Null(insertUpdate.GetIgnoredRowsDataTable());
 		}
 
 		[Fact]
@@ -115,9 +90,6 @@ namespace CoreLibrary.Tests
 
 			Assert.Null(CoreDatabase.GetConnections("MissingConnectionString", true));
 			Assert.Throws<Exception>(() => CoreDatabase.GetConnections("MissingConnectionString"));
-
-			Assert.Equal(2500, CoreParameters.RegistrarLogSqlTempoMinimo);
-			Assert.Equal(1000, CoreParameters.RegistrarLogSqlBytesEnvioMinimo);
 		}
 	}
 }

@@ -166,7 +166,7 @@ namespace CoreLibrary.Tests
 			using (var cn = new CytatorSqlConnection(new[] { ServerFixture.Principal, ServerFixture.Second }, LogQueryType.LogDisabled, true))
 			using (var cmd = cn.CreateCommand())
 			{
-				cmd.SetQuery("UPDATE Replica SET Cor = 'Verde' WHERE Nome = ?", "outra");
+				cmd.SetQuery("UPDATE Replica SET Cor = ? WHERE Nome = ?", "Verde", "outra");
 				Assert.Equal(1, cmd.ExecuteNonQuery());
 				Assert.Equal(1, cmd.SwitchingCounter);
 			}
@@ -176,7 +176,7 @@ namespace CoreLibrary.Tests
 				cn.BeginTransaction();
 				using (var cmd = cn.CreateCommand())
 				{
-					cmd.SetQuery("UPDATE Replica SET Cor = 'Verde' WHERE Nome = ?", "outra");
+					cmd.SetQuery("UPDATE Replica SET Cor = ? WHERE Nome = ?", "Verde", "outra");
 					Assert.Equal(0, cmd.ExecuteNonQuery());
 					Assert.Equal(0, cn.ConnectionStringIndex);
 				}

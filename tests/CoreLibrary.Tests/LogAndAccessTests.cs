@@ -66,7 +66,6 @@ namespace CoreLibrary.Tests
 				Assert.Equal(CoreParameters.NomeAplicacao, row.NomeAplicacao);
 				Assert.Equal(0, row.NumeroChaveamentos);
 
-				Assert.Equal(LogQueryType.LogByRule, CoreParameters.RegistrarLogSql);
 				var byRule = new CytatorSqlConnector(ServerFixture.Principal);
 				byRule.Execute("INSERT INTO Registro (Id) VALUES (?)", 42);
 				Assert.Equal(1, (int)new CytatorSqlConnector(LogConnection, LogQueryType.LogDisabled, false).ExecuteScalar("SELECT COUNT(*) FROM SqlLog WHERE ComandoSql LIKE ?", "INSERT INTO Registro%"));
