@@ -11,7 +11,7 @@ namespace SqlServerStandIn
 		public string Name = "";
 		/// <summary>T-SQL type text, lower case: int, bigint, smallint, tinyint, bit, float, real, decimal(18,2),
 		/// numeric(p,s), money, uniqueidentifier, datetime, datetime2, date, nvarchar(50), nvarchar(max),
-		/// varchar(20), nchar(n), char(n), varbinary(max), varbinary(n), ntext, text, image.</summary>
+		/// varchar(20), nchar(n), char(n), varbinary(max), varbinary(n).</summary>
 		public string SqlType = "nvarchar(max)";
 		public bool Nullable = true;
 		public bool Identity;
@@ -20,7 +20,6 @@ namespace SqlServerStandIn
 		/// <summary>KeyInfo: base table and column, null for an expression.</summary>
 		public string? BaseTable;
 		public string? BaseColumn;
-		public bool Hidden;
 	}
 
 	/// <summary>Values: null, bool, byte, short, int, long, float, double, decimal, string, byte[], Guid, DateTime.</summary>
@@ -44,8 +43,10 @@ namespace SqlServerStandIn
 	/// <summary>An INSERT, UPDATE, DELETE or MERGE (DONE with COUNT and its CurCmd).</summary>
 	public sealed class CountOutcome : Outcome { public StatementKind Kind; public long Count; }
 
-	/// <summary>An error (RAISERROR is Number 50000, Class 16); the rest of the batch is not run.</summary>
-	public sealed class ErrorOutcome : Outcome { public int Number = 50000; public byte Class = 16; public byte State = 1; public string Message = ""; public int Line = 1; }
+	/// <summary>An error (RAISERROR is Number 50000, Class 16); the rest of the batch is not run. A failure that has
+	/// no SQL Server error of its own (a .NET or SQLite error, an internal fault) is 8630, SQL Server's "unexpected
+	/// error during execution": not 50000, which the library takes for a business rule, nor 102, a syntax error.</summary>
+	public sealed class ErrorOutcome : Outcome { public const int Unexpected = 8630; public int Number = Unexpected; public byte Class = 16; public byte State = 1; public string Message = ""; public int Line = 1; }
 
 	/// <summary>USE changed the session's catalog (ENVCHANGE 1).</summary>
 	public sealed class DatabaseChangedOutcome : Outcome { public string Old = ""; public string New = ""; }
@@ -65,8 +66,6 @@ namespace SqlServerStandIn
 	public sealed class BatchResult
 	{
 		public List<Outcome> Outcomes = new List<Outcome>();
-		/// <summary>Procedure calls only (RETURNSTATUS).</summary>
-		public int ReturnStatus;
 	}
 
 	/// <summary>One client connection's state. The front end keeps it; the engine owns EngineState.</summary>
@@ -81,9 +80,9 @@ namespace SqlServerStandIn
 	{
 		/// <summary>Login: selects the catalog (creating it when missing; "" means master).</summary>
 		void Open(Session session, string database);
-		/// <summary>A SQL batch, or the @stmt of sp_executesql with its parameters (output ones get their new Value).</summary>
-		BatchResult ExecuteBatch(Session session, string sql, IList<Parameter> parameters);
-		/// <summary>A stored procedure called by RPC by name.</summary>
+		/// <summary>A SQL batch.</summary>
+		BatchResult ExecuteBatch(Session session, string sql);
+		/// <summary>A stored procedure or sp_executesql called by RPC (output parameters get their new Value).</summary>
 		BatchResult ExecuteProcedure(Session session, string name, IList<Parameter> parameters);
 		void BeginTransaction(Session session);
 		void CommitTransaction(Session session);

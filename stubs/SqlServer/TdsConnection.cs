@@ -22,7 +22,6 @@ namespace SqlServerStandIn
 		readonly IEngine engine;
 		readonly Session session = new Session();
 		readonly int spid = Interlocked.Increment(ref lastSpid);
-		readonly HashSet<string> savepoints = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 		int packetSize = 4096;
 		byte packetId;
 		bool loggedIn;
@@ -54,7 +53,7 @@ namespace SqlServerStandIn
 					{
 						Console.Error.WriteLine("sqlserver stand-in: " + e);
 						w = new TdsWriter();
-						WriteError(w, new ErrorOutcome { Number = 0, Message = e.Message });
+						WriteError(w, new ErrorOutcome { Message = e.Message });
 						WriteDone(w, Done, Error, 0, 0);
 						if (type == 0x10) { Send(w); break; }
 					}
@@ -75,7 +74,6 @@ namespace SqlServerStandIn
 		{
 			engine.Reset(session, loginDatabase);
 			session.TransactionDescriptor = 0;
-			savepoints.Clear();
 			bulk = null;
 		}
 
@@ -210,7 +208,7 @@ namespace SqlServerStandIn
 			int start = SkipAllHeaders(data);
 			string sql = Encoding.Unicode.GetString(data, start, data.Length - start);
 			BatchResult result;
-			try { result = engine.ExecuteBatch(session, sql, new List<Parameter>()); }
+			try { result = engine.ExecuteBatch(session, sql); }
 			catch (Exception e) { result = Failed(e); }
 			WriteOutcomes(w, result.Outcomes, Done, true);
 		}
@@ -219,7 +217,7 @@ namespace SqlServerStandIn
 		{
 			Console.Error.WriteLine("sqlserver stand-in: engine: " + e);
 			var r = new BatchResult();
-			r.Outcomes.Add(new ErrorOutcome { Number = 0, Message = e.Message });
+			r.Outcomes.Add(new ErrorOutcome { Message = e.Message });
 			return r;
 		}
 
@@ -244,7 +242,7 @@ namespace SqlServerStandIn
 						{
 							Console.Error.WriteLine("sqlserver stand-in: encoding a result: " + e);
 							w.Length = start;
-							WriteError(w, new ErrorOutcome { Number = 0, Message = "cannot send the result: " + e.Message });
+							WriteError(w, new ErrorOutcome { Message = "cannot send the result: " + e.Message });
 							WriteDone(w, doneToken, more | Error, 0xC1, 0);
 						}
 						break;
@@ -292,9 +290,8 @@ namespace SqlServerStandIn
 				int flags = nullable[c] ? 0x01 : 0;
 				if (col.Identity) flags |= 0x10;
 				else if (!rs.KeyInfo || col.BaseColumn != null) flags |= 0x08;	// updateable: unknown
-				if (col.Hidden) flags |= 0x2000;
 				w.U16(flags);
-				types[c].WriteInfo(w, withTableName: true);
+				types[c].WriteInfo(w);
 				w.BVarChar(col.Name);
 			}
 			if (rs.KeyInfo)
@@ -313,7 +310,7 @@ namespace SqlServerStandIn
 				{
 					var col = rs.Columns[c];
 					int table = col.BaseTable == null ? 0 : tables.FindIndex(t => string.Equals(t, col.BaseTable, StringComparison.OrdinalIgnoreCase)) + 1;
-					int status = (col.IsKey ? 0x08 : 0) | (col.BaseColumn == null ? 0x04 : 0) | (col.Hidden ? 0x10 : 0);
+					int status = (col.IsKey ? 0x08 : 0) | (col.BaseColumn == null ? 0x04 : 0);
 					bool renamed = col.BaseColumn != null && col.BaseColumn != col.Name;
 					if (renamed) status |= 0x20;
 					w.U8(c + 1); w.U8(table); w.U8(status);
@@ -341,97 +338,45 @@ namespace SqlServerStandIn
 				int procId = 0;
 				if (nameLen == 0xFFFF) procId = r.U16(); else name = r.Str(nameLen);
 				r.U16();	// option flags
-				var ps = new List<(Parameter p, TdsType t)>();
+				var ps = new List<Parameter>();
 				while (r.More && r.Data[r.Pos] != 0x80 && r.Data[r.Pos] != 0xFF && r.Data[r.Pos] != 0xFE)
 				{
 					var p = new Parameter { Name = r.BVarChar() };
 					p.Output = (r.U8() & 0x01) != 0;
-					var t = TdsType.ReadInfo(r, false);
+					var t = TdsType.ReadInfo(r);
 					p.SqlType = t.SqlType;
-					p.Value = t.ReadValue(r, false);
-					ps.Add((p, t));
+					p.Value = TdsType.Coerce(t.ReadValue(r), p.SqlType);
+					ps.Add(p);
 				}
 				bool last = !r.More;
 				if (!last) r.U8();	// batch separator
-				RunRpc(w, name, procId, ps, last);
+				RunRpc(w, name ?? (procId == 10 ? "sp_executesql" : null), procId, ps, last);
 				if (last) break;
 			}
 		}
 
-		void RunRpc(TdsWriter w, string? name, int procId, List<(Parameter p, TdsType t)> ps, bool last)
+		/// <summary>A procedure call, or sp_executesql, whose parameter declarations the engine reads.</summary>
+		void RunRpc(TdsWriter w, string? name, int procId, List<Parameter> args, bool last)
 		{
-			string bare = name == null ? "" : name.Trim().Replace("[", "").Replace("]", "");
-			if (bare.StartsWith("sys.", StringComparison.OrdinalIgnoreCase) || bare.StartsWith("dbo.", StringComparison.OrdinalIgnoreCase)) bare = bare.Substring(4);
-			bool executeSql = procId == 10 || string.Equals(bare, "sp_executesql", StringComparison.OrdinalIgnoreCase);
 			BatchResult result;
-			List<Parameter> args;
-			if (executeSql)
-			{
-				args = ps.Skip(2).Select(x => x.p).ToList();
-				string sql = ps.Count > 0 ? TdsType.ToStr(ps[0].p.Value) : "";
-				if (ps.Count > 1) ApplyDeclarations(TdsType.ToStr(ps[1].p.Value), args);
-				foreach (var p in args) p.Value = TdsType.Coerce(p.Value, p.SqlType);
-				try { result = sql.Length == 0 ? Failed(new ArgumentException("sp_executesql: no statement")) : engine.ExecuteBatch(session, sql, args); }
-				catch (Exception e) { result = Failed(e); }
-			}
-			else if (name != null)
-			{
-				args = ps.Select(x => x.p).ToList();
-				foreach (var p in args) p.Value = TdsType.Coerce(p.Value, p.SqlType);
-				try { result = engine.ExecuteProcedure(session, name, args); }
-				catch (Exception e) { result = Failed(e); }
-			}
-			else
-			{
-				args = new List<Parameter>();
-				result = Failed(new NotSupportedException("RPC procedure id " + procId + " is not supported by this stand-in"));
-			}
+			try { result = name != null ? engine.ExecuteProcedure(session, name, args) : Failed(new NotSupportedException("RPC procedure id " + procId + " is not supported by this stand-in")); }
+			catch (Exception e) { result = Failed(e); }
 			WriteOutcomes(w, result.Outcomes, DoneInProc, false);
 			bool failed = result.Outcomes.Any(o => o is ErrorOutcome);
-			w.U8(0x79); w.I32(result.ReturnStatus);
+			w.U8(0x79); w.I32(0);
 			if (!failed)
 			{
-				int offset = executeSql ? 2 : 0;
 				for (int i = 0; i < args.Count; i++)
 				{
 					var p = args[i];
 					if (!p.Output) continue;
 					object? v = p.Value is DBNull ? null : p.Value;
 					var t = TdsType.Of(p.SqlType, true).FitTo(v);
-					w.U8(0xAC); w.U16(i + offset); w.BVarChar(p.Name); w.U8(0x01); w.I32(0); w.U16(0x01);
+					w.U8(0xAC); w.U16(i); w.BVarChar(p.Name); w.U8(0x01); w.I32(0); w.U16(0x01);
 					t.WriteInfo(w); t.WriteValue(w, v);
 				}
 			}
 			WriteDone(w, DoneProc, (last ? 0 : More) | (failed ? Error : 0), 0xE0, 0);
-		}
-
-		/// <summary>"@i int,@s nvarchar(5),@o int output": sets each parameter's SqlType (and OUTPUT) from its declaration.</summary>
-		static void ApplyDeclarations(string declarations, List<Parameter> args)
-		{
-			var parts = new List<string>();
-			int depth = 0, from = 0;
-			for (int i = 0; i <= declarations.Length; i++)
-			{
-				char ch = i < declarations.Length ? declarations[i] : ',';
-				if (ch == '(') depth++;
-				else if (ch == ')') depth--;
-				else if (ch == ',' && depth == 0) { parts.Add(declarations.Substring(from, i - from).Trim()); from = i + 1; }
-			}
-			foreach (var part in parts)
-			{
-				if (part.Length == 0) continue;
-				int sp = 0;
-				while (sp < part.Length && !char.IsWhiteSpace(part[sp])) sp++;
-				string name = part.Substring(0, sp), type = part.Substring(sp).Trim();
-				bool output = false;
-				foreach (var suffix in new[] { " output", " out", " readonly" })
-					if (type.EndsWith(suffix, StringComparison.OrdinalIgnoreCase)) { type = type.Substring(0, type.Length - suffix.Length).Trim(); output |= suffix != " readonly"; }
-				if (type.StartsWith("as ", StringComparison.OrdinalIgnoreCase)) type = type.Substring(3).Trim();
-				var p = args.FirstOrDefault(a => string.Equals(a.Name, name, StringComparison.OrdinalIgnoreCase));
-				if (p == null) continue;
-				if (type.Length > 0) p.SqlType = TdsType.Norm(type);
-				p.Output |= output;
-			}
 		}
 
 		// ---- transactions ----
@@ -455,26 +400,12 @@ namespace SqlServerStandIn
 						EndTransaction(w, 9);
 						if (r.More && r.U8() != 0) Begin(w);
 						break;
-					case 8:	// rollback, or rollback to a save point
-						{
-							string name = ReadName();
-							if (name.Length > 0 && savepoints.Contains(name))
-							{
-								if (!Savepoint(w, "ROLLBACK TRANSACTION [" + name + "]")) return;
-								break;
-							}
-							engine.RollbackTransaction(session);
-							EndTransaction(w, 10);
-							if (r.More && r.U8() != 0) Begin(w);
-							break;
-						}
-					case 9:	// save point
-						{
-							string name = ReadName();
-							if (!Savepoint(w, "SAVE TRANSACTION [" + name + "]")) return;
-							savepoints.Add(name);
-							break;
-						}
+					case 8:	// rollback
+						ReadName();
+						engine.RollbackTransaction(session);
+						EndTransaction(w, 10);
+						if (r.More && r.U8() != 0) Begin(w);
+						break;
 					default: break;
 				}
 				WriteDone(w, Done, 0, 0, 0);
@@ -483,7 +414,7 @@ namespace SqlServerStandIn
 			{
 				Console.Error.WriteLine("sqlserver stand-in: transaction: " + e);
 				w.Length = 0;
-				WriteError(w, new ErrorOutcome { Number = 0, Message = e.Message });
+				WriteError(w, new ErrorOutcome { Message = e.Message });
 				WriteDone(w, Done, Error, 0, 0);
 			}
 		}
@@ -492,7 +423,6 @@ namespace SqlServerStandIn
 		{
 			engine.BeginTransaction(session);
 			session.TransactionDescriptor = Interlocked.Increment(ref lastDescriptor);
-			savepoints.Clear();
 			w.U8(0xE3); int m = w.Mark(); w.U8(8);
 			w.U8(8); w.I64(session.TransactionDescriptor); w.U8(0);
 			w.Patch(m);
@@ -504,18 +434,6 @@ namespace SqlServerStandIn
 			w.U8(0); w.U8(8); w.I64(session.TransactionDescriptor);
 			w.Patch(m);
 			session.TransactionDescriptor = 0;
-			savepoints.Clear();
-		}
-
-		/// <summary>Save points go to the engine as T-SQL; false when it answered with an error (already written).</summary>
-		bool Savepoint(TdsWriter w, string sql)
-		{
-			var result = engine.ExecuteBatch(session, sql, new List<Parameter>());
-			var error = result.Outcomes.OfType<ErrorOutcome>().FirstOrDefault();
-			if (error == null) return true;
-			WriteError(w, error);
-			WriteDone(w, Done, Error, 0, 0);
-			return false;
 		}
 
 		// ---- bulk load ----
@@ -536,21 +454,21 @@ namespace SqlServerStandIn
 					for (int i = 0; i < n; i++)
 					{
 						r.I32(); r.U16();
-						types.Add(TdsType.ReadInfo(r, true));
+						types.Add(TdsType.ReadInfo(r));
 						names.Add(r.BVarChar());
 					}
 				}
 				else if (token == 0xD1)
 				{
 					var row = new object?[types.Count];
-					for (int i = 0; i < row.Length; i++) row[i] = types[i].ReadValue(r, true);
+					for (int i = 0; i < row.Length; i++) row[i] = types[i].ReadValue(r);
 					rows.Add(row);
 				}
 				else if (token == 0xD2)
 				{
 					var bitmap = r.Bytes((types.Count + 7) / 8);
 					var row = new object?[types.Count];
-					for (int i = 0; i < row.Length; i++) row[i] = (bitmap[i / 8] & (1 << (i % 8))) != 0 ? null : types[i].ReadValue(r, true);
+					for (int i = 0; i < row.Length; i++) row[i] = (bitmap[i / 8] & (1 << (i % 8))) != 0 ? null : types[i].ReadValue(r);
 					rows.Add(row);
 				}
 				else if (token == Done) break;

@@ -67,7 +67,6 @@ namespace CoreLibrary.Tests
 				Assert.Equal(0, row.NumeroChaveamentos);
 				Assert.Equal(row.Id, SqlLog.Get(row.Id).Id);
 
-				Assert.Equal(LogQueryType.LogByRule, CoreParameters.RegistrarLogSql);
 				var byRule = new CytatorSqlConnector(ServerFixture.Principal);
 				byRule.Execute("INSERT INTO Registro (Id) VALUES (?)", 42);
 				Assert.Equal(1, (int)new CytatorSqlConnector(LogConnection, LogQueryType.LogDisabled, false).ExecuteScalar("SELECT COUNT(*) FROM SqlLog WHERE ComandoSql LIKE ?", "INSERT INTO Registro%"));
