@@ -323,8 +323,9 @@ namespace CoreLibrary
 		}
 
 		/// <summary>
-		/// Only a null result triggers the next connection. A DBNull returned by the server does
-		/// not. Any exception is logged and rethrown, with no fallback.
+		/// Only a null result triggers the next connection, and only outside a transaction; the
+		/// connection left is closed. A DBNull returned by the server does not. Any exception is
+		/// logged and rethrown, with no fallback.
 		/// </summary>
 		public object ExecuteScalar(bool? changeConnectionIfNoRows)
 		{
@@ -342,11 +343,16 @@ namespace CoreLibrary
 
 					value = Command.ExecuteScalar();
 
-					continueExecution = changeConnectionIfNoRows.Value && value == null;
+					continueExecution = changeConnectionIfNoRows.Value && !Connection.InTransaction && value == null;
 
 					if (continueExecution)
 					{
 						continueExecution = Connection.OpenNext(LastError.NotFound);
+
+						if (continueExecution)
+						{
+							Connection.Close(Command.Connection);
+						}
 					}
 				}
 				catch (Exception ex)
@@ -387,9 +393,8 @@ namespace CoreLibrary
 		}
 
 		/// <summary>
-		/// Same retry and selection rules as ExecuteReader. Here a result of zero or less counts as
-		/// "no rows", and that includes the -1 that SqlClient returns for statements that report no
-		/// count.
+		/// Same retry and selection rules as ExecuteReader. Here only a result of zero counts as
+		/// "no rows"; the -1 that SqlClient returns for statements that report no count does not.
 		/// </summary>
 		public int ExecuteNonQuery(bool? changeConnectionIfNoRows)
 		{
@@ -421,7 +426,7 @@ namespace CoreLibrary
 						SwithingErrorCodes = Connection.SwitchingErrorCodes
 					});
 					
-					continueExecution = changeConnectionIfNoRows.Value && !Connection.InTransaction ? r <= 0 : false;
+					continueExecution = changeConnectionIfNoRows.Value && !Connection.InTransaction ? r == 0 : false;
 
 					if (continueExecution)
 					{

@@ -48,7 +48,7 @@ namespace CoreLibrary
         /// </summary>
         public bool InTransaction
         {
-            get { return SqlTransaction != null; }
+            get { return SqlTransaction != null && SqlTransaction.Connection != null; }
         }
 
         /// <summary>
@@ -356,26 +356,33 @@ namespace CoreLibrary
             if (!IsOpen)
                 Open();
 
-            // Only this overload opens the connection first. The other BeginTransaction overloads
-            // require the connection to be open already.
             SqlTransaction = SqlConnection.BeginTransaction();
             return SqlTransaction;
         }
 
         public SqlTransaction BeginTransaction(string transactionName)
         {
+            if (!IsOpen)
+                Open();
+
             SqlTransaction = SqlConnection.BeginTransaction(transactionName);
             return SqlTransaction;
         }
 
         public SqlTransaction BeginTransaction(IsolationLevel isolationLevel, string transactionName)
         {
+            if (!IsOpen)
+                Open();
+
             SqlTransaction = SqlConnection.BeginTransaction(isolationLevel, transactionName);
             return SqlTransaction;
         }
 
         public SqlTransaction BeginTransaction(IsolationLevel isolationLevel)
         {
+            if (!IsOpen)
+                Open();
+
             SqlTransaction = SqlConnection.BeginTransaction(isolationLevel);
             return SqlTransaction;
         }
@@ -424,7 +431,8 @@ namespace CoreLibrary
             connection.Dispose();
 
             // Muda o indicador de estado da conexão
-            IsOpen = false;
+            if (connection == SqlConnection)
+                IsOpen = false;
         }
 
         /// <summary>

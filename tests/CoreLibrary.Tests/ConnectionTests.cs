@@ -85,7 +85,7 @@ namespace CoreLibrary.Tests
 
 			using (var cn = new CytatorSqlConnection(ServerFixture.Principal, LogQueryType.LogDisabled))
 			{
-				cn.BeginTransaction();
+				cn.BeginTransaction(IsolationLevel.ReadCommitted);
 				connector.Execute(cn, "INSERT INTO Movimento (Id) VALUES (?)", null, 1);
 				cn.CommitTransaction();
 			}
@@ -93,7 +93,7 @@ namespace CoreLibrary.Tests
 
 			using (var cn = new CytatorSqlConnection(ServerFixture.Principal, LogQueryType.LogDisabled))
 			{
-				cn.BeginTransaction();
+				cn.BeginTransaction("Movimento");
 				connector.Execute(cn, "INSERT INTO Movimento (Id) VALUES (?)", null, 2);
 				cn.RollbackTransaction();
 			}
@@ -101,7 +101,7 @@ namespace CoreLibrary.Tests
 
 			using (var cn = new CytatorSqlConnection(ServerFixture.Principal, LogQueryType.LogDisabled))
 			{
-				cn.BeginTransaction();
+				cn.BeginTransaction(IsolationLevel.ReadCommitted, "Movimento");
 				connector.Execute(cn, "INSERT INTO Movimento (Id) VALUES (?)", null, 3);
 			}
 			Assert.Equal(1, count());
@@ -172,6 +172,15 @@ namespace CoreLibrary.Tests
 			}
 
 			using (var cn = new CytatorSqlConnection(new[] { ServerFixture.Principal, ServerFixture.Second }, LogQueryType.LogDisabled, true))
+			using (var cmd = cn.CreateCommand())
+			{
+				cmd.SetQuery("SET NOCOUNT ON; UPDATE Replica SET Preco = ? WHERE Nome = ?", 1m, "principal");
+				Assert.Equal(-1, cmd.ExecuteNonQuery());
+				Assert.Equal(0, cmd.SwitchingCounter);
+			}
+
+			IDbConnection used;
+			using (var cn = new CytatorSqlConnection(new[] { ServerFixture.Principal, ServerFixture.Second }, LogQueryType.LogDisabled, true))
 			{
 				cn.BeginTransaction();
 				using (var cmd = cn.CreateCommand())
@@ -180,7 +189,19 @@ namespace CoreLibrary.Tests
 					Assert.Equal(0, cmd.ExecuteNonQuery());
 					Assert.Equal(0, cn.ConnectionStringIndex);
 				}
+				using (var cmd = cn.CreateCommand())
+				{
+					cmd.SetQuery("SELECT Nome FROM Replica WHERE Nome = ?", "segunda");
+					Assert.Null(cmd.ExecuteScalar());
+					cn.CommitTransaction();
+					var left = cn.SqlConnection;
+					Assert.Equal("segunda", cmd.ExecuteScalar());
+					Assert.Equal(ConnectionState.Closed, left.State);
+				}
+				used = cn.SqlConnection;
+				cn.CreateCommand().Dispose();
 			}
+			Assert.Equal(ConnectionState.Closed, used.State);
 		}
 
 		[Fact]
