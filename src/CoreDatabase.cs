@@ -133,7 +133,7 @@ namespace CoreLibrary
             }
             set
             {
-                _sqlLogConnections = value;
+                _sqlLogConnections = value; _sqlLog = null;
             }
         }
 

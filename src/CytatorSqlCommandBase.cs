@@ -620,9 +620,8 @@ namespace CoreLibrary
 		}
 
 		/// <summary>
-		/// Runs on the current connection only, with no retry. The adapter's row count is returned,
-		/// while RegistrosAfetados holds the table's total rows, which includes any rows that were
-		/// already in the table.
+		/// Runs on the current connection only, with no retry. The adapter's row count is returned
+		/// and kept in RegistrosAfetados.
 		/// </summary>
 		public int Fill(DataTable table, bool fillSchema)
 		{
@@ -644,7 +643,7 @@ namespace CoreLibrary
 					rowsAffected = adapter.Fill(table);
 				}
 				
-				RegistrosAfetados = table.Rows.Count;
+				RegistrosAfetados = rowsAffected;
 				RetornouDados = table.Rows.Count > 0;
 
 				// The previous command is disposed before it is replaced, so repeated Fill calls
@@ -828,17 +827,13 @@ namespace CoreLibrary
                         if (minPosition == -1)
                         {
                             var matchesWhere = new Regex("(?i)[\r\n ]+where[\r\n ]+").Matches(query);
-                            if (matchesWhere.Count > 0)
-                            {
-                                var matchWhere = matchesWhere[matchesWhere.Count - 1];
-                                minPosition = matchWhere.Success ? matchWhere.Index : int.MaxValue;
-                            }
+                            minPosition = matchesWhere.Count > 0 ? matchesWhere[matchesWhere.Count - 1].Index : int.MaxValue;
                         }
 
-                        // The characters on each side of the name must be non-identifier
-                        // characters, so that a name such as "@Id" does not match inside
-                        // "@IdOther".
-                        var matches = new Regex($"[=]?[^a-zA-Z0-9-_]({columns[i].Schema.ParameterName})[^a-zA-Z0-9-_]").Matches(query);
+                        // The name must follow a non-identifier character and must not be followed
+                        // by an identifier character, so that a name such as "@Id" does not match
+                        // inside "@IdOther" and still matches at the end of the text.
+                        var matches = new Regex($"[=]?[^a-zA-Z0-9-_]({columns[i].Schema.ParameterName})(?![a-zA-Z0-9-_])").Matches(query);
                         foreach (var match in matches)
                         {
                             var s = (match as Match).Value;
@@ -848,7 +843,7 @@ namespace CoreLibrary
                             }
 
                             s = s.Replace((match as Match).Groups[1].Value, "NULL");
-                            query = query.Replace((match as Match).Value, s);
+                            query = Regex.Replace(query, Regex.Escape((match as Match).Value) + "(?![a-zA-Z0-9-_])", s);
                         }
                     }
                     else
@@ -977,11 +972,7 @@ namespace CoreLibrary
 					if (minPosition == -1)
 					{
 						var matchesWhere = new Regex("(?i)[\r\n ]+where[\r\n ]+").Matches(query);
-						if (matchesWhere.Count > 0)
-						{
-							var matchWhere = matchesWhere[matchesWhere.Count - 1];
-							minPosition = matchWhere.Success ? matchWhere.Index : int.MaxValue;
-						}
+						minPosition = matchesWhere.Count > 0 ? matchesWhere[matchesWhere.Count - 1].Index : int.MaxValue;
 					}
 
 					var s = match.Value;
@@ -1073,11 +1064,7 @@ namespace CoreLibrary
 					if (minPosition == -1)
 					{
 						var matchesWhere = new Regex("(?i)[\r\n ]+where[\r\n ]+").Matches(query);
-						if (matchesWhere.Count > 0)
-						{
-							var matchWhere = matchesWhere[matchesWhere.Count - 1];
-							minPosition = matchWhere.Success ? matchWhere.Index : int.MaxValue;
-						}
+						minPosition = matchesWhere.Count > 0 ? matchesWhere[matchesWhere.Count - 1].Index : int.MaxValue;
 					}
 
 
@@ -1093,7 +1080,7 @@ namespace CoreLibrary
 
 
 							s = s.Replace(paramName, "NULL");
-							query = query.Replace(match.Value, s);
+							query = Regex.Replace(query, Regex.Escape(match.Value) + "(?![0-9])", s);
 						}
 					}
 				}
@@ -1229,7 +1216,7 @@ namespace CoreLibrary
 
 			if (objValue is string)
 			{
-				queryFormatada = string.Format("'{0}'", (string)objValue);
+				queryFormatada = string.Format("'{0}'", ((string)objValue).Replace("'", "''"));
 			}
 			else if (objValue is DateTime)
 			{
@@ -1286,7 +1273,7 @@ N'{PARAMS_DECLARATIONS}',
 			{
 				// Takes the first object name after FROM, INSERT INTO, UPDATE or DROP TABLE. It
 				// returns an empty string when there is no match or when matching fails.
-				var match = System.Text.RegularExpressions.Regex.Match(query, @"(?i)(?:\sfrom|insert\s+into|update|drop\s+table)\s+([\[\]a-zA-Z0-9\._-]+)");
+				var match = System.Text.RegularExpressions.Regex.Match(query, @"(?i)(?:\sfrom|\binsert\s+into|\bupdate|\bdrop\s+table)\s+([\[\]a-zA-Z0-9\._-]+)");
 
 				if (match.Groups.Count > 1)
 				{

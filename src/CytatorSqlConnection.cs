@@ -103,7 +103,7 @@ namespace CoreLibrary
             }
             catch (Exception ex)
             {
-                throw new DatabaseConnectionException(this.SqlConnection, ex);
+                throw new DatabaseConnectionException(new SqlConnectionStringBuilder(this.ConnectionString), ex);
             }
 
             return opened;

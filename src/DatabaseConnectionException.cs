@@ -13,9 +13,9 @@ namespace CoreLibrary
             : base(message) { }
 
         /// <summary>
-        /// Names the server and database of the connection that failed last.
+        /// Names the server and database of the connection string that was tried last.
         /// </summary>
-        public DatabaseConnectionException(SqlConnection connection, Exception innerException)
-            : base(string.Format("{0} ({1}/{2})", innerException.Message, connection?.DataSource, connection?.Database), innerException) { }
+        public DatabaseConnectionException(SqlConnectionStringBuilder connection, Exception innerException)
+            : base(string.Format("{0} ({1}/{2})", innerException.Message, connection?.DataSource, connection?.InitialCatalog), innerException) { }
     }
 }

@@ -110,6 +110,8 @@ namespace CoreLibrary.Tests
 				{
 					cmd.SetQuery("SELECT Id, Nome FROM Cidade ORDER BY Id");
 					Assert.Equal(2, cmd.Fill(semSchema, false));
+					cmd.Fill(semSchema, false);
+					Assert.Equal(2, cmd.RegistrosAfetados);
 				}
 				Assert.Empty(semSchema.PrimaryKey);
 				Assert.Equal("Recife", semSchema.Rows[0]["Nome"]);

@@ -4,6 +4,7 @@ using System.Data;
 using System.Diagnostics;
 using System.Linq;
 using CoreLibrary.Connector;
+using CoreLibrary.Connector.Core;
 using Xunit;
 
 namespace CoreLibrary.Tests
@@ -49,7 +50,7 @@ namespace CoreLibrary.Tests
 			}
 
 			using (var cn = new CytatorSqlConnection(new[] { Unreachable, Unreachable.Replace(",1;", ",2;") }, LogQueryType.LogDisabled))
-				Assert.Throws<DatabaseConnectionException>(() => cn.Open());
+				Assert.EndsWith("(127.0.0.1,2/CoreTests)", Assert.Throws<DatabaseConnectionException>(() => cn.Open()).Message);
 		}
 
 		[Fact]
@@ -144,6 +145,16 @@ namespace CoreLibrary.Tests
 					Assert.Matches(@"Data\s+is\s+NULL", cmd.CommandText);
 					Assert.Throws<ArgumentException>(() => cmd.SetQuery("SELECT * FROM Produto WHERE Id = ? AND Nome = ?", 1));
 				}
+				using (var cmd = cn.CreateCommand())
+				{
+					cmd.SetQuery("UPDATE Produto SET Data = ?", (object)null);
+					Assert.Equal(3, cmd.ExecuteNonQuery());
+				}
+				using (var cmd = cn.CreateCommand())
+				{
+					cmd.SetQuery("UPDATE Produto SET Data = @1, Preco = @10", 0, null, 2, 3, 4, 5, 6, 7, 8, 9, 1m);
+					Assert.Equal(3, cmd.ExecuteNonQuery());
+				}
 			}
 		}
 
@@ -226,12 +237,19 @@ namespace CoreLibrary.Tests
 
 			Assert.Equal(2, connector.Execute("UPDATE Mercadoria SET Preco = ? WHERE Preco IS NOT NULL", 3m).RowsAffected);
 			Assert.Equal(6m, connector.ExecuteScalar("SELECT SUM(Preco) FROM Mercadoria"));
+
+			CreateItems(ServerFixture.Principal, "Item", "z");
+			Assert.Null(connector.Get<Item>(Guid.Empty));
+			Assert.Equal(0, connector.Delete<Item>(null));
+			var preco = new CytatorSqlColumnSchemaValue { Schema = CytatorSqlSchema.GetSchema<Item>().Columns["Preco"] };
+			using (var cn = new CytatorSqlConnection(ServerFixture.Principal, LogQueryType.LogDisabled))
+				Assert.Equal(1, connector.ExecuteWithSchema(cn, "UPDATE Item SET Preco = @Preco", null, new List<CytatorSqlColumnSchemaValue> { preco }).RowsAffected);
 		}
 
 		[Fact]
 		public void Query_trace_writes_runnable_scripts()
 		{
-			CreateItems(ServerFixture.Principal, "Rastro", "a");
+			CreateItems(ServerFixture.Principal, "Rastro", "O'Brien", "a");
 			ServerFixture.Run(ServerFixture.Principal, "CREATE PROCEDURE Rastro_Contar @Nome nvarchar(50), @Total int OUTPUT AS SELECT @Total = COUNT(*) FROM Rastro WHERE Nome = @Nome");
 			var trace = new System.IO.StringWriter();
 			var listener = new TextWriterTraceListener(trace);
@@ -243,7 +261,7 @@ namespace CoreLibrary.Tests
 				{
 					using (var cmd = cn.CreateCommand())
 					{
-						cmd.SetQuery("SELECT Nome FROM Rastro WHERE Nome = ? AND Id = ?", "a", 1);
+						cmd.SetQuery("SELECT Nome FROM Rastro WHERE Nome = ? AND Id = ?", "O'Brien", 1);
 						cmd.ExecuteScalar();
 					}
 					using (var cmd = cn.CreateCommand())
@@ -265,7 +283,7 @@ namespace CoreLibrary.Tests
 			listener.Flush();
 			var lines = trace.ToString().Split('\n').Select(l => l.TrimEnd('\r')).ToArray();
 			var script = string.Join("\n", lines.SkipWhile(l => !l.StartsWith("EXEC sp_executeSql")).Take(4));
-			Assert.Equal("EXEC sp_executeSql\nN'SELECT Nome FROM Rastro WHERE Nome = @0 AND Id = @1',\nN'@0 NVARCHAR(MAX), @1 INT',\n@0='a',", script);
+			Assert.Equal("EXEC sp_executeSql\nN'SELECT Nome FROM Rastro WHERE Nome = @0 AND Id = @1',\nN'@0 NVARCHAR(MAX), @1 INT',\n@0='O''Brien',", script);
 			Assert.Contains("@1=1", lines);
 			Assert.Contains("@Nome = 'a',", lines);
 			Assert.Contains("@Total = NULL", lines);
@@ -274,7 +292,7 @@ namespace CoreLibrary.Tests
 			using (var cmd = cn.CreateCommand())
 			{
 				cmd.CommandText = trace.ToString().Substring(trace.ToString().IndexOf("EXEC sp_executeSql")).Split(new[] { "DECLARE" }, StringSplitOptions.None)[0];
-				Assert.Equal("a", cmd.ExecuteScalar());
+				Assert.Equal("O'Brien", cmd.ExecuteScalar());
 			}
 		}
 	}

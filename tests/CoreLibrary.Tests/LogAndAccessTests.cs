@@ -65,6 +65,8 @@ namespace CoreLibrary.Tests
 				Assert.Equal(usuario.ContextId, row.WebServiceLogId);
 				Assert.Equal(CoreParameters.NomeAplicacao, row.NomeAplicacao);
 				Assert.Equal(0, row.NumeroChaveamentos);
+				connector.ExecuteScalar("SELECT Id AS DataUpdate FROM Registro");
+				Assert.Equal("Registro", LogRow("SELECT Id AS DataUpdate FROM Registro").ObjetoNome);
 
 				Assert.Equal(LogQueryType.LogByRule, CoreParameters.RegistrarLogSql);
 				var byRule = new CytatorSqlConnector(ServerFixture.Principal);
@@ -82,6 +84,21 @@ namespace CoreLibrary.Tests
 			finally
 			{
 				Csla.ApplicationContext.User = null;
+			}
+		}
+
+		[Fact]
+		public void SqlLog_connector_follows_its_connection_strings()
+		{
+			Assert.Equal("CoreLog", CoreDatabase.SqlLog.ExecuteScalar("SELECT DB_NAME()"));
+			CoreDatabase.SqlLogConnections = new[] { ServerFixture.Second };
+			try
+			{
+				Assert.Equal("CoreTests2", CoreDatabase.SqlLog.ExecuteScalar("SELECT DB_NAME()"));
+			}
+			finally
+			{
+				CoreDatabase.SqlLogConnections = null;
 			}
 		}
 
