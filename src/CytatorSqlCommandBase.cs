@@ -323,8 +323,9 @@ namespace CoreLibrary
 		}
 
 		/// <summary>
-		/// Only a null result triggers the next connection. A DBNull returned by the server does
-		/// not. Any exception is logged and rethrown, with no fallback.
+		/// Only a null result triggers the next connection, and only outside a transaction; the
+		/// connection left is closed. A DBNull returned by the server does not. Any exception is
+		/// logged and rethrown, with no fallback.
 		/// </summary>
 		public object ExecuteScalar(bool? changeConnectionIfNoRows)
 		{
@@ -342,11 +343,16 @@ namespace CoreLibrary
 
 					value = Command.ExecuteScalar();
 
-					continueExecution = changeConnectionIfNoRows.Value && value == null;
+					continueExecution = changeConnectionIfNoRows.Value && !Connection.InTransaction && value == null;
 
 					if (continueExecution)
 					{
 						continueExecution = Connection.OpenNext(LastError.NotFound);
+
+						if (continueExecution)
+						{
+							Connection.Close(Command.Connection);
+						}
 					}
 				}
 				catch (Exception ex)
@@ -387,9 +393,8 @@ namespace CoreLibrary
 		}
 
 		/// <summary>
-		/// Same retry and selection rules as ExecuteReader. Here a result of zero or less counts as
-		/// "no rows", and that includes the -1 that SqlClient returns for statements that report no
-		/// count.
+		/// Same retry and selection rules as ExecuteReader. Here only a result of zero counts as
+		/// "no rows"; the -1 that SqlClient returns for statements that report no count does not.
 		/// </summary>
 		public int ExecuteNonQuery(bool? changeConnectionIfNoRows)
 		{
@@ -421,7 +426,7 @@ namespace CoreLibrary
 						SwithingErrorCodes = Connection.SwitchingErrorCodes
 					});
 					
-					continueExecution = changeConnectionIfNoRows.Value && !Connection.InTransaction ? r <= 0 : false;
+					continueExecution = changeConnectionIfNoRows.Value && !Connection.InTransaction ? r == 0 : false;
 
 					if (continueExecution)
 					{
@@ -615,9 +620,8 @@ namespace CoreLibrary
 		}
 
 		/// <summary>
-		/// Runs on the current connection only, with no retry. The adapter's row count is returned,
-		/// while RegistrosAfetados holds the table's total rows, which includes any rows that were
-		/// already in the table.
+		/// Runs on the current connection only, with no retry. The adapter's row count is returned
+		/// and kept in RegistrosAfetados.
 		/// </summary>
 		public int Fill(DataTable table, bool fillSchema)
 		{
@@ -639,7 +643,7 @@ namespace CoreLibrary
 					rowsAffected = adapter.Fill(table);
 				}
 				
-				RegistrosAfetados = table.Rows.Count;
+				RegistrosAfetados = rowsAffected;
 				RetornouDados = table.Rows.Count > 0;
 
 				// The previous command is disposed before it is replaced, so repeated Fill calls
@@ -823,17 +827,13 @@ namespace CoreLibrary
                         if (minPosition == -1)
                         {
                             var matchesWhere = new Regex("(?i)[\r\n ]+where[\r\n ]+").Matches(query);
-                            if (matchesWhere.Count > 0)
-                            {
-                                var matchWhere = matchesWhere[matchesWhere.Count - 1];
-                                minPosition = matchWhere.Success ? matchWhere.Index : int.MaxValue;
-                            }
+                            minPosition = matchesWhere.Count > 0 ? matchesWhere[matchesWhere.Count - 1].Index : int.MaxValue;
                         }
 
-                        // The characters on each side of the name must be non-identifier
-                        // characters, so that a name such as "@Id" does not match inside
-                        // "@IdOther".
-                        var matches = new Regex($"[=]?[^a-zA-Z0-9-_]({columns[i].Schema.ParameterName})[^a-zA-Z0-9-_]").Matches(query);
+                        // The name must follow a non-identifier character and must not be followed
+                        // by an identifier character, so that a name such as "@Id" does not match
+                        // inside "@IdOther" and still matches at the end of the text.
+                        var matches = new Regex($"[=]?[^a-zA-Z0-9-_]({columns[i].Schema.ParameterName})(?![a-zA-Z0-9-_])").Matches(query);
                         foreach (var match in matches)
                         {
                             var s = (match as Match).Value;
@@ -843,7 +843,7 @@ namespace CoreLibrary
                             }
 
                             s = s.Replace((match as Match).Groups[1].Value, "NULL");
-                            query = query.Replace((match as Match).Value, s);
+                            query = Regex.Replace(query, Regex.Escape((match as Match).Value) + "(?![a-zA-Z0-9-_])", s);
                         }
                     }
                     else
@@ -972,11 +972,7 @@ namespace CoreLibrary
 					if (minPosition == -1)
 					{
 						var matchesWhere = new Regex("(?i)[\r\n ]+where[\r\n ]+").Matches(query);
-						if (matchesWhere.Count > 0)
-						{
-							var matchWhere = matchesWhere[matchesWhere.Count - 1];
-							minPosition = matchWhere.Success ? matchWhere.Index : int.MaxValue;
-						}
+						minPosition = matchesWhere.Count > 0 ? matchesWhere[matchesWhere.Count - 1].Index : int.MaxValue;
 					}
 
 					var s = match.Value;
@@ -1068,11 +1064,7 @@ namespace CoreLibrary
 					if (minPosition == -1)
 					{
 						var matchesWhere = new Regex("(?i)[\r\n ]+where[\r\n ]+").Matches(query);
-						if (matchesWhere.Count > 0)
-						{
-							var matchWhere = matchesWhere[matchesWhere.Count - 1];
-							minPosition = matchWhere.Success ? matchWhere.Index : int.MaxValue;
-						}
+						minPosition = matchesWhere.Count > 0 ? matchesWhere[matchesWhere.Count - 1].Index : int.MaxValue;
 					}
 
 
@@ -1088,7 +1080,7 @@ namespace CoreLibrary
 
 
 							s = s.Replace(paramName, "NULL");
-							query = query.Replace(match.Value, s);
+							query = Regex.Replace(query, Regex.Escape(match.Value) + "(?![0-9])", s);
 						}
 					}
 				}
@@ -1224,7 +1216,7 @@ namespace CoreLibrary
 
 			if (objValue is string)
 			{
-				queryFormatada = string.Format("'{0}'", (string)objValue);
+				queryFormatada = string.Format("'{0}'", ((string)objValue).Replace("'", "''"));
 			}
 			else if (objValue is DateTime)
 			{
@@ -1281,7 +1273,7 @@ N'{PARAMS_DECLARATIONS}',
 			{
 				// Takes the first object name after FROM, INSERT INTO, UPDATE or DROP TABLE. It
 				// returns an empty string when there is no match or when matching fails.
-				var match = System.Text.RegularExpressions.Regex.Match(query, @"(?i)(?:\sfrom|insert\s+into|update|drop\s+table)\s+([\[\]a-zA-Z0-9\._-]+)");
+				var match = System.Text.RegularExpressions.Regex.Match(query, @"(?i)(?:\sfrom|\binsert\s+into|\bupdate|\bdrop\s+table)\s+([\[\]a-zA-Z0-9\._-]+)");
 
 				if (match.Groups.Count > 1)
 				{

@@ -66,6 +66,8 @@ namespace CoreLibrary.Tests
 				Assert.Equal(CoreParameters.NomeAplicacao, row.NomeAplicacao);
 				Assert.Equal(0, row.NumeroChaveamentos);
 				Assert.Equal(row.Id, SqlLog.Get(row.Id).Id);
+				connector.ExecuteScalar("SELECT Id AS DataUpdate FROM Registro");
+				Assert.Equal("Registro", LogRow("SELECT Id AS DataUpdate FROM Registro").ObjetoNome);
 
 				var byRule = new CytatorSqlConnector(ServerFixture.Principal);
 				byRule.Execute("INSERT INTO Registro (Id) VALUES (?)", 42);
@@ -82,6 +84,21 @@ namespace CoreLibrary.Tests
 			finally
 			{
 				Csla.ApplicationContext.User = null;
+			}
+		}
+
+		[Fact]
+		public void SqlLog_connector_follows_its_connection_strings()
+		{
+			Assert.Equal("CoreLog", CoreDatabase.SqlLog.ExecuteScalar("SELECT DB_NAME()"));
+			CoreDatabase.SqlLogConnections = new[] { ServerFixture.Second };
+			try
+			{
+				Assert.Equal("CoreTests2", CoreDatabase.SqlLog.ExecuteScalar("SELECT DB_NAME()"));
+			}
+			finally
+			{
+				CoreDatabase.SqlLogConnections = null;
 			}
 		}
 
