@@ -31,8 +31,8 @@ namespace CoreLibrary
         /// </summary>
         public int Count
         {
-            // SelectedIndex is not adjusted when items are inserted or removed, so it can point
-            // past the end after a removal.
+            // SelectedIndex is not adjusted when items are inserted or removed, except that a
+            // removal that leaves it past the end returns it to 0.
             get { return _connectionStringList.Count; }
         }
 
@@ -169,6 +169,7 @@ namespace CoreLibrary
         public void RemoveAt(int index)
         {
             _connectionStringList.RemoveAt(index);
+            ResetIndexesPastTheEnd();
         }
 
         /// <summary>
@@ -202,7 +203,21 @@ namespace CoreLibrary
         /// <returns></returns>
         public bool Remove(string item)
         {
-            return _connectionStringList.Remove(item);
+            bool removed = _connectionStringList.Remove(item);
+            ResetIndexesPastTheEnd();
+            return removed;
+        }
+
+        /// <summary>
+        /// After a removal, an index past the end returns to 0, as MoveNext wraps; the mark too, so
+        /// MoveNext can still reach it and end a round.
+        /// </summary>
+        private void ResetIndexesPastTheEnd()
+        {
+            if (SelectedIndex >= Count)
+                SelectedIndex = 0;
+            if (_markIndex >= Count)
+                _markIndex = 0;
         }
 
         public IEnumerator<string> GetEnumerator()

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
@@ -22,16 +23,17 @@ namespace CoreLibrary
         private static Object _timerLock = new Object();
 
         /// <summary>
-        /// Lista de conexoes a serem monitoradas
+        /// Lista de conexoes a serem monitoradas; concurrent, since callers read it without the lock
+        /// while the timer thread and other callers run.
         /// </summary>
-        private static Dictionary<string, ConnectionInitialCatalog> _connectionStringList = new Dictionary<string, ConnectionInitialCatalog>();
+        private static ConcurrentDictionary<string, ConnectionInitialCatalog> _connectionStringList = new ConcurrentDictionary<string, ConnectionInitialCatalog>();
 
         /// <summary>
         /// Keyed by the connection string with the initial catalog blanked and a 5 second timeout,
         /// so every database on one server shares a single ConnectionInstance and is probed by one
         /// connection.
         /// </summary>
-        private static Dictionary<string, ConnectionInstance> _connectionInstanceMonitorList = new Dictionary<string, ConnectionInstance>();
+        private static ConcurrentDictionary<string, ConnectionInstance> _connectionInstanceMonitorList = new ConcurrentDictionary<string, ConnectionInstance>();
 
         /// <summary>
         /// Metodo que verifica se a conexao atual esta disponivel
@@ -83,7 +85,7 @@ namespace CoreLibrary
                         // Added to the list before the instance is linked; until the link on the
                         // next lines is set, Available reports true because ConnectionInstance is
                         // still null.
-                        _connectionStringList.Add(connectionString, cic);
+                        _connectionStringList.TryAdd(connectionString, cic);
 
                         if (!_connectionInstanceMonitorList.Keys.Contains(connectionInstanceMonitor))
                         {
@@ -95,7 +97,7 @@ namespace CoreLibrary
                                     ci.Available = true;
                                     ci.ConnectionInstanceMonitor = connectionInstanceMonitor;
                                     ci.LastError = null;
-                                    _connectionInstanceMonitorList.Add(connectionInstanceMonitor, ci);
+                                    _connectionInstanceMonitorList.TryAdd(connectionInstanceMonitor, ci);
                                 }
                             }
                         }
@@ -106,7 +108,9 @@ namespace CoreLibrary
                         // never enters the sys.databases state query.
                         if (!string.IsNullOrEmpty(cic.InitialCatalog))
                         {
-                            cic.ConnectionInstance.InitialCatalogList.Add(cic);
+                            // Locked because the timer pass copies this list while it runs.
+                            lock (cic.ConnectionInstance.InitialCatalogList)
+                                cic.ConnectionInstance.InitialCatalogList.Add(cic);
                         }
                     }
                 }
@@ -163,8 +167,8 @@ namespace CoreLibrary
                 // Percorre todas as conexoes que devem ser monitoradas e testa a disponibilidade
                 for (int i = 0; i < _connectionInstanceMonitorList.Values.Count; i++)
                 {
-                    // Iterates by index over the live dictionary so an instance added by another
-                    // thread during the pass does not break enumeration.
+                    // Each Values call is a snapshot of the concurrent dictionary, so an instance
+                    // added by another thread during the pass does not break enumeration.
                     ConnectionInstance ci = _connectionInstanceMonitorList.Values.ElementAt(i);
 
                     try
@@ -183,8 +187,14 @@ namespace CoreLibrary
                             // Verifica se o monitoramento do initial catalog esta habilitado
                             if (CoreParameters.CytatorSqlInitialCatalogStateWatchDog && ci.InitialCatalogList.Count > 0)
                             {
+                                // A copy taken under the lock, since another thread may register a
+                                // database of this server during the pass.
+                                ConnectionInitialCatalog[] catalogs;
+                                lock (ci.InitialCatalogList)
+                                    catalogs = ci.InitialCatalogList.ToArray();
+
                                 // Gera uma string para mockar o array de parametros
-                                string[] paramMock = new string[ci.InitialCatalogList.Count];
+                                string[] paramMock = new string[catalogs.Length];
 
                                 // Preenche com ? o array de mock
                                 for (int p = 0; p < paramMock.Length; p++)
@@ -200,13 +210,15 @@ namespace CoreLibrary
                                 string sql = "SELECT Name, State FROM sys.databases WHERE name in (" + string.Join(",", paramMock) + ")";
 
                                 // Executa a consulta na tabela de sistema do SQL Server, para captura do status dos Databases
-                                foreach (dynamic item in Connector.CytatorSqlConnector.DynamicQuery(connection, sql, ci.InitialCatalogList.Select(s => s.InitialCatalog).ToArray()))
+                                foreach (dynamic item in Connector.CytatorSqlConnector.DynamicQuery(connection, sql, catalogs.Select(s => s.InitialCatalog).ToArray()))
                                 {
-                                    // Captura o objeto ConnectionInitialCatalog na lista, para atualizar o status
-                                    ConnectionInitialCatalog cic = ci.InitialCatalogList.First(s => s.InitialCatalog.Equals(item.Name, StringComparison.CurrentCultureIgnoreCase));
-
-                                    // Atualiza o status
-                                    cic.Status = (ConnectionInstanceStatus)item.State;
+                                    // Captura os objetos ConnectionInitialCatalog na lista, para atualizar o status;
+                                    // several strings may name the same database, in any letter case
+                                    foreach (ConnectionInitialCatalog cic in catalogs.Where(s => s.InitialCatalog.Equals(item.Name, StringComparison.CurrentCultureIgnoreCase)))
+                                    {
+                                        // Atualiza o status
+                                        cic.Status = (ConnectionInstanceStatus)item.State;
+                                    }
                                 }
                             }
                         }

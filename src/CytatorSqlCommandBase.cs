@@ -412,21 +412,28 @@ namespace CoreLibrary
 				try
 				{
 					var cm = CreateCommand();
-					
-					var r = cm.ExecuteNonQuery();
 
-					list.Add(ObterConnectionStringSemSenha(cm.Connection.ConnectionString), new ConnectionData
+					var cn = ObterConnectionStringSemSenha(cm.Connection.ConnectionString);
+
+					// As in ExecuteReader, a connection string already in the list is not executed
+					// again, so reaching the same server twice cannot run the statement twice.
+					if (!list.ContainsKey(cn))
 					{
-						Connection = Connection.SqlConnection,
-						ConnectionString = Connection.ConnectionString,
-						ConnectionStringIndex = Connection.ConnectionStringIndex,
-						Command = cm,
-						Result = r,
-						SwitchingCounter = Connection.SwitchingCounter,
-						SwithingErrorCodes = Connection.SwitchingErrorCodes
-					});
-					
-					continueExecution = changeConnectionIfNoRows.Value && !Connection.InTransaction ? r == 0 : false;
+						var r = cm.ExecuteNonQuery();
+
+						list.Add(cn, new ConnectionData
+						{
+							Connection = Connection.SqlConnection,
+							ConnectionString = Connection.ConnectionString,
+							ConnectionStringIndex = Connection.ConnectionStringIndex,
+							Command = cm,
+							Result = r,
+							SwitchingCounter = Connection.SwitchingCounter,
+							SwithingErrorCodes = Connection.SwitchingErrorCodes
+						});
+
+						continueExecution = changeConnectionIfNoRows.Value && !Connection.InTransaction ? r == 0 : false;
+					}
 
 					if (continueExecution)
 					{
@@ -517,38 +524,45 @@ namespace CoreLibrary
 				{
 					var cm = CreateCommand();
 
-					// IduRows is read before and after execution and the difference gives this
-					// command's count. For example, 120 before and 125 after gives 5.
-					var iduRows = (int)Connection.RetrieveStatistics().IduRows;
+					var cn = ObterConnectionStringSemSenha(cm.Connection.ConnectionString);
 
-					using (var r = cm.ExecuteReader())
+					// As in ExecuteReader, a connection string already in the list is not executed
+					// again, so reaching the same server twice cannot run the statement twice.
+					if (!list.ContainsKey(cn))
 					{
-						if (r.Read())
-						{
-							output = new Dictionary<string, object>();
+						// IduRows is read before and after execution and the difference gives this
+						// command's count. For example, 120 before and 125 after gives 5.
+						var iduRows = (int)Connection.RetrieveStatistics().IduRows;
 
-							for (var i = 0; i < r.FieldCount; i++)
+						using (var r = cm.ExecuteReader())
+						{
+							if (r.Read())
 							{
-								output.Add(r.GetName(i), r.GetValue(i));
+								output = new Dictionary<string, object>();
+
+								for (var i = 0; i < r.FieldCount; i++)
+								{
+									output.Add(r.GetName(i), r.GetValue(i));
+								}
 							}
 						}
+
+						iduRows = (int)Connection.RetrieveStatistics().IduRows - iduRows;
+
+						list.Add(cn, new ConnectionData
+						{
+							Connection = Connection.SqlConnection,
+							ConnectionString = Connection.ConnectionString,
+							ConnectionStringIndex = Connection.ConnectionStringIndex,
+							Command = cm,
+							Result = iduRows,
+							SwitchingCounter = Connection.SwitchingCounter,
+							SwithingErrorCodes = Connection.SwitchingErrorCodes,
+							OutputQuery = output
+						});
+
+						continueExecution = changeConnectionIfNoRows.Value && !Connection.InTransaction ? iduRows <= 0 : false;
 					}
-
-					iduRows = (int)Connection.RetrieveStatistics().IduRows - iduRows;
-
-					list.Add(ObterConnectionStringSemSenha(cm.Connection.ConnectionString), new ConnectionData
-					{
-						Connection = Connection.SqlConnection,
-						ConnectionString = Connection.ConnectionString,
-						ConnectionStringIndex = Connection.ConnectionStringIndex,
-						Command = cm,
-						Result = iduRows,
-						SwitchingCounter = Connection.SwitchingCounter,
-						SwithingErrorCodes = Connection.SwitchingErrorCodes,
-						OutputQuery = output
-					});
-
-					continueExecution = changeConnectionIfNoRows.Value && !Connection.InTransaction ? iduRows <= 0 : false;
 
 					if (continueExecution)
 					{
@@ -675,18 +689,23 @@ namespace CoreLibrary
 		}
 
 		/// <summary>
-		/// A timeout of 0 is replaced with the default bulk copy timeout. RegistrosAfetados is taken
-		/// from the source reader's RecordsAffected.
+		/// A timeout of 0 is replaced with the default bulk copy timeout. RegistrosAfetados is the
+		/// number of rows copied, counted by SqlRowsCopied, since a reader from a SELECT reports -1
+		/// in RecordsAffected.
 		/// </summary>
 		public int BulkCopy(SqlBulkCopyOptions copyOptions, string destinationTableName, IDataReader reader, List<SqlBulkCopyColumnMapping> ColumnMappings, int bulkCopyTimeout = 0)
 		{
 			ExecuteType = ExecuteType.BulkCopy;
 			DestinationTableName = destinationTableName;
+			long rowsCopied = 0;
 
 			try
 			{
 				using (var bc = new SqlBulkCopy(Connection.SqlConnection, copyOptions, Transaction))
 				{
+					bc.NotifyAfter = 1;
+					bc.SqlRowsCopied += (sender, e) => rowsCopied = e.RowsCopied;
+
 					if (bulkCopyTimeout == 0)
 					{
 						bulkCopyTimeout = CoreParameters.CytatorSqlBulkCopyTimeout;
@@ -704,7 +723,7 @@ namespace CoreLibrary
 
 
 				}
-				RegistrosAfetados = reader.RecordsAffected;
+				RegistrosAfetados = (int)rowsCopied;
 			}
 			catch (Exception ex)
 			{

@@ -217,9 +217,9 @@ namespace CoreLibrary
                 Open();
 
             // An open transaction is attached to each new command, so commands created during a
-            // transaction join it.
+            // transaction join it; a committed or rolled back one is not.
             CytatorSqlCommand cmd = new CytatorSqlCommand(this);
-            if (SqlTransaction != null)
+            if (InTransaction)
                 cmd.Transaction = SqlTransaction;
 
             return cmd;

@@ -61,7 +61,7 @@ namespace CoreLibrary.CytatorSqlLog
 		private DateTime _comandoSolicitacaoDataHora = DateTime.MinValue;
 		private DateTime _comandoRespostaDataHora = DateTime.MinValue;
 		private Int32 _comandoTempoExecucao;
-		private String _comandoTempoExecucaoFormatado = String.Empty;
+		private String _comandoTempoExecucaoFormatado = UnitConverter.FormatMilliseconds(0);
 		#endregion //The fields
 
 		/// <summary>
@@ -343,7 +343,8 @@ namespace CoreLibrary.CytatorSqlLog
 
         /// <summary>
         /// Masks the password before a connection string is stored in the log. Null or empty input
-        /// gives an empty string.
+        /// gives an empty string, and so does a string the builder cannot parse, since its password
+        /// cannot be masked.
         /// </summary>
         public static String RemovePassword(String connectionString)
         {
@@ -361,7 +362,7 @@ namespace CoreLibrary.CytatorSqlLog
             }
             catch { }
 
-            return connectionString;
+            return String.Empty;
         }
 	}
 	#endregion //The business class

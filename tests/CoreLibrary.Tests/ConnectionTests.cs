@@ -190,6 +190,16 @@ namespace CoreLibrary.Tests
 				Assert.Equal(0, cmd.SwitchingCounter);
 			}
 
+			ServerFixture.Run(ServerFixture.Principal, "CREATE TABLE Eco (Id int)");
+			using (var cn = new CytatorSqlConnection(new[] { ServerFixture.Principal, ServerFixture.Principal }, LogQueryType.LogDisabled, true))
+			using (var cmd = cn.CreateCommand())
+			{
+				cmd.SetQuery("SET NOCOUNT ON; INSERT INTO Eco (Id) VALUES (?); SET NOCOUNT OFF; UPDATE Eco SET Id = Id WHERE Id < 0", 1);
+				Assert.Equal(0, cmd.ExecuteNonQuery());
+				Assert.Null(cmd.ExecuteNonReader());
+			}
+			Assert.Equal(2, ServerFixture.Run(ServerFixture.Principal, "UPDATE Eco SET Id = Id"));
+
 			IDbConnection used;
 			using (var cn = new CytatorSqlConnection(new[] { ServerFixture.Principal, ServerFixture.Second }, LogQueryType.LogDisabled, true))
 			{

@@ -79,6 +79,7 @@ namespace CoreLibrary.Tests
 				Assert.Contains("Nada", falha.ConnectionString);
 				Assert.DoesNotContain("segredo", falha.ConnectionString);
 				Assert.Contains("***", falha.ConnectionString);
+				Assert.DoesNotContain("segredo", SqlLog.RemovePassword("Data Source=x;Password=segredo;Provedor=y"));
 				Assert.False(string.IsNullOrEmpty(falha.PilhaExecucao));
 			}
 			finally
