@@ -86,7 +86,11 @@ namespace CoreLibrary.Business
             }
 
             // Valida estrutura do método (ocorre apenas uma vez por atributo que esteja relacionado com sua primeira execução)
-            if (!_methodValid.Contains(method))
+            bool methodChecked;
+            lock (_methodValid)
+                methodChecked = _methodValid.Contains(method);
+
+            if (!methodChecked)
             {                
                 // Verifica se método de validação possui retorno booleano
                 if(method.ReturnType != typeof(bool))
@@ -130,8 +134,8 @@ namespace CoreLibrary.Business
                 // Método válido, adiciona na lista de métodos validados e nos atributos de aplicação
                 lock (_methodValid)
                 {
-                    // Contains above is read without a lock. Two threads may both run the checks,
-                    // and adding the same method twice is harmless.
+                    // Two threads may both have missed the method above and run the checks; adding
+                    // the same method twice is harmless.
                     _methodValid.Add(method);
                 }
             }

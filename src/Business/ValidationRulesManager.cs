@@ -38,8 +38,10 @@ namespace CoreLibrary.Business
         /// <returns>Retorna todas as regras de todas as propriedades da classe.</returns>
         public static Dictionary<String, PropertyRules> GetProperties(Type currentType)
         {
-            if (_propertiesForType.ContainsKey(currentType))
-                return _propertiesForType[currentType];
+            // The lookup takes the same lock as the add below, since another thread may be adding.
+            lock (_propertiesForType)
+                if (_propertiesForType.ContainsKey(currentType))
+                    return _propertiesForType[currentType];
 
             var result = new Dictionary<String, PropertyRules>();
 

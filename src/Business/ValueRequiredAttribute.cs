@@ -41,8 +41,9 @@ namespace CoreLibrary.Business
                 }
                 else
                 {
-                    // Caso valor seja um número, verifica se valor é zero
-                    object zero = Activator.CreateInstance(valueType, true);
+                    // Caso valor seja um número, verifica se valor é zero; any other non-null
+                    // reference, such as an array, is filled
+                    object zero = valueType.IsValueType ? Activator.CreateInstance(valueType, true) : null;
                     isValueNotEmpty = !value.Equals(zero);
                 }                
             }

@@ -23,14 +23,15 @@ namespace CoreLibrary.BusinessHistory
 
         /// <summary>
         /// The shared instance has no empty entry, so entry i matches the i-th value of
-        /// OperationTypes. The lazy initialization has no lock.
+        /// OperationTypes. The lazy initialization has no lock; the enum values are set before the
+        /// instance, so a thread that sees the instance also finds them.
         /// </summary>
         public static OperationTypeListValue Get()
         {
             if (_instance == null)
             {
-                _instance = new OperationTypeListValue(string.Empty);
                 _enumValues = Enum.GetValues(typeof(OperationTypes));
+                _instance = new OperationTypeListValue(string.Empty);
             }
 
             return _instance;

@@ -96,11 +96,15 @@ namespace CoreLibrary.Tests
 	public class Busca : CytatorSearchBase<Busca>
 	{
 		private string _termo;
+		private byte[] _chave;
 
 		private Busca() { }
 
 		[ValueRequired]
 		public string Termo { get => _termo; set => SetValue(value, ref _termo); }
+
+		[ValueRequired]
+		public byte[] Chave { get => _chave; set => SetValue(value, ref _chave); }
 	}
 
 	public class BusinessObjectTests
@@ -111,6 +115,7 @@ namespace CoreLibrary.Tests
 			var busca = Busca.New();
 			Assert.False(busca.IsValid);
 			busca.Termo = "abc";
+			busca.Chave = new byte[] { 1 };
 			Assert.True(busca.IsValid);
 		}
 

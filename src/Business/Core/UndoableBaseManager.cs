@@ -16,8 +16,10 @@ namespace CoreLibrary.Business.Core
         
         public static List<FieldInfo> GetFieldList(Type currentType)
         {
-            if (_fieldList.ContainsKey(currentType))
-                return _fieldList[currentType];
+            // Reads and adds take the same lock, since several threads may reach a new type.
+            lock (_fieldList)
+                if (_fieldList.ContainsKey(currentType))
+                    return _fieldList[currentType];
 
             Type originalType = currentType;
             List<FieldInfo> managedFields = new List<FieldInfo>();
@@ -42,8 +44,15 @@ namespace CoreLibrary.Business.Core
 
             } while (currentType != typeof(UndoableBase));
 
-            _fieldList.Add(originalType, managedFields);
-            _undoableFieldList.Add(originalType, undoableFields);
+            lock (_fieldList)
+            {
+                // Another thread may have stored the lists meanwhile; they are then returned.
+                if (_fieldList.ContainsKey(originalType))
+                    return _fieldList[originalType];
+
+                _fieldList.Add(originalType, managedFields);
+                _undoableFieldList.Add(originalType, undoableFields);
+            }
 
             return managedFields;
         }
@@ -59,7 +68,8 @@ namespace CoreLibrary.Business.Core
         /// </summary>
         public static List<FieldInfo> GetUndoableFieldList(Type currentType)
         {
-            return _undoableFieldList[currentType];
+            lock (_fieldList)
+                return _undoableFieldList[currentType];
         }
     }
 }

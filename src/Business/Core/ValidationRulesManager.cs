@@ -12,14 +12,15 @@ namespace CoreLibrary.Business.Core
         private static Dictionary<Type, ValidationRules> _rulesForType = new Dictionary<Type, ValidationRules>();
 
         /// <summary>
-        /// Builds the rules for a type once and caches them. The lookup before the lock is not
-        /// synchronized. If two threads build at the same time, the entry added first wins and the
-        /// other result is dropped.
+        /// Builds the rules for a type once and caches them. The lookup takes the same lock as the
+        /// add. If two threads build at the same time, the entry added first wins and the other
+        /// result is dropped.
         /// </summary>
         public static ValidationRules GetValidationRules(Type currentType)
         {
-            if (_rulesForType.ContainsKey(currentType))
-                return _rulesForType[currentType];
+            lock (_rulesForType)
+                if (_rulesForType.ContainsKey(currentType))
+                    return _rulesForType[currentType];
 
             ValidationRules vr = new ValidationRules();
 

@@ -18,10 +18,11 @@ namespace CoreLibrary.BusinessHistory.Core
         public static List<HistoryLogPropertyInfo> GetPropertyList(Type currentType)
         {
             #region Verificação para ver se já existe a lista pronta.
-            // This read takes no lock. Two threads that both miss may each build a list, and the
-            // locked check below keeps the first one stored.
-            if (_propertyList.ContainsKey(currentType))
-                return _propertyList[currentType];
+            // This read takes the same lock as the add. Two threads that both miss may each build
+            // a list, and the locked check below keeps the first one stored.
+            lock (_propertyList)
+                if (_propertyList.ContainsKey(currentType))
+                    return _propertyList[currentType];
 
             Type originalType = currentType;
             List<HistoryLogPropertyInfo> managedPropertyList = new List<HistoryLogPropertyInfo>();
