@@ -18,9 +18,10 @@ namespace CoreLibrary.Connector
         
         public static CytatorSqlConnector Get(Type currentType)
         {
-            // This read happens outside the lock, so it can race with an Add from another thread.
-            if (_connectionForType.ContainsKey(currentType))
-                return _connectionForType[currentType];
+            // This read takes the same lock as the Add below, so it cannot race with it.
+            lock (_connectionForType)
+                if (_connectionForType.ContainsKey(currentType))
+                    return _connectionForType[currentType];
 
             // The non-public constructor is allowed, since business classes hide theirs.
             Object candidateObject = Activator.CreateInstance(currentType, true);

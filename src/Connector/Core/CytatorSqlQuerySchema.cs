@@ -152,10 +152,11 @@ namespace CoreLibrary.Connector.Core
 			foreach (String connectionString in connectionStrings)
 			{
 				Int32 state = 0;
-				if (_serverVersion.ContainsKey(connectionString))
+				bool known;
+				lock (_serverVersion)
+					known = _serverVersion.TryGetValue(connectionString, out state);
+				if (!known)
 				{
-					state = _serverVersion[connectionString];
-				}else{
 					try
 					{
 						var connector = new CytatorSqlConnector(connectionString, LogQueryType.LogDisabled, false);

@@ -138,12 +138,13 @@ namespace CoreLibrary.Connector.Core
             }
 
             // Verifica se já existe um esquema gerado para o tipo atual
-            if (_schemaManager.ContainsKey(currentType))
-            {
-                // This read is done outside the lock. Two threads can both miss here and build the
-                // schema; the locked check below keeps the first one stored.
-                return _schemaManager[currentType];
-            }
+            lock (_schemaManager)
+                if (_schemaManager.ContainsKey(currentType))
+                {
+                    // This read takes the same lock as the add. Two threads can both miss here and
+                    // build the schema; the locked check below keeps the first one stored.
+                    return _schemaManager[currentType];
+                }
 
             // Obtém esquemas de parametros
             PropertyInfo[] public_properties = currentType.GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
