@@ -76,6 +76,7 @@ namespace CoreLibrary.Tests
 			Assert.Equal("string", nome.MemberTypeName);
 			Assert.False(string.IsNullOrEmpty(nome.CollationName));
 			Assert.True(string.IsNullOrEmpty(id.CollationName));
+			Assert.Equal(nome.CollationName, TableSchema.GetTableSchema(ServerFixture.Principal, "[dbo].[Esquema]").Columns[2].CollationName);
 
 			var valor = schema.Columns[3];
 			Assert.Equal(12, valor.Precision);

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Data;
 using System;
 using System.Text;
+using System.Text.RegularExpressions;
 using CoreLibrary;
 using Csla.Data;
 
@@ -56,8 +57,12 @@ namespace ReplicacaoLibrary.Schema
 
             using (CytatorSqlCommand cm = connection.CreateCommand())
             {
+                // information_schema names the table without its schema or brackets, so only the
+                // last part of the quoted name is compared: "[dbo].[My.Table]" gives "My.Table".
+                string name = Regex.Match(QuoteTableName(tableName ?? string.Empty), @"\[((?:[^\]]|\]\])*)\]$").Groups[1].Value.Replace("]]", "]");
+
                 cm.CommandType = CommandType.Text;
-                cm.CommandText = string.Format("select column_name, collation_name from information_schema.columns where table_name = '{0}' and collation_name is not null", (tableName ?? string.Empty).Replace("'", "''"));
+                cm.CommandText = string.Format("select column_name, collation_name from information_schema.columns where table_name = '{0}' and collation_name is not null", name.Replace("'", "''"));
 
                 columnSchemaList.UpdateSchemaWithCollation(cm);
             }
@@ -148,10 +153,12 @@ namespace ReplicacaoLibrary.Schema
                     columnName = dr.GetString("column_name");
                     collacationName = dr.GetString("collation_name");
 
-                    // Name matching here is case-sensitive, unlike the string indexer.
+                    // Name matching here is case-sensitive, unlike the string indexer. A column of a
+                    // same-named table in another schema matches none and is skipped.
                     var c = this.Find(s => s.Name.Equals(columnName));
 
-                    c.CollationName = collacationName;
+                    if (c != null)
+                        c.CollationName = collacationName;
                 }
             }
         }
