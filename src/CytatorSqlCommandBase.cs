@@ -412,28 +412,29 @@ namespace CoreLibrary
 				try
 				{
 					var cm = CreateCommand();
-
-					var cn = ObterConnectionStringSemSenha(cm.Connection.ConnectionString);
-
+					
 					// As in ExecuteReader, a connection string already in the list is not executed
 					// again, so reaching the same server twice cannot run the statement twice.
-					if (!list.ContainsKey(cn))
+					if (list.ContainsKey(ObterConnectionStringSemSenha(cm.Connection.ConnectionString)))
 					{
-						var r = cm.ExecuteNonQuery();
-
-						list.Add(cn, new ConnectionData
-						{
-							Connection = Connection.SqlConnection,
-							ConnectionString = Connection.ConnectionString,
-							ConnectionStringIndex = Connection.ConnectionStringIndex,
-							Command = cm,
-							Result = r,
-							SwitchingCounter = Connection.SwitchingCounter,
-							SwithingErrorCodes = Connection.SwitchingErrorCodes
-						});
-
-						continueExecution = changeConnectionIfNoRows.Value && !Connection.InTransaction ? r == 0 : false;
+						continueExecution = Connection.OpenNext(LastError.NotFound);
+						continue;
 					}
+
+					var r = cm.ExecuteNonQuery();
+
+					list.Add(ObterConnectionStringSemSenha(cm.Connection.ConnectionString), new ConnectionData
+					{
+						Connection = Connection.SqlConnection,
+						ConnectionString = Connection.ConnectionString,
+						ConnectionStringIndex = Connection.ConnectionStringIndex,
+						Command = cm,
+						Result = r,
+						SwitchingCounter = Connection.SwitchingCounter,
+						SwithingErrorCodes = Connection.SwitchingErrorCodes
+					});
+					
+					continueExecution = changeConnectionIfNoRows.Value && !Connection.InTransaction ? r == 0 : false;
 
 					if (continueExecution)
 					{
@@ -524,45 +525,46 @@ namespace CoreLibrary
 				{
 					var cm = CreateCommand();
 
-					var cn = ObterConnectionStringSemSenha(cm.Connection.ConnectionString);
-
 					// As in ExecuteReader, a connection string already in the list is not executed
 					// again, so reaching the same server twice cannot run the statement twice.
-					if (!list.ContainsKey(cn))
+					if (list.ContainsKey(ObterConnectionStringSemSenha(cm.Connection.ConnectionString)))
 					{
-						// IduRows is read before and after execution and the difference gives this
-						// command's count. For example, 120 before and 125 after gives 5.
-						var iduRows = (int)Connection.RetrieveStatistics().IduRows;
+						continueExecution = Connection.OpenNext(LastError.NotFound);
+						continue;
+					}
 
-						using (var r = cm.ExecuteReader())
+					// IduRows is read before and after execution and the difference gives this
+					// command's count. For example, 120 before and 125 after gives 5.
+					var iduRows = (int)Connection.RetrieveStatistics().IduRows;
+
+					using (var r = cm.ExecuteReader())
+					{
+						if (r.Read())
 						{
-							if (r.Read())
-							{
-								output = new Dictionary<string, object>();
+							output = new Dictionary<string, object>();
 
-								for (var i = 0; i < r.FieldCount; i++)
-								{
-									output.Add(r.GetName(i), r.GetValue(i));
-								}
+							for (var i = 0; i < r.FieldCount; i++)
+							{
+								output.Add(r.GetName(i), r.GetValue(i));
 							}
 						}
-
-						iduRows = (int)Connection.RetrieveStatistics().IduRows - iduRows;
-
-						list.Add(cn, new ConnectionData
-						{
-							Connection = Connection.SqlConnection,
-							ConnectionString = Connection.ConnectionString,
-							ConnectionStringIndex = Connection.ConnectionStringIndex,
-							Command = cm,
-							Result = iduRows,
-							SwitchingCounter = Connection.SwitchingCounter,
-							SwithingErrorCodes = Connection.SwitchingErrorCodes,
-							OutputQuery = output
-						});
-
-						continueExecution = changeConnectionIfNoRows.Value && !Connection.InTransaction ? iduRows <= 0 : false;
 					}
+
+					iduRows = (int)Connection.RetrieveStatistics().IduRows - iduRows;
+
+					list.Add(ObterConnectionStringSemSenha(cm.Connection.ConnectionString), new ConnectionData
+					{
+						Connection = Connection.SqlConnection,
+						ConnectionString = Connection.ConnectionString,
+						ConnectionStringIndex = Connection.ConnectionStringIndex,
+						Command = cm,
+						Result = iduRows,
+						SwitchingCounter = Connection.SwitchingCounter,
+						SwithingErrorCodes = Connection.SwitchingErrorCodes,
+						OutputQuery = output
+					});
+
+					continueExecution = changeConnectionIfNoRows.Value && !Connection.InTransaction ? iduRows <= 0 : false;
 
 					if (continueExecution)
 					{

@@ -17,7 +17,6 @@ namespace Talberia.Reflection
         private readonly PropertyInfo[] _properties;
         private readonly bool _convertToDbValues;
         private bool _closed;
-        private int _rowsRead;
 
         /// <param name="convertToDbValues">Sends enums as their key, and Guid.Empty, empty ShortGuids,
         /// DateTime.MinValue and MaxValue as NULL, the way the connector writes parameters.</param>
@@ -55,12 +54,13 @@ namespace Talberia.Reflection
             }
         }
 
-        /// <summary>The number of items read so far: what a bulk copy fed from this reader wrote.</summary>
+        /// <summary>-1, as for a SELECT: reading items changes no records. A bulk copy counts the rows
+        /// it copied itself.</summary>
         public int RecordsAffected
         {
             get
             {
-                return _rowsRead;
+                return -1;
             }
         }
 
@@ -82,10 +82,7 @@ namespace Talberia.Reflection
 
         public bool Read()
         {
-            if (_closed || !_items.MoveNext())
-                return false;
-            _rowsRead++;
-            return true;
+            return !_closed && _items.MoveNext();
         }
 
         public bool NextResult()
