@@ -516,7 +516,6 @@ namespace CoreLibrary
             changeConnectionIfNoRows = changeConnectionIfNoRows ?? Connection.ChangeConnectionIfNoRows;
 
 			var list = new Dictionary<string, ConnectionData>();
-			var registrosAfetados = 0;
 			Dictionary<string, object> output = null;
 
 			do
