@@ -182,7 +182,7 @@ namespace CoreLibrary
 			var list = new Dictionary<string, ConnectionData>();
 
 			SqlCommand cm;
-			string cn;
+			string connectionStringSemSenha;
 			SafeDataReader sdr;
 
 			do
@@ -191,11 +191,11 @@ namespace CoreLibrary
 				{
 					cm = CreateCommand();
 
-					cn = ObterConnectionStringSemSenha(cm.Connection.ConnectionString);
+					connectionStringSemSenha = ObterConnectionStringSemSenha(cm.Connection.ConnectionString);
 
 					// A connection string already in the list is not executed again, so reaching
 					// the same server twice cannot open a second reader on it.
-					if (!list.ContainsKey(cn))
+					if (!list.ContainsKey(connectionStringSemSenha))
 					{
 						sdr = new SafeDataReader(cm.ExecuteReader(behaviour));
 						
