@@ -136,16 +136,16 @@ namespace CoreLibrary
 		{
 			if (CoreParameters.ConsoleLogQuery)
 			{
-				var s = CommandText;
+				var query = CommandText;
 				if (CommandType == CommandType.StoredProcedure)
 				{
-					s = GetProcedureExecutionQuery();
+					query = GetProcedureExecutionQuery();
 					
 				} else if (CommandType == CommandType.Text && Parameters.Count > 0)
 				{
-					s = GetTextExecutionQuery();					
+					query = GetTextExecutionQuery();					
 				}
-				Trace.WriteLine(s);
+				Trace.WriteLine(query);
 			}
 		}
 		#endregion
