@@ -226,11 +226,11 @@ namespace CoreLibrary
 				{
 					lastException = ex;
 
-					var s = (Connection.SqlConnection != null ?
+					var connectionString = (Connection.SqlConnection != null ?
 							Connection.SqlConnection.ConnectionString :
 							Connection.ConnectionString);
 
-					RegistrarQuery(ex, s);
+					RegistrarQuery(ex, connectionString);
 
 					// Unless RetornarUltimoResultadoValido is set, the first failure is thrown at
 					// once and no other connection is tried.
@@ -357,11 +357,11 @@ namespace CoreLibrary
 				}
 				catch (Exception ex)
 				{
-					var s = (Connection.SqlConnection != null ?
+					var connectionString = (Connection.SqlConnection != null ?
 							Connection.SqlConnection.ConnectionString :
 							Connection.ConnectionString);
 
-					RegistrarQuery(ex, s);
+					RegistrarQuery(ex, connectionString);
 
 					throw;
 				}
@@ -445,11 +445,11 @@ namespace CoreLibrary
 				{
 					lastException = ex;
 
-					var s = (Connection.SqlConnection != null ?
+					var connectionString = (Connection.SqlConnection != null ?
 							Connection.SqlConnection.ConnectionString :
 							Connection.ConnectionString);
 
-					RegistrarQuery(ex, s);
+					RegistrarQuery(ex, connectionString);
 
 					if (!CoreParameters.RetornarUltimoResultadoValido)
 					{
@@ -574,11 +574,11 @@ namespace CoreLibrary
 				{
 					lastException = ex;
 
-					var s = (Connection.SqlConnection != null ?
+					var connectionString = (Connection.SqlConnection != null ?
 							Connection.SqlConnection.ConnectionString :
 							Connection.ConnectionString);
 
-					RegistrarQuery(ex, s);
+					RegistrarQuery(ex, connectionString);
 
 					if (!CoreParameters.RetornarUltimoResultadoValido)
 					{
@@ -672,11 +672,11 @@ namespace CoreLibrary
 			}
 			catch (Exception ex)
 			{
-				var s = (Connection.SqlConnection != null ?
+				var connectionString = (Connection.SqlConnection != null ?
 						Connection.SqlConnection.ConnectionString :
 						Connection.ConnectionString);
 
-				RegistrarQuery(ex, s);
+				RegistrarQuery(ex, connectionString);
 
 				throw;
 			}
