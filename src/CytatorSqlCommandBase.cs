@@ -421,7 +421,7 @@ namespace CoreLibrary
 						continue;
 					}
 
-					var r = cm.ExecuteNonQuery();
+					var rowsAffected = cm.ExecuteNonQuery();
 
 					list.Add(ObterConnectionStringSemSenha(cm.Connection.ConnectionString), new ConnectionData
 					{
@@ -429,12 +429,12 @@ namespace CoreLibrary
 						ConnectionString = Connection.ConnectionString,
 						ConnectionStringIndex = Connection.ConnectionStringIndex,
 						Command = cm,
-						Result = r,
+						Result = rowsAffected,
 						SwitchingCounter = Connection.SwitchingCounter,
 						SwithingErrorCodes = Connection.SwitchingErrorCodes
 					});
 					
-					continueExecution = changeConnectionIfNoRows.Value && !Connection.InTransaction ? r == 0 : false;
+					continueExecution = changeConnectionIfNoRows.Value && !Connection.InTransaction ? rowsAffected == 0 : false;
 
 					if (continueExecution)
 					{
