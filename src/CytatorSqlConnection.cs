@@ -125,7 +125,7 @@ namespace CoreLibrary
         /// </summary>
         internal bool Open(bool markStartConnection, bool checkWatchDog = true)
         {
-            bool opened = false;
+            bool tryNext = false;
             bool sucess = false;
             // Sinaliza a string de conexão a ser tentada
             if (markStartConnection)
@@ -136,16 +136,16 @@ namespace CoreLibrary
             do
             {
                 // Tenta abrir a conexão mais uma vez
-                opened = false;
+                tryNext = false;
 
                 // A failed attempt has already been logged by InternalOpenConnection. This loop
                 // only handles advancing to the next string and counting the switch.
                 if (!InternalOpenConnection(checkWatchDog))
                 {
                     // Se não conectar, busca a próxima conexão
-                    opened = ConnectionStrings.MoveNext();
+                    tryNext = ConnectionStrings.MoveNext();
 
-                    if (opened)
+                    if (tryNext)
                     {
                         // Atualiza variáveis internas informando chaveamento
                         SwitchingErrorCodes = SwitchingErrorCodes + ((int)LastError.NoConnection).ToString();
@@ -160,7 +160,7 @@ namespace CoreLibrary
                     sucess = true;
                 }
 
-            } while (opened);
+            } while (tryNext);
 
             // IsOpen is not updated on this path, because the exception leaves the previous state
             // in place.
