@@ -27,10 +27,10 @@ namespace CoreLibrary
                     return _sqlConnectorQueryLimit.Value;
 
                 int queryLimit = 0;
-                var valor1 = ConfigurationManager.AppSettings["SqlConnectorQueryLimit"];
+                var valor = ConfigurationManager.AppSettings["SqlConnectorQueryLimit"];
 
                 // Any parsable integer is accepted, including 0 and negative numbers.
-                if (string.IsNullOrEmpty(valor1) || !int.TryParse(valor1, out queryLimit))
+                if (string.IsNullOrEmpty(valor) || !int.TryParse(valor, out queryLimit))
                 {
                     queryLimit = 1000;
                 }
