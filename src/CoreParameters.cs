@@ -400,17 +400,17 @@ namespace CoreLibrary
                 if (_cytatorSqlBulkCopyTimeout.HasValue)
                     return _cytatorSqlBulkCopyTimeout.Value;
 
-                int cytatorSqlCommandTimeout;
+                int cytatorSqlBulkCopyTimeout;
 
                 var valor = ConfigurationManager.AppSettings["CytatorSqlBulkCopyTimeout"];
-                if (string.IsNullOrEmpty(valor) || !int.TryParse(valor, out cytatorSqlCommandTimeout))
+                if (string.IsNullOrEmpty(valor) || !int.TryParse(valor, out cytatorSqlBulkCopyTimeout))
                 {
                     // Valor padrão de 60s
-                    cytatorSqlCommandTimeout = 60;
+                    cytatorSqlBulkCopyTimeout = 60;
                 }
 
-                _cytatorSqlBulkCopyTimeout = cytatorSqlCommandTimeout;
-                return cytatorSqlCommandTimeout;
+                _cytatorSqlBulkCopyTimeout = cytatorSqlBulkCopyTimeout;
+                return cytatorSqlBulkCopyTimeout;
             }
             set
             {
