@@ -56,18 +56,18 @@ namespace CoreLibrary
                 if (_consoleLogQuery.HasValue)
                     return _consoleLogQuery.Value;
 
-                bool registrarLogSql;
+                bool consoleLogQuery;
 
                 var valor = ConfigurationManager.AppSettings["ConsoleLogQuery"];
 
-                if (string.IsNullOrEmpty(valor) || !bool.TryParse(valor, out registrarLogSql))
+                if (string.IsNullOrEmpty(valor) || !bool.TryParse(valor, out consoleLogQuery))
                 {
-                    registrarLogSql = false;
+                    consoleLogQuery = false;
                 }
 
-                _consoleLogQuery = registrarLogSql;
+                _consoleLogQuery = consoleLogQuery;
 
-                return registrarLogSql;
+                return consoleLogQuery;
             }
             set
             {
