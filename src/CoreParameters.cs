@@ -328,8 +328,8 @@ namespace CoreLibrary
             get
             {
                 // Returns Guid.Empty unless the current principal implements IPrincipalContextId.
-                if (ApplicationContext.User is IPrincipalContextId contextId)
-                    return contextId.ContextId;
+                if (ApplicationContext.User is IPrincipalContextId principal)
+                    return principal.ContextId;
 
                 return Guid.Empty;
             }
