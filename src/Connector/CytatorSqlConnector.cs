@@ -1442,7 +1442,7 @@ namespace CoreLibrary.Connector
             });
 
 
-            List<T> obj = new List<T>();
+            List<T> businessList = new List<T>();
             CytatorSqlSchema schema = CytatorSqlSchema.GetSchema<T>();
 
             using (CytatorSqlCommand cmd = cn.CreateCommand())
@@ -1494,13 +1494,13 @@ namespace CoreLibrary.Connector
 
                         OnDataPortalFetch(businessObject);
 
-                        obj.Add(businessObject);
+                        businessList.Add(businessObject);
                     }
                 }
             }
 
             // At most the first row is returned. When there are no rows the result is default(T).
-            return obj.FirstOrDefault();
+            return businessList.FirstOrDefault();
         }
         #endregion
 
