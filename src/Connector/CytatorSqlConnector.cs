@@ -1329,19 +1329,11 @@ namespace CoreLibrary.Connector
         public object SelectPk<T>(ConnectionOptions connOptions, QueryOptions queryOptions, string where, params object[] args)
         {
             string[] connectionStrings = this.ConnectionStrings;
-            LogQueryType logQuery = this.LogQuery;
-            bool changeConnectionIfNoRows = this.ChangeConnectionIfNoRows;
 
             if (connOptions != null)
             {
                 if (connOptions.ConnectionStrings != null)
                     connectionStrings = connOptions.ConnectionStrings;
-                
-                if (connOptions.LogQuery != null)
-                    logQuery = connOptions.LogQuery.Value;
-
-                if (connOptions.ChangeConnectionIfNoRows != null)
-                    changeConnectionIfNoRows = connOptions.ChangeConnectionIfNoRows.Value;
             }
 
             string query = BuildBaseQuery<T>(connectionStrings, queryOptions, where, false, true);
