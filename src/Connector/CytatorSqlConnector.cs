@@ -1262,7 +1262,7 @@ namespace CoreLibrary.Connector
         #region Select
         public List<T> Select<T>(string where, params object[] args)
         {
-            return this.Select<T>((ConnectionOptions)null, (QueryOptions)null, where, args);
+            return this.Select<T>((ConnectionOptions)null, null, where, args);
         }
 
         public List<T> Select<T>(ConnectionOptions connOptions, string where, params object[] args)
@@ -1308,7 +1308,7 @@ namespace CoreLibrary.Connector
 
         public object SelectPk<T>(string where, params object[] args)
         {
-            return SelectPk<T>((ConnectionOptions)null, (QueryOptions)null, where, args);
+            return SelectPk<T>((ConnectionOptions)null, null, where, args);
         }
 
         public object SelectPk<T>(QueryOptions queryOptions, string where, params object[] args)
