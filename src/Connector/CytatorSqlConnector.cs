@@ -1262,7 +1262,7 @@ namespace CoreLibrary.Connector
         #region Select
         public List<T> Select<T>(string where, params object[] args)
         {
-            return this.Select<T>((ConnectionOptions)null, (QueryOptions)null, where, args);
+            return this.Select<T>((ConnectionOptions)null, null, where, args);
         }
 
         public List<T> Select<T>(ConnectionOptions connOptions, string where, params object[] args)
@@ -1308,7 +1308,7 @@ namespace CoreLibrary.Connector
 
         public object SelectPk<T>(string where, params object[] args)
         {
-            return SelectPk<T>((ConnectionOptions)null, (QueryOptions)null, where, args);
+            return SelectPk<T>((ConnectionOptions)null, null, where, args);
         }
 
         public object SelectPk<T>(QueryOptions queryOptions, string where, params object[] args)
@@ -1329,19 +1329,11 @@ namespace CoreLibrary.Connector
         public object SelectPk<T>(ConnectionOptions connOptions, QueryOptions queryOptions, string where, params object[] args)
         {
             string[] connectionStrings = this.ConnectionStrings;
-            LogQueryType logQuery = this.LogQuery;
-            bool changeConnectionIfNoRows = this.ChangeConnectionIfNoRows;
 
             if (connOptions != null)
             {
                 if (connOptions.ConnectionStrings != null)
                     connectionStrings = connOptions.ConnectionStrings;
-                
-                if (connOptions.LogQuery != null)
-                    logQuery = connOptions.LogQuery.Value;
-
-                if (connOptions.ChangeConnectionIfNoRows != null)
-                    changeConnectionIfNoRows = connOptions.ChangeConnectionIfNoRows.Value;
             }
 
             string query = BuildBaseQuery<T>(connectionStrings, queryOptions, where, false, true);
@@ -1442,7 +1434,7 @@ namespace CoreLibrary.Connector
             });
 
 
-            List<T> obj = new List<T>();
+            List<T> businessList = new List<T>();
             CytatorSqlSchema schema = CytatorSqlSchema.GetSchema<T>();
 
             using (CytatorSqlCommand cmd = cn.CreateCommand())
@@ -1494,13 +1486,13 @@ namespace CoreLibrary.Connector
 
                         OnDataPortalFetch(businessObject);
 
-                        obj.Add(businessObject);
+                        businessList.Add(businessObject);
                     }
                 }
             }
 
             // At most the first row is returned. When there are no rows the result is default(T).
-            return obj.FirstOrDefault();
+            return businessList.FirstOrDefault();
         }
         #endregion
 
