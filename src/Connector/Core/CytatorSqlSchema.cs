@@ -147,7 +147,7 @@ namespace CoreLibrary.Connector.Core
                 }
 
             // Obtém esquemas de parametros
-            PropertyInfo[] public_properties = currentType.GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            PropertyInfo[] properties = currentType.GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 
             // Cria novo esquema
             CytatorSqlSchema newSchema = new CytatorSqlSchema();
@@ -161,7 +161,7 @@ namespace CoreLibrary.Connector.Core
 
             // Non-public instance properties are mapped too, so only IgnoreAttribute keeps a
             // property out of the schema.
-            foreach (PropertyInfo property in public_properties)
+            foreach (PropertyInfo property in properties)
             {
                 // Verifica se propriedade deve ser ignorada
                 if (IsIgnoredColumn(property))
