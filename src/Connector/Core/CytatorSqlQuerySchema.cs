@@ -147,14 +147,14 @@ namespace CoreLibrary.Connector.Core
 		/// </summary>
 		internal static Int32 GetLowerServerVersion(String[] connectionStrings)
 		{
-			Int32 value = Int32.MaxValue;
+			Int32 lowestVersion = Int32.MaxValue;
 
 			foreach (String connectionString in connectionStrings)
 			{
-				Int32 state = 0;
+				Int32 version = 0;
 				bool known;
 				lock (_serverVersion)
-					known = _serverVersion.TryGetValue(connectionString, out state);
+					known = _serverVersion.TryGetValue(connectionString, out version);
 				if (!known)
 				{
 					try
@@ -162,25 +162,25 @@ namespace CoreLibrary.Connector.Core
 						var connector = new CytatorSqlConnector(connectionString, LogQueryType.LogDisabled, false);
 						// Dividing by 0x01000000 keeps the top byte of @@MICROSOFTVERSION, the
 						// major version.
-						state = (Int32)connector.ExecuteScalar("SELECT @@MICROSOFTVERSION / 0x01000000");
+						version = (Int32)connector.ExecuteScalar("SELECT @@MICROSOFTVERSION / 0x01000000");
 						lock (_serverVersion)
 						{
 							// Another thread may have stored the version meanwhile; its value is
 							// then reused.
-							if (!_serverVersion.ContainsKey(connectionString)) _serverVersion.Add(connectionString, state);
-							else state = _serverVersion[connectionString];
+							if (!_serverVersion.ContainsKey(connectionString)) _serverVersion.Add(connectionString, version);
+							else version = _serverVersion[connectionString];
 						}
 					}
 					catch
 					{
 						// Failures are not cached, so the query is retried on the next call.
-						state = 0;
+						version = 0;
 					}
 
 				}
-				if (state < value) value = state;
+				if (version < lowestVersion) lowestVersion = version;
 			}
-			return value;
+			return lowestVersion;
 		}
 
 		internal static CytatorSqlQuerySchema GetQuerySchemaSelectCount(Type currentType)
