@@ -431,10 +431,8 @@ namespace CoreLibrary.Connector.Core
 
 				String pkCondition = "[" + pkSchema.Name + "]=" + pkSchema.ParameterName;
 
-				String query = DELETE_TEMPLATE
+				querySchema.Query = DELETE_TEMPLATE
 						.Replace("{PKCONDITION}", pkCondition);
-
-				querySchema.Query = query;
 
 				sqlSchema.Queries.Delete = querySchema;
 			}
