@@ -45,14 +45,14 @@ namespace ReplicacaoLibrary.Schema
         {
             ColumnSchemaList columnSchemaList = null;
 
-            using (CytatorSqlCommand cm1 = connection.CreateCommand())
+            using (CytatorSqlCommand cm = connection.CreateCommand())
             {
-                cm1.CommandType = CommandType.Text;
+                cm.CommandType = CommandType.Text;
                 // "where 0=1" returns no rows, but the reader still exposes the full column
                 // schema.
-                cm1.CommandText = string.Format("select * from {0} where 0=1", QuoteTableName(tableName ?? string.Empty));
+                cm.CommandText = string.Format("select * from {0} where 0=1", QuoteTableName(tableName ?? string.Empty));
 
-                columnSchemaList = GetColumnSchemaList(cm1);
+                columnSchemaList = GetColumnSchemaList(cm);
             }
 
             using (CytatorSqlCommand cm = connection.CreateCommand())
