@@ -123,9 +123,9 @@ namespace ReplicacaoLibrary.Schema
         {
             // KeyInfo fills IsKey and IsUnique and may add hidden key columns, which the IsHidden
             // check below drops.
-            using (var command = cm.ExecuteReader(CommandBehavior.KeyInfo))
+            using (var dr = cm.ExecuteReader(CommandBehavior.KeyInfo))
             {
-                DataTable table = command.GetSchemaTable();
+                DataTable table = dr.GetSchemaTable();
 
                 foreach (DataRow row in table.Rows)
                 {
