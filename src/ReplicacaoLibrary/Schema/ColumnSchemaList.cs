@@ -145,20 +145,20 @@ namespace ReplicacaoLibrary.Schema
             using (SafeDataReader dr = new SafeDataReader(cm.ExecuteReader()))
             {
                 string columnName = string.Empty;
-                string collacationName = string.Empty;
+                string collationName = string.Empty;
 
 
                 while (dr.Read())
                 {
                     columnName = dr.GetString("column_name");
-                    collacationName = dr.GetString("collation_name");
+                    collationName = dr.GetString("collation_name");
 
                     // Name matching here is case-sensitive, unlike the string indexer. A column of a
                     // same-named table in another schema matches none and is skipped.
                     var c = this.Find(s => s.Name.Equals(columnName));
 
                     if (c != null)
-                        c.CollationName = collacationName;
+                        c.CollationName = collationName;
                 }
             }
         }
