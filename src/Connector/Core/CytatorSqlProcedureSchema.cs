@@ -66,10 +66,10 @@ namespace CoreLibrary.Connector.Core
 		/// </summary>
 		public static void GetProceduresNames(Type currentType, CytatorSqlProceduresSchema procedures)
 		{
-			var at = typeof(ProceduresAttribute);
-			if (!Attribute.IsDefined(currentType, at)) return;
+			var attributeType = typeof(ProceduresAttribute);
+			if (!Attribute.IsDefined(currentType, attributeType)) return;
 
-			ProceduresAttribute[] proceduresAttributes = (ProceduresAttribute[])currentType.GetCustomAttributes(at, true);
+			ProceduresAttribute[] proceduresAttributes = (ProceduresAttribute[])currentType.GetCustomAttributes(attributeType, true);
 
 			procedures.Get.ProcedureName = proceduresAttributes[0].Get;
 			procedures.Add.ProcedureName = proceduresAttributes[0].Add;
