@@ -155,8 +155,8 @@ namespace CoreLibrary.Connector.Core
             }
             if (Attribute.IsDefined(property, typeof(OutputParameterAttribute)))
             {
-                var at = (OutputParameterAttribute[])property.GetCustomAttributes(typeof(OutputParameterAttribute), true);
-                columnSchema.OutputParameterType = at[0].OutputType;
+                var attributes = (OutputParameterAttribute[])property.GetCustomAttributes(typeof(OutputParameterAttribute), true);
+                columnSchema.OutputParameterType = attributes[0].OutputType;
             }
             if (Attribute.IsDefined(property, typeof(RowVersionAttribute)))
             {
@@ -167,9 +167,9 @@ namespace CoreLibrary.Connector.Core
             }
             if (Attribute.IsDefined(property, typeof(OutputQueryAttribute)))
             {
-                var at = (OutputQueryAttribute[])property.GetCustomAttributes(typeof(OutputQueryAttribute), true);
+                var attributes = (OutputQueryAttribute[])property.GetCustomAttributes(typeof(OutputQueryAttribute), true);
                 // Runs last, so this replaces the Add flag set for auto-increment columns.
-                columnSchema.OutputQueryType = at[0].OutputType;
+                columnSchema.OutputQueryType = attributes[0].OutputType;
             }
             return columnSchema;
         }
@@ -180,8 +180,8 @@ namespace CoreLibrary.Connector.Core
         public Int32 GetMergeOrderIndex()
         {
             if (!IsMergeKey) return -1;
-            var at = (MergeKeyAttribute[])Property.GetCustomAttributes(typeof(MergeKeyAttribute), true);
-            return at[0].OrderIndex;
+            var attributes = (MergeKeyAttribute[])Property.GetCustomAttributes(typeof(MergeKeyAttribute), true);
+            return attributes[0].OrderIndex;
         }
         public Object GetValue(Object obj)
         {
