@@ -45,14 +45,14 @@ namespace ReplicacaoLibrary.Schema
         {
             ColumnSchemaList columnSchemaList = null;
 
-            using (CytatorSqlCommand cm1 = connection.CreateCommand())
+            using (CytatorSqlCommand cm = connection.CreateCommand())
             {
-                cm1.CommandType = CommandType.Text;
+                cm.CommandType = CommandType.Text;
                 // "where 0=1" returns no rows, but the reader still exposes the full column
                 // schema.
-                cm1.CommandText = string.Format("select * from {0} where 0=1", QuoteTableName(tableName ?? string.Empty));
+                cm.CommandText = string.Format("select * from {0} where 0=1", QuoteTableName(tableName ?? string.Empty));
 
-                columnSchemaList = GetColumnSchemaList(cm1);
+                columnSchemaList = GetColumnSchemaList(cm);
             }
 
             using (CytatorSqlCommand cm = connection.CreateCommand())
@@ -123,9 +123,9 @@ namespace ReplicacaoLibrary.Schema
         {
             // KeyInfo fills IsKey and IsUnique and may add hidden key columns, which the IsHidden
             // check below drops.
-            using (var command = cm.ExecuteReader(CommandBehavior.KeyInfo))
+            using (var dr = cm.ExecuteReader(CommandBehavior.KeyInfo))
             {
-                DataTable table = command.GetSchemaTable();
+                DataTable table = dr.GetSchemaTable();
 
                 foreach (DataRow row in table.Rows)
                 {
@@ -145,20 +145,20 @@ namespace ReplicacaoLibrary.Schema
             using (SafeDataReader dr = new SafeDataReader(cm.ExecuteReader()))
             {
                 string columnName = string.Empty;
-                string collacationName = string.Empty;
+                string collationName = string.Empty;
 
 
                 while (dr.Read())
                 {
                     columnName = dr.GetString("column_name");
-                    collacationName = dr.GetString("collation_name");
+                    collationName = dr.GetString("collation_name");
 
                     // Name matching here is case-sensitive, unlike the string indexer. A column of a
                     // same-named table in another schema matches none and is skipped.
                     var c = this.Find(s => s.Name.Equals(columnName));
 
                     if (c != null)
-                        c.CollationName = collacationName;
+                        c.CollationName = collationName;
                 }
             }
         }
