@@ -61,16 +61,16 @@ namespace CoreLibrary.BusinessHistory
 
         public static string GetKey(OperationTypes tipo)
         {
-            OperationTypeListValue lstVigenciaTipo = OperationTypeListValue.Get();
-            int numberEnumVigencia = Array.IndexOf(_enumValues, tipo);
-            return lstVigenciaTipo[numberEnumVigencia].Key;
+            OperationTypeListValue operationTypeList = OperationTypeListValue.Get();
+            int enumIndex = Array.IndexOf(_enumValues, tipo);
+            return operationTypeList[enumIndex].Key;
         }
 
         public static string GetValue(OperationTypes tipo)
         {
-            OperationTypeListValue lstVigenciaTipo = OperationTypeListValue.Get();
-            int numberEnumVigencia = Array.IndexOf(_enumValues, tipo);
-            return lstVigenciaTipo[numberEnumVigencia].Value;
+            OperationTypeListValue operationTypeList = OperationTypeListValue.Get();
+            int enumIndex = Array.IndexOf(_enumValues, tipo);
+            return operationTypeList[enumIndex].Value;
         }
 
         /// <summary>
@@ -82,11 +82,11 @@ namespace CoreLibrary.BusinessHistory
             if (string.IsNullOrEmpty(key))
                 return _default;
 
-            OperationTypeListValue lstVigenciaTipo = OperationTypeListValue.Get();
+            OperationTypeListValue operationTypeList = OperationTypeListValue.Get();
 
-            for (int i = 0; i < lstVigenciaTipo.Count; i++)
+            for (int i = 0; i < operationTypeList.Count; i++)
             {
-                if (lstVigenciaTipo[i].Key == key)
+                if (operationTypeList[i].Key == key)
                 {
                     return (OperationTypes)_enumValues.GetValue(i);
                 }
