@@ -102,14 +102,14 @@ namespace CoreLibrary.Business
         private static void GetDependantPropertiesForProperty(Type currentType, PropertyInfo property,
                                                              List<string> dependantPropertyList)
         {
-            object[] attribute = property.GetCustomAttributes(typeof(DependantPropertyAttribute), true);
+            object[] attributes = property.GetCustomAttributes(typeof(DependantPropertyAttribute), true);
 
             // o valor da propriedade final possui o atributo 'Dependant propertyAttribute'
-            if (attribute != null)
+            if (attributes != null)
             {
-                foreach (var t in attribute)
+                foreach (var attribute in attributes)
                 {
-                    var dependantPropertyAttribute = (DependantPropertyAttribute)t;
+                    var dependantPropertyAttribute = (DependantPropertyAttribute)attribute;
                     if (!dependantPropertyList.Contains(dependantPropertyAttribute.DependantPropertyName))
                     {
 
