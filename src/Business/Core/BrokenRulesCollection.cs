@@ -62,10 +62,10 @@ namespace CoreLibrary.Business.Core
         /// </summary>
         public override string ToString()
         {
-            List<BrokenRule> lstBR = this.OrderBy(s => s.Rule.PropertyName).ToList();
+            List<BrokenRule> rules = this.OrderBy(s => s.Rule.PropertyName).ToList();
             StringBuilder message = new StringBuilder();
 
-            foreach (BrokenRule brokenRule in lstBR)
+            foreach (BrokenRule brokenRule in rules)
             {
                 message.AppendLine(brokenRule.Description);
             }
