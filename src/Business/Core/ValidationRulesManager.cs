@@ -22,7 +22,7 @@ namespace CoreLibrary.Business.Core
                 if (_rulesForType.ContainsKey(currentType))
                     return _rulesForType[currentType];
 
-            ValidationRules vr = new ValidationRules();
+            ValidationRules validationRules = new ValidationRules();
 
             PropertyInfo[] propertyInfoArray = currentType.GetProperties(BindingFlags.Public | BindingFlags.Instance);
             MethodInfo[] methodInfoArray = currentType.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
@@ -87,12 +87,12 @@ namespace CoreLibrary.Business.Core
                                 rule.RuleMethodInfo = methodInfoArray.First(s => s.Name == rule.RuleType.ToString());
                             }
 
-                            var rules = vr.GetRulesForProperty(propertyInfo.Name);
+                            var rules = validationRules.GetRulesForProperty(propertyInfo.Name);
 
                             if (rules != null)
                                 rules.Add(rule);
                             else
-                                vr.AddRuleForProperty(propertyInfo.Name, rule);
+                                validationRules.AddRuleForProperty(propertyInfo.Name, rule);
                         }
                     }
 
@@ -106,7 +106,7 @@ namespace CoreLibrary.Business.Core
                         if (dependantPropertyList.Contains(propertyInfo.Name))
                             dependantPropertyList.Remove(propertyInfo.Name);
 
-                        vr.AddDependantPropertiesForProperty(propertyInfo.Name, dependantPropertyList);
+                        validationRules.AddDependantPropertiesForProperty(propertyInfo.Name, dependantPropertyList);
                     }
                 }
 
@@ -116,15 +116,15 @@ namespace CoreLibrary.Business.Core
             {
                 try
                 {
-                    _rulesForType.Add(currentType, vr);
+                    _rulesForType.Add(currentType, validationRules);
                 }
                 catch
                 {
-                    vr = _rulesForType[currentType];
+                    validationRules = _rulesForType[currentType];
                 }
             }
 
-            return vr;
+            return validationRules;
         }
 
         /// <summary>
