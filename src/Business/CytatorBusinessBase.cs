@@ -343,8 +343,7 @@ namespace CoreLibrary.Business
             var returnRows = 0;
             // Delegates so both overloads share the same validation and error handling; the row
             // count is dropped.
-            var mensagem = TrySave(out returnRows);
-            return mensagem;
+            return TrySave(out returnRows);
         }
 
         /// <summary>
