@@ -417,9 +417,9 @@ namespace CoreLibrary.Business
         /// <param name="currentConnection">Conexão existente para cancelar em uma mesma transação</param>
         public static Mensagem TryDelete(object pk, CytatorSqlConnection currentConnection = null)
         {
-            int retornRows = 0;
+            int rowsAffected = 0;
             // Delegates to the counting overload; the number of deleted rows is dropped.
-            return TryDelete(pk, out retornRows, currentConnection);
+            return TryDelete(pk, out rowsAffected, currentConnection);
         }
 
         /// <summary>
