@@ -34,13 +34,13 @@ namespace SqlServerStandIn
 			try { a(); }
 			catch (Exception e)
 			{
-				var x = e switch
+				var error = e switch
 				{
 					SqlError s => s,
 					SqliteException q => Map(q, c),
 					_ => new SqlError(ErrorOutcome.Unexpected, e.Message)
 				};
-				c.R.Outcomes.Add(new ErrorOutcome { Number = x.Number, Class = x.Class, State = x.State, Message = x.Message, Line = c.St.Line });
+				c.R.Outcomes.Add(new ErrorOutcome { Number = error.Number, Class = error.Class, State = error.State, Message = error.Message, Line = c.St.Line });
 			}
 			finally { DropVars(c); }
 		}
@@ -437,11 +437,11 @@ namespace SqlServerStandIn
 			var msg = Eval(c, t, a[0].A, a[0].B);
 			int sev = Convert.ToInt32(Eval(c, t, a[1].A, a[1].B)), state = Convert.ToInt32(Eval(c, t, a[2].A, a[2].B));
 			var args = new Queue<object?>(a.Skip(3).Select(p => Eval(c, t, p.A, p.B)));
-			int num = 50000; string text;
-			if (msg is long l) { num = (int)l; text = $"Error {l}, severity {sev}, state {state} was raised."; }
-			else text = Regex.Replace(Convert.ToString(msg) ?? "", @"%%|%[-+ 0#]*\d*(?:\.\d+)?[hl]?[sdiuoxX]", m => m.Value == "%%" ? "%" : Convert.ToString(args.Count > 0 ? args.Dequeue() ?? "(null)" : "(null)", Inv) ?? "");
+			int number = 50000; string message;
+			if (msg is long l) { number = (int)l; message = $"Error {l}, severity {sev}, state {state} was raised."; }
+			else message = Regex.Replace(Convert.ToString(msg) ?? "", @"%%|%[-+ 0#]*\d*(?:\.\d+)?[hl]?[sdiuoxX]", m => m.Value == "%%" ? "%" : Convert.ToString(args.Count > 0 ? args.Dequeue() ?? "(null)" : "(null)", Inv) ?? "");
 			if (sev <= 10) return;
-			throw new SqlError(num, text, (byte)Math.Min(sev, 25), (byte)Math.Clamp(state, 0, 255));
+			throw new SqlError(number, message, (byte)Math.Min(sev, 25), (byte)Math.Clamp(state, 0, 255));
 		}
 
 		// ---- procedures ----
