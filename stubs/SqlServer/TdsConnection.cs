@@ -235,15 +235,15 @@ namespace SqlServerStandIn
 						try
 						{
 							WriteRows(w, ro.Result);
-							if (ro.Result.MetadataOnly) WriteDone(w, doneToken, more, 0xC1, 0);
-							else WriteDone(w, doneToken, more | Count, 0xC1, ro.Result.Rows.Count);
+							if (ro.Result.MetadataOnly) WriteDone(w, doneToken, more, (int)StatementKind.Select, 0);
+							else WriteDone(w, doneToken, more | Count, (int)StatementKind.Select, ro.Result.Rows.Count);
 						}
 						catch (Exception e) when (e is FormatException or InvalidCastException or OverflowException or NotSupportedException or ArgumentException)
 						{
 							Console.Error.WriteLine("sqlserver stand-in: encoding a result: " + e);
 							w.Length = start;
 							WriteError(w, new ErrorOutcome { Message = "cannot send the result: " + e.Message });
-							WriteDone(w, doneToken, more | Error, 0xC1, 0);
+							WriteDone(w, doneToken, more | Error, (int)StatementKind.Select, 0);
 						}
 						break;
 					case CountOutcome co:
@@ -484,7 +484,7 @@ namespace SqlServerStandIn
 				WriteDone(w, Done, Error, 0, 0);
 				return;
 			}
-			WriteDone(w, Done, Count, 0xC3, written);
+			WriteDone(w, Done, Count, (int)StatementKind.Insert, written);
 		}
 
 		// ---- tokens ----
