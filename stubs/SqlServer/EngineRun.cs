@@ -544,7 +544,7 @@ namespace SqlServerStandIn
 			if (cols.Count == 0) throw new SqlError(208, $"Invalid object name '{Disp(tb)}'.");
 			var rs = new ResultSet();
 			rs.Columns.AddRange(new[] { new Column { Name = "colid", SqlType = "int" }, new Column { Name = "name", SqlType = "nvarchar(128)" }, new Column { Name = "tds_collation_100", SqlType = "varbinary(5)" }, new Column { Name = "collation_name", SqlType = "nvarchar(128)" } });
-			foreach (var k in cols) rs.Rows.Add(new object?[] { k.Ord, k.Name, k.Coll == null ? null : new byte[] { 0x09, 0x04, 0xD0, 0x00, 0x34 }, k.Coll });
+			foreach (var k in cols) rs.Rows.Add(new object?[] { k.Ord, k.Name, k.Coll == null ? null : TdsType.DefaultCollation, k.Coll });
 			c.R.Outcomes.Add(new RowsOutcome { Result = rs });
 		}
 
