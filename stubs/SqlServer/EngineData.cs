@@ -121,7 +121,7 @@ namespace SqlServerStandIn
 
 		object? Global(Ctx c, string name) => name switch
 		{
-			"@@rowcount" => (object)c.St.RowCount,
+			"@@rowcount" => c.St.RowCount,
 			"@@trancount" => c.St.TranCount,
 			"@@microsoftversion" => (16L << 24) | 1000,
 			"@@version" => "Microsoft SQL Server 2022 (RTM) - 16.0.1000.6 (X64) (stand-in over SQLite " + SqliteVersion + ")",
