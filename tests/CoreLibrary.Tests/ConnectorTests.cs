@@ -314,7 +314,7 @@ namespace CoreLibrary.Tests
 			var a = new CytatorSqlSchemaParameter("A", 2);
 			var b = new CytatorSqlSchemaParameter("B", 3);
 			var total = new CytatorSqlSchemaParameter("Total", 0);
-			var result = connector.ProcedureExecute("Somar", new CytatorSqlSchemaParameterCollection { a, b }, new CytatorSqlSchemaParameterCollection { b, total });
+			connector.ProcedureExecute("Somar", new CytatorSqlSchemaParameterCollection { a, b }, new CytatorSqlSchemaParameterCollection { b, total });
 			Assert.Equal(5, Assert.IsType<int>(total.Value));
 			Assert.Equal(30, b.Value);
 
