@@ -34,13 +34,13 @@ namespace SqlServerStandIn
 			try { a(); }
 			catch (Exception e)
 			{
-				var x = e switch
+				var error = e switch
 				{
 					SqlError s => s,
 					SqliteException q => Map(q, c),
 					_ => new SqlError(ErrorOutcome.Unexpected, e.Message)
 				};
-				c.R.Outcomes.Add(new ErrorOutcome { Number = x.Number, Class = x.Class, State = x.State, Message = x.Message, Line = c.St.Line });
+				c.R.Outcomes.Add(new ErrorOutcome { Number = error.Number, Class = error.Class, State = error.State, Message = error.Message, Line = c.St.Line });
 			}
 			finally { DropVars(c); }
 		}
@@ -437,11 +437,11 @@ namespace SqlServerStandIn
 			var msg = Eval(c, t, a[0].A, a[0].B);
 			int sev = Convert.ToInt32(Eval(c, t, a[1].A, a[1].B)), state = Convert.ToInt32(Eval(c, t, a[2].A, a[2].B));
 			var args = new Queue<object?>(a.Skip(3).Select(p => Eval(c, t, p.A, p.B)));
-			int num = 50000; string text;
-			if (msg is long l) { num = (int)l; text = $"Error {l}, severity {sev}, state {state} was raised."; }
-			else text = Regex.Replace(Convert.ToString(msg) ?? "", @"%%|%[-+ 0#]*\d*(?:\.\d+)?[hl]?[sdiuoxX]", m => m.Value == "%%" ? "%" : Convert.ToString(args.Count > 0 ? args.Dequeue() ?? "(null)" : "(null)", Inv) ?? "");
+			int number = 50000; string message;
+			if (msg is long l) { number = (int)l; message = $"Error {l}, severity {sev}, state {state} was raised."; }
+			else message = Regex.Replace(Convert.ToString(msg) ?? "", @"%%|%[-+ 0#]*\d*(?:\.\d+)?[hl]?[sdiuoxX]", m => m.Value == "%%" ? "%" : Convert.ToString(args.Count > 0 ? args.Dequeue() ?? "(null)" : "(null)", Inv) ?? "");
 			if (sev <= 10) return;
-			throw new SqlError(num, text, (byte)Math.Min(sev, 25), (byte)Math.Clamp(state, 0, 255));
+			throw new SqlError(number, message, (byte)Math.Min(sev, 25), (byte)Math.Clamp(state, 0, 255));
 		}
 
 		// ---- procedures ----
@@ -544,7 +544,7 @@ namespace SqlServerStandIn
 			if (cols.Count == 0) throw new SqlError(208, $"Invalid object name '{Disp(tb)}'.");
 			var rs = new ResultSet();
 			rs.Columns.AddRange(new[] { new Column { Name = "colid", SqlType = "int" }, new Column { Name = "name", SqlType = "nvarchar(128)" }, new Column { Name = "tds_collation_100", SqlType = "varbinary(5)" }, new Column { Name = "collation_name", SqlType = "nvarchar(128)" } });
-			foreach (var k in cols) rs.Rows.Add(new object?[] { k.Ord, k.Name, k.Coll == null ? null : new byte[] { 0x09, 0x04, 0xD0, 0x00, 0x34 }, k.Coll });
+			foreach (var k in cols) rs.Rows.Add(new object?[] { k.Ord, k.Name, k.Coll == null ? null : TdsType.DefaultCollation, k.Coll });
 			c.R.Outcomes.Add(new RowsOutcome { Result = rs });
 		}
 
