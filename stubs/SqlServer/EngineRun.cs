@@ -65,7 +65,7 @@ namespace SqlServerStandIn
 			return i;
 		}
 
-		SqliteCommand Cmd(Ctx c, string sql, Tr tr)
+		SqliteCommand Cmd(Ctx c, string sql, Translator tr)
 		{
 			var cmd = c.Cn.CreateCommand();
 			cmd.CommandText = sql;
@@ -79,16 +79,16 @@ namespace SqlServerStandIn
 
 		object? Eval(Ctx c, List<Tok> t, int a, int b)
 		{
-			var tr = new Tr(c, t);
-			using var cmd = Cmd(c, "SELECT " + tr.X(a, b), tr);
+			var tr = new Translator(c, t);
+			using var cmd = Cmd(c, "SELECT " + tr.Translate(a, b), tr);
 			var v = cmd.ExecuteScalar();
 			return v is DBNull ? null : v;
 		}
 
 		bool Cond(Ctx c, List<Tok> t)
 		{
-			var tr = new Tr(c, t);
-			using var cmd = Cmd(c, "SELECT CASE WHEN " + tr.X(0, t.Count) + " THEN 1 ELSE 0 END", tr);
+			var tr = new Translator(c, t);
+			using var cmd = Cmd(c, "SELECT CASE WHEN " + tr.Translate(0, t.Count) + " THEN 1 ELSE 0 END", tr);
 			return Convert.ToInt64(cmd.ExecuteScalar()) == 1;
 		}
 
@@ -150,9 +150,9 @@ namespace SqlServerStandIn
 			if (sl != null && sl.Items.Any(x => x.Var != null)) { AssignSelect(c, t, sl); return; }
 			if (sl != null && sl.Into >= 0) { if (!c.St.FmtOnly) SelectInto(c, t, sl); return; }
 			var toks = sl != null ? Rebuild(t, sl, false) : t;
-			var tr = new Tr(c, toks);
+			var tr = new Translator(c, toks);
 			ResultSet rs;
-			using (var cmd = Cmd(c, tr.X(0, toks.Count), tr)) rs = Read(c, cmd, t, sl?.Items, c.St.FmtOnly);
+			using (var cmd = Cmd(c, tr.Translate(0, toks.Count), tr)) rs = Read(c, cmd, t, sl?.Items, c.St.FmtOnly);
 			c.St.RowCount = rs.Rows.Count;
 			c.R.Outcomes.Add(new RowsOutcome { Result = rs });
 		}
@@ -161,9 +161,9 @@ namespace SqlServerStandIn
 		{
 			if (sl.Items.Any(x => x.Var == null)) throw new SqlError(141, "A SELECT statement that assigns a value to a variable must not be combined with data-retrieval operations.");
 			var toks = Rebuild(t, sl, true);
-			var tr = new Tr(c, toks);
+			var tr = new Translator(c, toks);
 			object?[]? last = null; long n = 0;
-			using (var cmd = Cmd(c, tr.X(0, toks.Count), tr))
+			using (var cmd = Cmd(c, tr.Translate(0, toks.Count), tr))
 			using (var rd = cmd.ExecuteReader())
 				while (rd.Read()) { n++; last = new object?[rd.FieldCount]; for (int i = 0; i < last.Length; i++) last[i] = rd.IsDBNull(i) ? null : rd.GetValue(i); }
 			if (last != null) for (int i = 0; i < sl.Items.Count; i++) SetVar(c, sl.Items[i].Var!, last[i]);
@@ -173,9 +173,9 @@ namespace SqlServerStandIn
 		void SelectInto(Ctx c, List<Tok> t, SelList sl)
 		{
 			var toks = Rebuild(t, sl, false);
-			var tr = new Tr(c, toks);
+			var tr = new Translator(c, toks);
 			ResultSet rs;
-			using (var cmd = Cmd(c, tr.X(0, toks.Count), tr)) rs = Read(c, cmd, t, sl.Items, false);
+			using (var cmd = Cmd(c, tr.Translate(0, toks.Count), tr)) rs = Read(c, cmd, t, sl.Items, false);
 			var (sc, tb) = ResolveAt(c, t, sl.Into + 1, sl.IntoEnd)!.Value;
 			if (rs.Columns.Any(k => k.Name == "")) throw new SqlError(1038, "An object or column name is missing or empty. For SELECT INTO statements, verify each column has a name.");
 			var defs = rs.Columns.Select(k => new ColDef { Name = k.Name, Type = k.SqlType, Null = k.Nullable }).ToList();
@@ -258,7 +258,7 @@ namespace SqlServerStandIn
 					return null;
 				case "MIN": case "MAX": case "SUM": case "AVG": case "ISNULL": case "COALESCE":
 					int e = Sql.Split(t, a + 2, it.B - 1)[0].B;
-					return (e - a - 2 == 1 || e - a - 2 == 3) && t[e - 1].Ident && new Tr(c, t).Cols().TryGetValue(t[e - 1].T, out var ty) ? ty : null;
+					return (e - a - 2 == 1 || e - a - 2 == 3) && t[e - 1].Ident && new Translator(c, t).Cols().TryGetValue(t[e - 1].T, out var ty) ? ty : null;
 			}
 			return null;
 		}
@@ -297,9 +297,9 @@ namespace SqlServerStandIn
 				if (k != null && (k.Type == "timestamp" || k.Ident && kind == StatementKind.Update))
 					throw kind == StatementKind.Insert ? new SqlError(273, "Cannot insert an explicit value into a timestamp column. Use INSERT with a column list to exclude the timestamp column, or insert a DEFAULT into the timestamp column.")
 						: k.Ident ? new SqlError(8102, $"Cannot update identity column '{k.Name}'.") : new SqlError(272, "Cannot update a timestamp column.");
-			var tr = new Tr(c, toks);
+			var tr = new Translator(c, toks);
 			long n;
-			using (var cmd = Cmd(c, tr.X(0, toks.Count), tr)) n = cmd.ExecuteNonQuery();
+			using (var cmd = Cmd(c, tr.Translate(0, toks.Count), tr)) n = cmd.ExecuteNonQuery();
 			if (kind == StatementKind.Insert && n > 0 && Cols(c, sc, tb).Any(k => k.Ident)) c.St.Identity = Convert.ToInt64(Scalar(c.Cn, "SELECT last_insert_rowid()"));
 			Count(c, kind, n);
 		}
@@ -311,19 +311,19 @@ namespace SqlServerStandIn
 			if (c.St.FmtOnly) return;
 			t = new List<Tok>(t);
 			for (int k = t.Count - 1; k > 0; k--) if (t[k].Is("SET") && t[k - 1].Is("UPDATE")) StripSet(t, k);
-			var tr = new Tr(c, t);
+			var tr = new Translator(c, t);
 			int i = Sql.At(t, 1).Is("INTO") ? 2 : 1, ta = i;
 			i = Sql.NameEnd(t, i);
 			ResolveAt(c, t, ta, i);
-			string tgt = tr.X(ta, i), talias = t[i - 1].T, src, salias;
+			string tgt = tr.Translate(ta, i), talias = t[i - 1].T, src, salias;
 			if (Sql.At(t, i).Is("AS")) { talias = t[i + 1].T; i += 2; } else if (Sql.At(t, i).Ident && !t[i].Is("USING")) talias = t[i++].T;
 			if (!Sql.At(t, i).Is("USING")) throw Syn(t, i);
-			if (Sql.At(t, ++i).IsOp("(")) { int m = Sql.Match(t, i); src = "(" + tr.X(i + 1, m) + ")"; salias = "src"; i = m + 1; }
-			else { int s0 = i; i = Sql.NameEnd(t, i); src = tr.X(s0, i); salias = t[i - 1].T; }
+			if (Sql.At(t, ++i).IsOp("(")) { int m = Sql.Match(t, i); src = "(" + tr.Translate(i + 1, m) + ")"; salias = "src"; i = m + 1; }
+			else { int s0 = i; i = Sql.NameEnd(t, i); src = tr.Translate(s0, i); salias = t[i - 1].T; }
 			if (Sql.At(t, i).Is("AS")) { salias = t[i + 1].T; i += 2; } else if (Sql.At(t, i).Ident && !t[i].Is("ON")) salias = t[i++].T;
 			if (!Sql.At(t, i).Is("ON")) throw Syn(t, i);
 			int oa = ++i; i = Find(t, i, "WHEN");
-			string on = tr.X(oa, i);
+			string on = tr.Translate(oa, i);
 			var clauses = new List<(char Kind, string Cond, int A, int B)>();
 			while (Sql.At(t, i).Is("WHEN"))
 			{
@@ -332,7 +332,7 @@ namespace SqlServerStandIn
 				if (!Sql.At(t, i++).Is("MATCHED")) throw Syn(t, i - 1);
 				if (Sql.At(t, i).Is("BY")) { if (Sql.At(t, i + 1).Is("SOURCE")) kind = 'S'; i += 2; }
 				string cond = "";
-				if (Sql.At(t, i).Is("AND")) { int ca = ++i; i = Find(t, i, "THEN"); cond = " AND (" + tr.X(ca, i) + ")"; }
+				if (Sql.At(t, i).Is("AND")) { int ca = ++i; i = Find(t, i, "THEN"); cond = " AND (" + tr.Translate(ca, i) + ")"; }
 				if (!Sql.At(t, i++).Is("THEN")) throw Syn(t, i - 1);
 				int aa = i; i = Find(t, i, "WHEN", "OUTPUT");
 				clauses.Add((kind, cond, aa, i));
@@ -355,7 +355,7 @@ namespace SqlServerStandIn
 				string sql, action = t[a].T.ToUpperInvariant();
 				if (action == "UPDATE")
 				{
-					var sets = string.Join(", ", Sql.Split(t, a + 2, Find(t, a, "WHEN", "OUTPUT")).Select(p => Q(t[p.A].T) + " = " + tr.X(p.A + 2, p.B)));
+					var sets = string.Join(", ", Sql.Split(t, a + 2, Find(t, a, "WHEN", "OUTPUT")).Select(p => Q(t[p.A].T) + " = " + tr.Translate(p.A + 2, p.B)));
 					sql = kind == 'M' ? $"UPDATE {tgt} AS {Q(talias)} SET {sets} FROM {src} AS {Q(salias)} WHERE {on}{cond}"
 						: $"UPDATE {tgt} AS {Q(talias)} SET {sets} WHERE NOT EXISTS ({existsS}){cond}";
 				}
@@ -367,7 +367,7 @@ namespace SqlServerStandIn
 					if (Sql.At(t, k).IsOp("(")) { int m = Sql.Match(t, k); cols = "(" + string.Join(", ", Sql.Split(t, k + 1, m).Select(p => Q(t[p.B - 1].T))) + ") "; k = m + 1; }
 					if (!Sql.At(t, k).Is("VALUES") || !Sql.At(t, k + 1).IsOp("(")) throw Syn(t, k);
 					int vc = Sql.Match(t, k + 1);
-					sql = $"INSERT INTO {tgt} {cols}SELECT {tr.X(k + 2, vc)} FROM {src} AS {Q(salias)} WHERE NOT EXISTS ({existsT}){cond}";
+					sql = $"INSERT INTO {tgt} {cols}SELECT {tr.Translate(k + 2, vc)} FROM {src} AS {Q(salias)} WHERE NOT EXISTS ({existsT}){cond}";
 				}
 				else throw Syn(t, a);
 				using var cmd = Cmd(c, sql, tr);
@@ -569,7 +569,7 @@ namespace SqlServerStandIn
 
 		(List<ColDef> Defs, List<string>? Pk) ColumnDefs(Ctx c, List<Tok> t, int open, int close)
 		{
-			var tr = new Tr(c, t) { Schema = true };
+			var tr = new Translator(c, t) { Schema = true };
 			var defs = new List<ColDef>(); List<string>? pk = null;
 			foreach (var (a, b) in Sql.Split(t, open + 1, close))
 			{
@@ -601,11 +601,11 @@ namespace SqlServerStandIn
 					{
 						int s = ++i;
 						i = Sql.At(t, i).IsOp("(") ? Sql.Match(t, i) + 1 : Sql.At(t, i).IsOp("-") || Sql.At(t, i).IsOp("+") ? i + 2 : Sql.At(t, i + 1).IsOp("(") ? Sql.Match(t, i + 1) + 1 : i + 1;
-						d.Default = tr.X(s, i); d.DefaultRaw = "(" + Sql.Text(t, s, i) + ")";
+						d.Default = tr.Translate(s, i); d.DefaultRaw = "(" + Sql.Text(t, s, i) + ")";
 					}
 					else if (x.Is("PRIMARY")) { d.Key = true; i += 2; }
 					else if (x.Is("COLLATE")) { d.Coll = Sql.At(t, i + 1).T; i += 2; }
-					else if (x.Is("CHECK")) { int m = Sql.Match(t, i + 1); d.Check = " CHECK " + tr.X(i + 1, m + 1); i = m + 1; }
+					else if (x.Is("CHECK")) { int m = Sql.Match(t, i + 1); d.Check = " CHECK " + tr.Translate(i + 1, m + 1); i = m + 1; }
 					else throw Syn(t, i);
 				}
 				defs.Add(d);
@@ -647,8 +647,8 @@ namespace SqlServerStandIn
 						string cols = "";
 						if (Sql.At(t, k).IsOp("(")) { int m = Sql.Match(t, k); cols = " (" + string.Join(", ", Sql.Split(t, k + 1, m).Select(p => Q(t[p.A].T))) + ")"; k = m + 1; }
 						k = Find(t, k, "AS");
-						var tr = new Tr(c, t);
-						string body = tr.X(k + 1, t.Count);
+						var tr = new Translator(c, t);
+						string body = tr.Translate(k + 1, t.Count);
 						if (tr.Params.Count > 0) throw new SqlError(137, $"Must declare the scalar variable \"{tr.Params.Keys.First()}\".");
 						if (Exists(c, sc, tb) || Exists(c, sc, tb, "view")) throw new SqlError(2714, $"There is already an object named '{Disp(tb)}' in the database.");
 						Exec(c.Cn, $"CREATE VIEW {sc}.{Q(tb)}{cols} AS {body}");

@@ -219,7 +219,7 @@ namespace SqlServerStandIn
 		static readonly HashSet<string> TextFuncs = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "UPPER", "LOWER", "LTRIM", "RTRIM", "TRIM", "SUBSTRING", "REPLACE", "CONCAT", "REPLICATE", "DB_NAME", "NEWID" };
 
 		/// <summary>Rewrites T-SQL tokens as SQLite text; variables become SQLite parameters (Params).</summary>
-		sealed class Tr
+		sealed class Translator
 		{
 			readonly Engine E; readonly Ctx C; readonly List<Tok> T;
 			public readonly Dictionary<string, string> Params = new Dictionary<string, string>();
@@ -227,9 +227,9 @@ namespace SqlServerStandIn
 			public bool Schema;
 			Dictionary<string, string>? cols;
 
-			public Tr(Ctx c, List<Tok> t) { C = c; E = c.E; T = t; }
+			public Translator(Ctx c, List<Tok> t) { C = c; E = c.E; T = t; }
 
-			public string X(int a, int b) { var sb = new StringBuilder(); Range(sb, a, b); return sb.ToString(); }
+			public string Translate(int a, int b) { var sb = new StringBuilder(); Range(sb, a, b); return sb.ToString(); }
 
 			static void Put(StringBuilder sb, string s)
 			{
@@ -339,12 +339,12 @@ namespace SqlServerStandIn
 						case "NEWID":
 							if (Schema) { Put(sb, "upper(hex(randomblob(4))||'-'||hex(randomblob(2))||'-'||hex(randomblob(2))||'-'||hex(randomblob(2))||'-'||hex(randomblob(6)))"); return close; }
 							Put(sb, "newid"); return i;
-						case "CONVERT": { var a = Args(i + 1); Put(sb, "CAST(" + X(a[1].A, a[1].B) + " AS " + CastType(NormType(Sql.Text(T, a[0].A, a[0].B))) + ")"); return close; }
+						case "CONVERT": { var a = Args(i + 1); Put(sb, "CAST(" + Translate(a[1].A, a[1].B) + " AS " + CastType(NormType(Sql.Text(T, a[0].A, a[0].B))) + ")"); return close; }
 						case "CAST":
 							{
 								int d = 0, k = i + 2;
 								for (; k < close; k++) { if (T[k].IsOp("(")) d++; else if (T[k].IsOp(")")) d--; else if (d == 0 && T[k].Is("AS")) break; }
-								Put(sb, "CAST(" + X(i + 2, k) + " AS " + CastType(NormType(Sql.Text(T, k + 1, close))) + ")"); return close;
+								Put(sb, "CAST(" + Translate(i + 2, k) + " AS " + CastType(NormType(Sql.Text(T, k + 1, close))) + ")"); return close;
 							}
 						case "OBJECT_ID": Put(sb, Lit(E.ObjectId(C, Convert.ToString(E.Eval(C, T, i + 2, close), CultureInfo.InvariantCulture) ?? ""))); return close;
 						case "SCOPE_IDENTITY": Put(sb, Lit(C.St.Identity)); return close;
@@ -358,11 +358,11 @@ namespace SqlServerStandIn
 					case "OFFSET":
 						{
 							int k = i + 1; while (k < b && !(T[k].Is("ROWS") || T[k].Is("ROW"))) k++;
-							string off = X(i + 1, k);
+							string off = Translate(i + 1, k);
 							if (Sql.At(T, k + 1).Is("FETCH"))
 							{
 								int m = k + 3; while (m < b && !(T[m].Is("ROWS") || T[m].Is("ROW"))) m++;
-								Put(sb, "LIMIT " + X(k + 3, m) + " OFFSET " + off); return m + 1;
+								Put(sb, "LIMIT " + Translate(k + 3, m) + " OFFSET " + off); return m + 1;
 							}
 							Put(sb, "LIMIT -1 OFFSET " + off); return k;
 						}
@@ -385,7 +385,7 @@ namespace SqlServerStandIn
 				if (Sql.At(T, j).Is("TOP"))
 				{
 					j++;
-					if (Sql.At(T, j).IsOp("(")) { int m = Sql.Match(T, j); limit = X(j + 1, m); j = m + 1; } else { limit = X(j, j + 1); j++; }
+					if (Sql.At(T, j).IsOp("(")) { int m = Sql.Match(T, j); limit = Translate(j + 1, m); j = m + 1; } else { limit = Translate(j, j + 1); j++; }
 				}
 				Range(sb, j, e);
 				if (limit != null) Put(sb, "LIMIT " + limit);
